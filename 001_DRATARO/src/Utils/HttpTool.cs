@@ -1,0 +1,99 @@
+/*
+ * Sends form-encoded POST requests and downloads files with HttpWebRequest, reporting results
+ * through a Response callback. While Post runs, its request sits in a static list so DestroyReq
+ * can abort it from elsewhere. Downloads are not added to that list.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Text;
+
+namespace DRATARO.Utils {
+    public class HttpTool {
+        private static List<HttpWebRequest> requsts = new List<HttpWebRequest>();
+
+        public static Boolean Post(string url, Dictionary<string, object> dic, Response response) {
+            try {
+                string result = string.Empty;
+                HttpWebRequest wReq = (HttpWebRequest)HttpWebRequest.Create(url);
+                wReq.Method = "POST";
+                wReq.ContentType = "application/x-www-form-urlencoded";
+                StringBuilder buffer = new StringBuilder();
+                int i = 0;
+                foreach (KeyValuePair<string, object> pair in dic) {
+                    if (i > 0) {
+                        buffer.Append("&");
+                    }
+                    // Keys and values are inserted as they are, with no URL encoding; {a:1, b:"x"}
+                    // gives "a=1&b=x".
+                    buffer.AppendFormat("{0}={1}", pair.Key, pair.Value);
+                    i++;
+                }
+                byte[] postData = Encoding.UTF8.GetBytes(buffer.ToString());
+                wReq.ContentLength = postData.Length;
+                // The request is listed before its stream opens, so DestroyReq can abort it while
+                // it is sending or waiting for the reply.
+                requsts.Add(wReq);
+                using (Stream reqStream = wReq.GetRequestStream()) {
+                    reqStream.Write(postData, 0, postData.Length);
+                    reqStream.Close();
+                }
+                using (StreamReader sr = new StreamReader(((HttpWebResponse)wReq.GetResponse()).GetResponseStream(), Encoding.UTF8)) {
+                    result = sr.ReadToEnd();
+                }
+                // The request leaves the list only on success; after an exception it stays listed.
+                requsts.Remove(wReq);
+
+                // The callback receives the whole response body. On failure it is not called, and
+                // false is returned instead.
+                response(result);
+                return true;
+            } catch (Exception e) {
+                Console.WriteLine("http err:" + e.Message);
+                return false;
+            }
+        }
+
+        public static void HttpDownloadFile(string url, string path, Response callback) {
+            try {
+                // 设置参数
+                HttpWebRequest request = HttpWebRequest.Create(url) as HttpWebRequest;
+                //发送请求并获取相应回应数据
+                HttpWebResponse response = request.GetResponse() as HttpWebResponse;
+                //直到request.GetResponse()程序才开始向目标网页发送请求
+                Stream responseStream = response.GetResponseStream();
+                //创建本地文件写入流
+                Stream stream = new FileStream(path, FileMode.Create);
+                long contentLength = response.ContentLength;
+                int currentLength = 0;
+                byte[] bArr = new byte[1024];
+                int size = responseStream.Read(bArr, 0, (int)bArr.Length);
+                // Copies in 1 KB chunks until Read returns 0 at the end of the stream.
+                while (size > 0) {
+                    stream.Write(bArr, 0, size);
+                    size = responseStream.Read(bArr, 0, (int)bArr.Length);
+                    currentLength += size;
+                }
+                stream.Close();
+                responseStream.Close();
+                // The callback gets a status word, not data. Any exception, including one from
+                // creating the file at path, reports "failed".
+                callback("success");
+            } catch (Exception e) {
+                callback("failed");
+            }
+
+        }
+
+        public static void DestroyReq() {
+            // Each abort has its own try, so one failure does not stop the rest; the list itself
+            // is not cleared.
+            foreach (var url in requsts) {
+                try {
+                    url.Abort();
+                } catch { }
+            }
+        }
+    }
+}
