@@ -144,15 +144,15 @@ internal sealed class Setup : Form {
         folder.AccessibleName = location.Text;
         browse.Text = language.Get(Copy.Browse);
         desktop.Text = language.Get(Copy.Desktop);
-        install.Text = language.Get(reinstall ? Copy.Repair : Copy.Install);
+        install.Text = language.Get(reinstall ? Copy.Reinstall : Copy.Install);
         done.Text = language.Get(Copy.Finish);
         if (installedPath != null) {
-            result.Text = language.Get(Copy.Installed, installedPath) + Environment.NewLine + Environment.NewLine
-                + language.Get(Copy.Shortcuts, language.Get(installedDesktop ? Copy.ShortcutYes : Copy.ShortcutNo));
-            status.Text = language.Get(restartNeeded ? Copy.ReadyRestart :
-                installedDesktop ? Copy.ReadyShortcut : Copy.ReadyNoShortcut);
+            result.Text = language.Get(Copy.FolderResult, installedPath) + Environment.NewLine + Environment.NewLine
+                + language.Get(Copy.DesktopResult, language.Get(installedDesktop ? Copy.Created : Copy.Skipped));
+            status.Text = language.Get(restartNeeded ? Copy.Restart :
+                installedDesktop ? Copy.CompleteDesktop : Copy.Complete);
         } else if (lastFailure.HasValue) ShowFailure(lastFailure.Value);
-        else status.Text = language.Get(busy ? Copy.Installing : reinstall ? Copy.UpdateReady : Copy.Ready);
+        else status.Text = language.Get(busy ? Copy.Working : reinstall ? Copy.ReinstallReady : Copy.Ready);
     }
 
     /// <summary>
