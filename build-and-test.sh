@@ -10,10 +10,21 @@ for folder in "$setup" "$tests"; do
     gcc -shared -fPIC -O2 -o "$folder/libwinapi.so" stubs/winapi/winapi.c
     cp stubs/winapi/Setup.exe.config "$folder/Setup.exe.config"
 done
-export MONO_IOMAP=all
 runner=$(find ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48 -name xunit.console.exe)
+# The tests run in a network namespace of their own (loopback and one veth pair, velrazo0 on
+# 10.77.0.1/24 and velrazo1 on 10.77.1.1/24, with /sys mounted again to show them), with a home
+# folder of their own.
+export MONO_IOMAP=all HOME=$(mktemp -d) XDG_DATA_HOME= XDG_CONFIG_HOME=
 status=0
-xvfb-run -a -s "-screen 0 1024x768x24" mono "$runner" "$tests/VelraZo.Tests.dll" -noappdomain -xml "$tests/results.xml" || status=$?
+unshare -n -m bash -c '
+    mount -t sysfs sysfs /sys
+    ip link set lo up
+    ip link add velrazo0 type veth peer name velrazo1
+    ip addr add 10.77.0.1/24 dev velrazo0
+    ip addr add 10.77.1.1/24 dev velrazo1
+    ip link set velrazo0 up && ip link set velrazo1 up
+    xvfb-run -a -s "-screen 0 1024x768x24" mono "$0" "$1" -noappdomain -xml "$2"
+' "$runner" "$tests/VelraZo.Tests.dll" "$tests/results.xml" || status=$?
 python3 - "$tests/results.xml" <<'PY'
 import sys, xml.etree.ElementTree as tree
 runs = tree.parse(sys.argv[1]).getroot().findall("assembly")
