@@ -6,7 +6,6 @@
  * _isLoaded is true. Maximizing uses the monitor under the window's center and switches to facing
  * pages fitted to height; restoring returns to single pages fitted to width.
  */
-using DRATARO.Command;
 using DRATARO.Utils;
 using MoonPdfLib;
 using System;

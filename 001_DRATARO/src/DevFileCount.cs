@@ -7,7 +7,6 @@ using System.Windows;
 using DRATARO.Connect;
 using DRATARO.Entity;
 using DRATARO.UDP;
-using IWshRuntimeLibrary;
 using File = System.IO.File;
 using SystemParameters = System.Windows.SystemParameters;
 

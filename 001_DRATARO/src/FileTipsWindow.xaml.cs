@@ -15,7 +15,6 @@ using System.Windows.Input;
 
 namespace DRATARO
 {
-    public delegate void FileTipsWindowDelegate(List<TcpServer> servers, int id, int handle);
     /**
      * 弹窗操作跟文件相关
      **/
@@ -184,14 +183,5 @@ namespace DRATARO
         {
             this.Close();
         }
-    }
-
-    /// <summary>
-    /// Holds a device's name and file count. Only the name is read when the tip text is built.
-    /// </summary>
-    public struct DevFileCount
-    {
-        public string name;
-        public int count;
     }
 }

@@ -14,7 +14,6 @@ using System.Windows.Input;
 
 namespace DRATARO
 {
-    public delegate void CallBackWindowDelegate();
     /// <summary>
     /// LoginWindow.xaml 的交互逻辑
     /// </summary>

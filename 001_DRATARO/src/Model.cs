@@ -16,13 +16,6 @@ namespace DRATARO
 
     public delegate void DeviceSelectWindowDelegate(List<TcpServer> servers);
 
-    /// <summary>
-    /// Same parameters as SendWindowDelegate, plus the JpgBinTool used for the export.
-    /// </summary>
-    public delegate void ExportWindowDelegate(
-            List<DeviceCircle> devices, SendFile file,
-            bool isSplicing, string exportPath, DRATARO.Connect.JpgBinTool tool,int quality);
-
     public delegate void FileTipsWindowDelegate(List<TcpServer> servers, int fileCount, int status);
 
     public delegate void GroupSettingWindowDelegate(List<TcpServer> servers);

@@ -22,7 +22,6 @@ using DRATARO.Entity;
 
 namespace DRATARO
 {
-    public delegate void ProgressWindowDelegate();
     /// <summary>
     /// ProgressWindow.xaml 的交互逻辑
     /// </summary>

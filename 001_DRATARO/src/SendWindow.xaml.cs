@@ -35,7 +35,6 @@ namespace DRATARO
     /// SendWindow.xaml 的交互逻辑
     /// </summary>
     /// 
-    public delegate void SendWindowDelegate(List<DeviceCircle> dcs, Entity.SendFile file, bool splicing, string exportPath, int quality);
 
     public partial class SendWindow : Window
     {

@@ -9,7 +9,7 @@ using System;
 
 namespace DRATARO.DataBase
 {
-    public class SharedPreferences
+    public partial class SharedPreferences
     {
         
         /// <summary>

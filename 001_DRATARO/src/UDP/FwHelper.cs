@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Security.Principal;
 using NetFwTypeLib;
-using UACHelper;
 
 namespace DRATARO.UDP
 {

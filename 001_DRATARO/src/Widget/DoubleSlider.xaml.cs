@@ -13,10 +13,6 @@ using System.Windows.Input;
 namespace DRATARO.Widget
 {
     /// <summary>
-    /// Receives which thumb moved and its value after any correction.
-    /// </summary>
-    public delegate void SliderValueChange(ThumbType type, int value);
-    /// <summary>
     /// DoubleSlider.xaml 的交互逻辑
     /// </summary>
     public partial class DoubleSlider
