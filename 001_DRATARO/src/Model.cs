@@ -23,4 +23,13 @@ namespace DRATARO
     public delegate void ProgressWindowDelegate();
 
     public delegate void SendWindowDelegate(List<DeviceCircle> devices, SendFile file, bool isSplicing, string exportPath,int quality);
+
+    /// <summary>
+    /// Which button's command SettingWindow awaits a reply to; Normal gets the success toast.
+    /// </summary>
+    public enum ToastEvent
+    {
+        Sync = 0,
+        Normal = 1,
+    }
 }

@@ -93,11 +93,11 @@ namespace DRATARO.FFYTPlayer
 
                 // The sender argument carries a code: 0 for loaded here, 1 for failed in the
                 // catch.
-                if (MediaLoaded != null) MediaLoaded(0, EventArgs.Empty);
+                if (MediaLoaded != null) MediaLoaded(0, "");
             }
             catch (Exception e)
             {
-                if (MediaUnLoaded != null) MediaUnLoaded(1, EventArgs.Empty);
+                if (MediaUnLoaded != null) MediaUnLoaded(1, e.Message);
             }
         }
 
@@ -212,7 +212,7 @@ namespace DRATARO.FFYTPlayer
 
                 // Sender 1 means stopped by Stop, 0 means the stream ran out; the event is raised
                 // on the worker thread.
-                if (MediaEnd != null) MediaEnd(isStop ? 1 : 0, EventArgs.Empty);
+                if (MediaEnd != null) MediaEnd(isStop ? 1 : 0, "");
             }
             catch (Exception ex)
             {

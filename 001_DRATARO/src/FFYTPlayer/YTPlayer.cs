@@ -368,7 +368,7 @@ namespace DRATARO.FFYTPlayer
                     // Waits about as long as the queued frames take to show: 10 frames at 25/1 fps
                     // is 400 ms. Sender 1 means stopped, 0 means the video ran out.
                     Thread.Sleep(playFrames.Count * Fps.den *1000/ Fps.num);
-                    MediaEnd(isStop ? 1 : 0, EventArgs.Empty);
+                    MediaEnd(isStop ? 1 : 0, "");
                 }
             }
             catch (Exception ex)

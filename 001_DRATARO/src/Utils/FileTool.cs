@@ -52,7 +52,7 @@ namespace DRATARO.Utils {
             }
         }
 
-        public static void DeleteFiles(string[] files) {
+        public static void DeleteFiles(params string[] files) {
             // One failing file stops the loop, and later files in the array are not deleted.
             try {
                 foreach (string file in files) {
