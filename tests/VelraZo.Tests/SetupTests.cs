@@ -86,6 +86,34 @@ namespace VelraZo.Tests
         }
 
         [Fact]
+        public void BrowseTakesTheFolderPicked()
+        {
+            string picked = Path.GetFullPath("Picked");
+            Directory.CreateDirectory(picked);
+            using (var setup = NewSetup())
+            using (var accept = new System.Windows.Forms.Timer { Interval = 500 })
+            {
+                setup.Show();
+                var box = Field<TextBox>(setup, "folder");
+                box.Text = picked;
+                string prompt = null;
+                accept.Tick += delegate
+                {
+                    var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != setup && form.Visible);
+                    if (dialog == null) return;
+                    accept.Stop();
+                    prompt = string.Join(" ", dialog.Controls.Cast<Control>().Select(control => control.Text));
+                    box.Text = "";
+                    dialog.AcceptButton.PerformClick();
+                };
+                accept.Start();
+                Field<Button>(setup, "browse").PerformClick();
+                Assert.Contains(Copy("BrowsePrompt"), prompt);
+                Assert.Equal(picked, box.Text);
+            }
+        }
+
+        [Fact]
         public void RefusesBadFolders()
         {
             Directory.CreateDirectory("C:/Other");
