@@ -197,6 +197,7 @@ namespace VelraZo.Tests
                     Assert.Contains("Error 1618", Log());
                 }
 
+                Directory.CreateDirectory("C:");
                 File.WriteAllText("C:/Blocked", "");
                 Assert.StartsWith(Copy("Rollback"), Install(setup, "C:/Blocked/VelraZo"));
                 Assert.Contains("Error 1926", Log());
