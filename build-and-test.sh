@@ -16,8 +16,7 @@ runner=$(find ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48 -name xun
 # The tests run in a network namespace of their own (loopback and one veth pair, velrazo0 on
 # 10.77.0.1/24 and velrazo1 on 10.77.1.1/24, with /sys mounted again to show them), with a home
 # folder of their own (the runner works in the test assembly's folder). Setup starts msiexec.exe
-# from PATH;
-# MONO_IOMAP lets its paths with backslashes (x86\avcodec-58.dll) name files.
+# from PATH; MONO_IOMAP lets its paths with backslashes (x86\avcodec-58.dll) name files.
 export MONO_IOMAP=all HOME=$(mktemp -d) XDG_DATA_HOME= XDG_CONFIG_HOME= PATH=$PWD/stubs/msiexec/bin/Release/net48:$PATH
 status=0
 unshare -n -m bash -c '

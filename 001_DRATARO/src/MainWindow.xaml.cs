@@ -220,6 +220,9 @@ namespace DRATARO
             // Shows a stored account id on the Login label when one exists.
             RefreshClient();
 
+            // Theme.Apply restyles the header strip from the labels of connection ids 4 and 5.
+            VelraZo.Theme.Capture(4, Label_About);
+            VelraZo.Theme.Capture(5, Label_Course);
             VelraZo.Theme.Attach(this);
         }
 
