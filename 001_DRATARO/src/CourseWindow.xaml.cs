@@ -103,7 +103,7 @@ namespace DRATARO
                 WindowState = WindowState.Maximized;
 
                 // 切换图片
-                imgBtn.Image = new BitmapImage(new Uri("pack://application:,,,/SpinDisplay;component/Resources/ic_narrow.png"));
+                imgBtn.Image = new BitmapImage(new Uri("pack://application:,,,/VelraZo;component/Resources/ic_narrow.png"));
 
                 // Maximized view shows facing pages fitted to height; the zoom is applied before
                 // the view type changes.
@@ -119,7 +119,7 @@ namespace DRATARO
             {
                 WindowState = WindowState.Normal;
                 // 切换图片
-                imgBtn.Image = new BitmapImage(new Uri("pack://application:,,,/SpinDisplay;component/Resources/ic_enlarge.png"));
+                imgBtn.Image = new BitmapImage(new Uri("pack://application:,,,/VelraZo;component/Resources/ic_enlarge.png"));
 
                 // Restore mirrors the maximize branch: fit to width, then return to single-page
                 // view.

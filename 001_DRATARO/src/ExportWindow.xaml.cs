@@ -417,12 +417,12 @@ namespace DRATARO
                     this.MaxWidth = SystemParameters.MaximizedPrimaryScreenWidth;
                 }
                 this.WindowState = WindowState.Maximized;
-                button.Image = new BitmapImage(new Uri("pack://application:,,,/SpinDisplay;component/Resources/ic_narrow.png"));
+                button.Image = new BitmapImage(new Uri("pack://application:,,,/VelraZo;component/Resources/ic_narrow.png"));
             }
             else
             {
                 this.WindowState = WindowState.Normal;
-                button.Image = new BitmapImage(new Uri("pack://application:,,,/SpinDisplay;component/Resources/ic_enlarge.png"));
+                button.Image = new BitmapImage(new Uri("pack://application:,,,/VelraZo;component/Resources/ic_enlarge.png"));
 
             }
 

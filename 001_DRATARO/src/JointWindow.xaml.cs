@@ -324,12 +324,12 @@ namespace DRATARO
                     MaxWidth = SystemParameters.MaximizedPrimaryScreenWidth;
                 }
                 WindowState = WindowState.Maximized;
-                b.Image = new BitmapImage(new Uri("pack://application:,,,/SpinDisplay;component/Resources/ic_narrow.png"));
+                b.Image = new BitmapImage(new Uri("pack://application:,,,/VelraZo;component/Resources/ic_narrow.png"));
             }
             else
             {
                 WindowState = WindowState.Normal;
-                b.Image = new BitmapImage(new Uri("pack://application:,,,/SpinDisplay;component/Resources/ic_enlarge.png"));
+                b.Image = new BitmapImage(new Uri("pack://application:,,,/VelraZo;component/Resources/ic_enlarge.png"));
             }
 
             // The drawing size is read after the state change, and every later position is scaled

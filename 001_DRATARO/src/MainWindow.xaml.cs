@@ -721,19 +721,19 @@ namespace DRATARO
                         model.Regularly = string.Format("{0}", Application.Current.FindResource("AllDay"));
                         if (tcpServer.PlayControl / 1000 == 1 && tcpServer.PlayControl % 1000 == loop + 1)
                         {
-                            model.PlayImage = "pack://application:,,,/SpinDisplay;component/Resources/ic_looping.png";
+                            model.PlayImage = "pack://application:,,,/VelraZo;component/Resources/ic_looping.png";
                             model.ContentColor = new SolidColorBrush(Color.FromRgb(9, 187, 7));
                             model.Tips = string.Format("{0}", Application.Current.FindResource("Tips_Playing"));
                         }
                         else if (tcpServer.PlayControl / 1000 == 0 && tcpServer.PlayControl % 1000 == loop + 1)
                         {
-                            model.PlayImage = "pack://application:,,,/SpinDisplay;component/Resources/ic_playing.png";
+                            model.PlayImage = "pack://application:,,,/VelraZo;component/Resources/ic_playing.png";
                             model.ContentColor = new SolidColorBrush(Color.FromRgb(9, 187, 7));
                             model.Tips = string.Format("{0}", Application.Current.FindResource("Tips_Playing"));
                         }
                         else
                         {
-                            model.PlayImage = "pack://application:,,,/SpinDisplay;component/Resources/ic_transparent.png";
+                            model.PlayImage = "pack://application:,,,/VelraZo;component/Resources/ic_transparent.png";
                             model.ContentColor = new SolidColorBrush(Color.FromRgb(0, 0, 0));
                             model.Tips = string.Format("{0}", Application.Current.FindResource("Tips_Play"));
                         }
@@ -795,20 +795,20 @@ namespace DRATARO
                         {
                             if (state == 1)
                             {
-                                item.PlayImage = "pack://application:,,,/SpinDisplay;component/Resources/ic_looping.png";
+                                item.PlayImage = "pack://application:,,,/VelraZo;component/Resources/ic_looping.png";
                                 item.ContentColor = new SolidColorBrush(Color.FromRgb(9, 187, 7));
                                 item.Tips = string.Format("{0}", Application.Current.FindResource("Tips_Playing"));
                             }
                             else
                             {
-                                item.PlayImage = "pack://application:,,,/SpinDisplay;component/Resources/ic_playing.png";
+                                item.PlayImage = "pack://application:,,,/VelraZo;component/Resources/ic_playing.png";
                                 item.ContentColor = new SolidColorBrush(Color.FromRgb(9, 187, 7));
                                 item.Tips = string.Format("{0}", Application.Current.FindResource("Tips_Playing"));
                             }
                         }
                         else
                         {
-                            item.PlayImage = "pack://application:,,,/SpinDisplay;component/Resources/ic_transparent.png";
+                            item.PlayImage = "pack://application:,,,/VelraZo;component/Resources/ic_transparent.png";
                             item.ContentColor = new SolidColorBrush(Color.FromRgb(0, 0, 0));
                             item.Tips = string.Format("{0}", Application.Current.FindResource("Tips_Play"));
                         }
@@ -865,12 +865,12 @@ namespace DRATARO
                     if (tcpServer.IsConnect)
                     {
                         item.TextColor = new SolidColorBrush(Color.FromRgb(255, 255, 255));
-                        item.Image = "pack://application:,,,/SpinDisplay;component/Resources/device.png";
+                        item.Image = "pack://application:,,,/VelraZo;component/Resources/device.png";
                     }
                     else
                     {
                         item.TextColor = new SolidColorBrush(Color.FromRgb(255, 0, 0));
-                        item.Image = "pack://application:,,,/SpinDisplay;component/Resources/device_break.png";
+                        item.Image = "pack://application:,,,/VelraZo;component/Resources/device_break.png";
                     }
 
                     // Grouping needs model 2 or above and a group number above 0. Group keys are
@@ -888,7 +888,7 @@ namespace DRATARO
                             groupModel.Name = gk;
                             groupModel.Prefix = gk;
                             groupModel.TextColor = new SolidColorBrush(Color.FromRgb(255, 255, 255));
-                            groupModel.Image = "pack://application:,,,/SpinDisplay;component/Resources/group_devices.png";
+                            groupModel.Image = "pack://application:,,,/VelraZo;component/Resources/group_devices.png";
                             groupModel.Parent = root;
                             groupModel.Key = key;
                             groupModel.Mac = tcpServer.Mac;
@@ -935,12 +935,12 @@ namespace DRATARO
                     if (tcpServer.IsConnect)
                     {
                         item.TextColor = new SolidColorBrush(Color.FromRgb(255, 255, 255));
-                        item.Image = "pack://application:,,,/SpinDisplay;component/Resources/device.png";
+                        item.Image = "pack://application:,,,/VelraZo;component/Resources/device.png";
                     }
                     else
                     {
                         item.TextColor = new SolidColorBrush(Color.FromRgb(255, 0, 0));
-                        item.Image = "pack://application:,,,/SpinDisplay;component/Resources/device_break.png";
+                        item.Image = "pack://application:,,,/VelraZo;component/Resources/device_break.png";
                     }
                     item.Key = tcpServer.Mac;
                     item.Mac = tcpServer.Mac;
@@ -957,7 +957,7 @@ namespace DRATARO
                             groupModel.Name = gk;
                             groupModel.Prefix = gk;
                             groupModel.TextColor = new SolidColorBrush(Color.FromRgb(255, 255, 255));
-                            groupModel.Image = "pack://application:,,,/SpinDisplay;component/Resources/group_devices.png";
+                            groupModel.Image = "pack://application:,,,/VelraZo;component/Resources/group_devices.png";
                             groupModel.Parent = root;
                             groupModel.Key = key;
                             groupModel.Mac = tcpServer.Mac;
@@ -1012,7 +1012,7 @@ namespace DRATARO
                 root.IsSelected = true;
             }
             root.TextColor = new SolidColorBrush(Color.FromRgb(255, 255, 255));
-            root.Image = "pack://application:,,,/SpinDisplay;component/Resources/all_devices.png";
+            root.Image = "pack://application:,,,/VelraZo;component/Resources/all_devices.png";
             // root is marked selected whatever selectKey holds.
             root.IsSelected = true;
             root.Key = "root";
@@ -1034,12 +1034,12 @@ namespace DRATARO
                     if (tcpServer.IsConnect)
                     {
                         item.TextColor = new SolidColorBrush(Color.FromRgb(255, 255, 255));
-                        item.Image = "pack://application:,,,/SpinDisplay;component/Resources/device.png";
+                        item.Image = "pack://application:,,,/VelraZo;component/Resources/device.png";
                     }
                     else
                     {
                         item.TextColor = new SolidColorBrush(Color.FromRgb(255, 0, 0));
-                        item.Image = "pack://application:,,,/SpinDisplay;component/Resources/device_break.png";
+                        item.Image = "pack://application:,,,/VelraZo;component/Resources/device_break.png";
                     }
                     item.Key = key;
                     item.Mac = key;
@@ -1057,7 +1057,7 @@ namespace DRATARO
                             groupItem.Name = nn;
                             groupItem.Prefix = nn;
                             groupItem.TextColor = new SolidColorBrush(Color.FromRgb(255, 255, 255));
-                            groupItem.Image = "pack://application:,,,/SpinDisplay;component/Resources/group_devices.png";
+                            groupItem.Image = "pack://application:,,,/VelraZo;component/Resources/group_devices.png";
                             groupItem.Parent = root;
                             groupItem.Key = gk;
                             groupItem.Mac = key;
@@ -1140,7 +1140,7 @@ namespace DRATARO
                         lm.Name = string.Format("{0}", Application.Current.FindResource("Main_Device_Group"));
                         lm.Prefix = string.Format("{0}", Application.Current.FindResource("Main_Device_Group"));
                         lm.TextColor = new SolidColorBrush(Color.FromRgb(255, 255, 255));
-                        lm.Image = "pack://application:,,,/SpinDisplay;component/Resources/group_devices.png";
+                        lm.Image = "pack://application:,,,/VelraZo;component/Resources/group_devices.png";
                         lm.Parent = root;
                         lm.Key = gk;
                         lm.Mac = gk;
@@ -1157,7 +1157,7 @@ namespace DRATARO
                         MultiSelOrgTreeItemModel item = new MultiSelOrgTreeItemModel();
                         item.Name = udpDevice.name ?? "";
                         item.TextColor = new SolidColorBrush(Color.FromRgb(255, 255, 255));
-                        item.Image = "pack://application:,,,/SpinDisplay;component/Resources/device.png";
+                        item.Image = "pack://application:,,,/VelraZo;component/Resources/device.png";
                         item.Key = key;
                         item.Mac = key;
                         item.IsSelected = false;
@@ -1330,12 +1330,12 @@ namespace DRATARO
                     this.MaxWidth = SystemParameters.MaximizedPrimaryScreenWidth;
                 }
                 WindowState = WindowState.Maximized;
-                tib.Image = new BitmapImage(new Uri("pack://application:,,,/SpinDisplay;component/Resources/ic_narrow.png"));
+                tib.Image = new BitmapImage(new Uri("pack://application:,,,/VelraZo;component/Resources/ic_narrow.png"));
             }
             else
             {
                 WindowState = WindowState.Normal;
-                tib.Image = new BitmapImage(new Uri("pack://application:,,,/SpinDisplay;component/Resources/ic_enlarge.png"));
+                tib.Image = new BitmapImage(new Uri("pack://application:,,,/VelraZo;component/Resources/ic_enlarge.png"));
             }
         }
 

@@ -151,7 +151,7 @@ namespace DRATARO
         {
             InitializeComponent();
             txtTitle.Text = string.Format((string)Application.Current.FindResource("Joint_TextBlock_Title"), servers.Count);
-            Image_Splicing.Source = new BitmapImage(new Uri(string.Format("pack://application:,,,/SpinDisplay;component/Resources/{0}"
+            Image_Splicing.Source = new BitmapImage(new Uri(string.Format("pack://application:,,,/VelraZo;component/Resources/{0}"
                , Application.Current.FindResource("splicing_path"))));
             this.servers = servers;
             int index = 0;
@@ -276,12 +276,12 @@ namespace DRATARO
                     this.MaxWidth = SystemParameters.MaximizedPrimaryScreenWidth;
                 }
                 this.WindowState = System.Windows.WindowState.Maximized;
-                imageButton.Image = new BitmapImage(new Uri("pack://application:,,,/SpinDisplay;component/Resources/ic_narrow.png"));
+                imageButton.Image = new BitmapImage(new Uri("pack://application:,,,/VelraZo;component/Resources/ic_narrow.png"));
             }
             else
             {
                 this.WindowState = System.Windows.WindowState.Normal;
-                imageButton.Image = new BitmapImage(new Uri("pack://application:,,,/SpinDisplay;component/Resources/ic_enlarge.png"));
+                imageButton.Image = new BitmapImage(new Uri("pack://application:,,,/VelraZo;component/Resources/ic_enlarge.png"));
             }
             // InitDeviceLocation reads sWidth/sHeight for scale and offsets, so they are taken
             // before the relayout.

@@ -1244,12 +1244,12 @@ namespace DRATARO
                     this.MaxWidth = SystemParameters.MaximizedPrimaryScreenWidth;
                 }
                 WindowState = System.Windows.WindowState.Maximized;
-                btn.Image = new BitmapImage(new Uri("pack://application:,,,/SpinDisplay;component/Resources/ic_narrow.png"));
+                btn.Image = new BitmapImage(new Uri("pack://application:,,,/VelraZo;component/Resources/ic_narrow.png"));
             }
             else
             {
                 WindowState = System.Windows.WindowState.Normal;
-                btn.Image = new BitmapImage(new Uri("pack://application:,,,/SpinDisplay;component/Resources/ic_enlarge.png"));
+                btn.Image = new BitmapImage(new Uri("pack://application:,,,/VelraZo;component/Resources/ic_enlarge.png"));
             }
             // After the state change the canvas size is re-read, then the layout and the picture
             // fit are rebuilt for it.

@@ -674,7 +674,7 @@ namespace DRATARO.Utils
             // from DrawCircleRingGram1 are drawn onto the loaded bitmap, then a black fill at
             // alpha 40 dims the whole inscribed ellipse. DrawCircleRingGram1 returns the bitmap it
             // was given, so T1 still refers to the loaded image.
-            var T1 = BitMapTool.UriToBitmap(new Uri(@"pack://application:,,,/SpinDisplay;component/Resources/tier1.png"));
+            var T1 = BitMapTool.UriToBitmap(new Uri(@"pack://application:,,,/VelraZo;component/Resources/tier1.png"));
             T1 = DrawCircleRingGram1(T1, 0, 0, T1.Width, T1.Height, (int)R_Width);
             Graphics grapT1 = Graphics.FromImage(T1);
 
@@ -693,7 +693,7 @@ namespace DRATARO.Utils
         {
             // Same as above for tier2, using the fading rings from DrawCircleRingGram2 and saving
             // to tmp/tier2.png.
-            var T2 = BitMapTool.UriToBitmap(new Uri(@"pack://application:,,,/SpinDisplay;component/Resources/tier2.png"));
+            var T2 = BitMapTool.UriToBitmap(new Uri(@"pack://application:,,,/VelraZo;component/Resources/tier2.png"));
             T2 = DrawCircleRingGram2(T2, 0, 0, T2.Width, T2.Height, (int)R_Width);
             Graphics grapT1 = Graphics.FromImage(T2);
 
@@ -726,7 +726,7 @@ namespace DRATARO.Utils
             {
 
 
-                tier1 = BitMapTool.UriToBitmap(new Uri(@"pack://application:,,,/SpinDisplay;component/Resources/tier1.png"));
+                tier1 = BitMapTool.UriToBitmap(new Uri(@"pack://application:,,,/VelraZo;component/Resources/tier1.png"));
             }
 
             //黑色图层
@@ -777,7 +777,7 @@ namespace DRATARO.Utils
             }
             else
             {
-                tier2 = BitMapTool.UriToBitmap(new Uri(@"pack://application:,,,/SpinDisplay;component/Resources/tier2.png"));
+                tier2 = BitMapTool.UriToBitmap(new Uri(@"pack://application:,,,/VelraZo;component/Resources/tier2.png"));
                 ClearToBlack(tier2);
             }
 
