@@ -9,6 +9,7 @@ namespace VelraZo.Tests
     /// <summary>
     /// The app reports network failures through ErrorLog.log, which hands them to Diagnostics.
     /// </summary>
+    [Collection("Network")]
     public class DiagnosticsTests
     {
         private static readonly string Folder = Path.Combine(Environment.GetFolderPath(

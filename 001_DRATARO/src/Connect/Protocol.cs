@@ -2,7 +2,9 @@
  * The device protocol's frame head and command bytes, and the values that some commands carry.
  * Where a frame comment in Send.cs gives a command byte, that byte is used; the commands whose
  * comments give none, or repeat another command's byte, have bytes of their own so that every
- * reply can be told apart by its command byte.
+ * reply can be told apart by its command byte. The UDP channel numbers its own messages, as
+ * UdpServer's listener reads them: 1 the discovery broadcast and the device's announcement, 2 the
+ * password check.
  */
 namespace DRATARO.Connect
 {
@@ -15,8 +17,8 @@ namespace DRATARO.Connect
         public const byte LanChange = 0x04;
         public const byte Reset = 0x05;
         public const byte SwitchParamter = 0x06;
-        public const byte UdpPasswordCheck = 0x07;
-        public const byte UdpConnect = 0x08;
+        public const byte UdpConnect = 0x01;
+        public const byte UdpPasswordCheck = 0x02;
         public const byte ClockSet = 0x09;
         public const byte Connect = 0x0A;
         public const byte MatchCode = 0x0B;
