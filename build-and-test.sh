@@ -12,7 +12,9 @@ for folder in "$setup" "$tests"; do
 done
 # Mono finds a program on PATH only when it is marked executable.
 chmod +x stubs/msiexec/bin/Release/net48/msiexec.exe
-runner=$(find ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48 -name xunit.console.exe)
+# The runner goes beside the tests, so that the app's Application.StartupPath is their folder.
+cp ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/*.* "$tests/"
+runner=$tests/xunit.console.exe
 # The tests run in a network namespace of their own (loopback and one veth pair, velrazo0 on
 # 10.77.0.1/24 and velrazo1 on 10.77.1.1/24, with 10.77.1.2 and .3 for the device stand-in, and
 # /sys mounted again to show them), with a home

@@ -2,8 +2,9 @@
  * Stand-in for the parts of WPF's PresentationFramework that the app's window-free classes touch,
  * for driving them under Mono, which has no WPF; the tests copy it beside the app. It is not a
  * window system. Application.Current.FindResource answers the app's string keys from the en-US
- * language dictionary (Resources/StringResource.en-US.xaml beside this assembly), and Window is
- * there for the type of UdpServer.window.
+ * language dictionary (Resources/StringResource.en-US.xaml beside this assembly), MessageBox.Show
+ * writes its message to the error output and answers OK, and Window is there for the type of
+ * UdpServer.window.
  */
 using System.Collections.Generic;
 using System.IO;
@@ -14,6 +15,17 @@ namespace System.Windows
 {
     public class Window
     {
+    }
+
+    public enum MessageBoxResult { None = 0, OK = 1, Cancel = 2, Yes = 6, No = 7 }
+
+    public static class MessageBox
+    {
+        public static MessageBoxResult Show(string messageBoxText)
+        {
+            Console.Error.WriteLine(messageBoxText);
+            return MessageBoxResult.OK;
+        }
     }
 
     public class Application

@@ -9,7 +9,8 @@
  *   the device's state (name, brightness, angle, switch, clock, Wi-Fi, display mode, volume,
  *   gesture control, timed switching, group, file list, play state, firmware version), which each
  *   setting command changes;
- * - TCP 50115: the data channel, whose bytes it counts.
+ * - TCP 50115: the data channel of an upload, whose bytes it counts; an upload that the file
+ *   header ends is added to the file list, and one whose name the list holds already is refused.
  * It prints one line per command it takes, and runs until it is stopped.
  */
 using System;
@@ -35,6 +36,9 @@ internal sealed class Device
     public DateTime Clock = DateTime.Now;
     public int PlayState, PlayIndex;
     public readonly List<string> Files = new List<string>();
+    public readonly List<int> Types = new List<int>();
+    public string Upload;
+    public int UploadType;
     public long DataBytes;
     public readonly object Gate = new object();
 }
@@ -219,22 +223,40 @@ internal static class Program
                 return One(command, 0);
             case Protocol.Reset:
                 // 0x58 also clears the files; 0x55 keeps them.
-                if (request[4] == 0x58) device.Files.Clear();
+                if (request[4] == 0x58) { device.Files.Clear(); device.Types.Clear(); }
                 device.Brightness = 80; device.Angle = 0; device.DisplayMode = 0; device.Volume = 10;
                 return One(command, 0);
+            case Protocol.FileSend:
+                // 0 accepts the upload, 1 refuses a name that the list holds already.
+                string upload = Encoding.UTF8.GetString(request, 4, 100).Trim('\0');
+                if (device.Files.Contains(upload)) return One(command, 1);
+                device.Upload = upload;
+                device.UploadType = request[115] == 0 ? 0 : 2;
+                device.DataBytes = 0;
+                return One(command, 0);
+            case Protocol.FileHeaderSend:
+                // The header ends the upload; 255 tells the app that the file is stored.
+                if (device.Upload == null || device.DataBytes == 0) return One(Protocol.FileSend, 1);
+                device.Files.Add(device.Upload);
+                device.Types.Add(device.UploadType);
+                device.Upload = null;
+                return One(Protocol.FileSend, 255);
             case Protocol.PlayList: return FileList(device);
             case Protocol.DeleteFile:
                 // (1, 0) deletes every file, (0, n) the n-th.
-                if (request[4] == 1) device.Files.Clear();
-                else if (request[5] >= 1 && request[5] <= device.Files.Count) device.Files.RemoveAt(request[5] - 1);
+                if (request[4] == 1) { device.Files.Clear(); device.Types.Clear(); }
+                else if (request[5] >= 1 && request[5] <= device.Files.Count) { device.Files.RemoveAt(request[5] - 1); device.Types.RemoveAt(request[5] - 1); }
                 else return One(command, 1);
                 return One(command, 0);
             case Protocol.MoveFile:
                 int from = request[4], to = request[5];
                 if (from < 1 || to < 1 || from > device.Files.Count || to > device.Files.Count) return One(command, 1);
                 string moved = device.Files[from - 1];
+                int movedType = device.Types[from - 1];
                 device.Files.RemoveAt(from - 1);
+                device.Types.RemoveAt(from - 1);
                 device.Files.Insert(to - 1, moved);
+                device.Types.Insert(to - 1, movedType);
                 return One(command, 0);
             case Protocol.PlayControl:
                 // 1 plays the n-th file, 2 loops it; the reply is the state and the 1-based file.
@@ -259,7 +281,7 @@ internal static class Program
         {
             int at = 2 + 180 * i;
             Array.Copy(Text(device.Files[i], 100), 0, payload, at, 100);
-            payload[at + 101] = (byte)(device.Files[i].EndsWith(".ftlv") ? 2 : 0);
+            payload[at + 101] = (byte)device.Types[i];
             payload[at + 106] = 1;
         }
         return One(Protocol.PlayList, payload);

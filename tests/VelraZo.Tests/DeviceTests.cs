@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using DRATARO.Connect;
+using DRATARO.Entity;
 using Xunit;
 
 namespace VelraZo.Tests
@@ -42,11 +43,18 @@ namespace VelraZo.Tests
             return (TcpServer)Servers[mac];
         }
 
+        // The app fills its maps on its own threads, so a look that meets one being changed
+        // counts as not yet.
         public static bool Until(Func<bool> done, int seconds = 15)
         {
             var deadline = DateTime.Now.AddSeconds(seconds);
-            while (!done()) { if (DateTime.Now > deadline) return false; Thread.Sleep(50); }
-            return true;
+            while (true)
+            {
+                try { if (done()) return true; }
+                catch (Exception failure) when (failure is NullReferenceException || failure is InvalidOperationException || failure is ArgumentException) { }
+                if (DateTime.Now > deadline) return false;
+                Thread.Sleep(50);
+            }
         }
 
         public void Dispose()
@@ -91,25 +99,86 @@ namespace VelraZo.Tests
         public void ChangesTheDeviceSettings()
         {
             var fan = devices.Connected(DeviceFixture.FanB);
-            string toast = null;
-            fan.postEvent = (name, code, key, data) => toast = name + ": " + data;
+            var toasts = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            fan.postEvent = (name, code, key, data) => toasts.Enqueue(name + ": " + data);
 
             fan.Command_Send(Send.BrightControl(35));
             fan.Command_Send(Send.AngleControl(90));
             Assert.True(DeviceFixture.Until(() => fan.Info.brightness == 35 && fan.Info.angle == 90));
 
             fan.Command_Send(Send.DeviceNameSetting("Hall", false));
-            Assert.True(DeviceFixture.Until(() => toast == "settingwindow_devicename_toast: Device name changed."));
+            Assert.True(DeviceFixture.Until(() => toasts.Contains("settingwindow_devicename_toast: Device name changed.")));
             fan.Command_Send(Send.DeviceNameSetting("", false));
-            Assert.True(DeviceFixture.Until(() => toast == "settingwindow_devicename_toast: The device name could not be changed."));
+            Assert.True(DeviceFixture.Until(() => toasts.Contains("settingwindow_devicename_toast: The device name could not be changed.")));
 
             fan.SyncTime();
-            Assert.True(DeviceFixture.Until(() => toast != null && toast.StartsWith("settingwindow_toast: Clock synchronized: " + DateTime.Now.Year + "-")));
+            Assert.True(DeviceFixture.Until(() => toasts.Any(toast => toast.StartsWith("settingwindow_toast: Clock synchronized: " + DateTime.Now.Year + "-"))));
 
             fan.Command_Send(Send.Switch(0));
             fan.Command_Send(Send.QueryParameter());
             Assert.True(DeviceFixture.Until(() => fan.Info.device_name == "Hall" && fan.Info.device_switch == 0));
             Assert.Equal(35, fan.Info.brightness);
+        }
+
+        // A static method of one of the app's internal DRATARO.Utils classes.
+        private static object Call(string type, string method, params object[] args)
+        {
+            return typeof(TcpServer).Assembly.GetType("DRATARO.Utils." + type)
+                .GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, args);
+        }
+
+        // Cuts the picture for the device and sends it, as MainWindow's SendBack does for one
+        // device, then waits for the transfer to end.
+        private static int Upload(TcpServer fan, string name)
+        {
+            string picture = Path.Combine(Path.GetTempPath(), name + ".png");
+            using (var bitmap = new System.Drawing.Bitmap(320, 320))
+            {
+                using (var graphics = System.Drawing.Graphics.FromImage(bitmap)) graphics.Clear(System.Drawing.Color.OrangeRed);
+                bitmap.Save(picture, System.Drawing.Imaging.ImageFormat.Png);
+            }
+            Call("FileTool", "CreatDictionary", "/tmp/" + fan.Mac + "/");
+            var circle = new DeviceCircle(fan.Mac, new CirclePosition(0, 0, 320), new CirclePosition(0, 0, 320), 1);
+            Assert.True((bool)Call("DrawTool", "clipImage", new System.Collections.Generic.List<DeviceCircle> { circle }, picture, "1", 320, 320, false,
+                new System.Collections.Generic.Dictionary<string, System.Drawing.Bitmap>(), null));
+            fan.ResetSend();
+            fan.SendFile(name, 1000, 1, (string)Call("Times", "GetHexId"), 0, "");
+            Assert.True(DeviceFixture.Until(() => fan.SendCode == 2 || fan.SendCode == 4, 30), "the upload of " + name + " did not end");
+            return fan.SendCode;
+        }
+
+        [Fact]
+        public void UploadsAPicture()
+        {
+            var fan = devices.Connected(DeviceFixture.FanA);
+            // The device stores a file only once picture bytes came over the data channel.
+            Assert.Equal(2, Upload(fan, "sunrise.jpg"));
+            Assert.True(DeviceFixture.Until(() => fan.Files.Any(file => file.name == "sunrise.jpg" && file.type == 0)));
+            // The device refuses a second file of the same name, and the transfer ends as failed.
+            Assert.Equal(4, Upload(fan, "sunrise.jpg"));
+            Assert.Equal(1, fan.Files.Count(file => file.name == "sunrise.jpg"));
+        }
+
+        [Fact]
+        public void ReadsPlaysMovesAndDeletesTheFileList()
+        {
+            var fan = devices.Connected(DeviceFixture.FanB);
+            fan.Command_Send(Send.DeleteFile(1, 0));
+            Assert.True(DeviceFixture.Until(() => fan.Files.Count == 0));
+            Assert.Equal(2, Upload(fan, "first.jpg"));
+            Assert.Equal(2, Upload(fan, "second.jpg"));
+            Assert.True(DeviceFixture.Until(() => fan.Files.Select(file => file.name).SequenceEqual(new[] { "first.jpg", "second.jpg" })));
+
+            fan.Command_Send(Send.PlayControl(1, 2));
+            Assert.True(DeviceFixture.Until(() => fan.PlayControl == 2));
+            fan.Command_Send(Send.PlayControl(2, 1));
+            Assert.True(DeviceFixture.Until(() => fan.PlayControl == 1001));
+
+            fan.Command_Send(Send.SortFile(2, 1));
+            Assert.True(DeviceFixture.Until(() => fan.Files.Select(file => file.name).SequenceEqual(new[] { "second.jpg", "first.jpg" })));
+            fan.Command_Send(Send.DeleteFile(0, 9));
+            fan.Command_Send(Send.DeleteFile(0, 1));
+            Assert.True(DeviceFixture.Until(() => fan.Files.Select(file => file.name).SequenceEqual(new[] { "first.jpg" })));
         }
     }
 }
