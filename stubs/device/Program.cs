@@ -11,6 +11,8 @@
  *   setting command changes;
  * - TCP 50115: the data channel of an upload, whose bytes it counts; an upload that the file
  *   header ends is added to the file list, and one whose name the list holds already is refused.
+ *   A firmware image announced by its length is reported as being installed (2) once that many
+ *   bytes came; the device keeps its version, which the image does not carry.
  * It prints one line per command it takes, and runs until it is stopped.
  */
 using System;
@@ -40,6 +42,9 @@ internal sealed class Device
     public string Upload;
     public int UploadType;
     public long DataBytes;
+    // A firmware image that the data channel is to bring, and the command channel to report on.
+    public long FirmwareLength = -1;
+    public Stream CommandStream;
     public readonly object Gate = new object();
 }
 
@@ -141,11 +146,20 @@ internal static class Program
         var buffer = new byte[65536];
         int read;
         while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
-            lock (device.Gate) device.DataBytes += read;
+            lock (device.Gate)
+            {
+                device.DataBytes += read;
+                if (device.FirmwareLength < 0 || device.DataBytes < device.FirmwareLength) continue;
+                Console.WriteLine(device.Name + " firmware " + device.DataBytes + " bytes");
+                device.FirmwareLength = -1;
+                byte[] installing = Frame(Protocol.FirmwareUpdate, 2);
+                device.CommandStream.Write(installing, 0, installing.Length);
+            }
     }
 
     private static void Commands(Device device, NetworkStream stream)
     {
+        lock (device.Gate) device.CommandStream = stream;
         var pending = new List<byte>();
         var buffer = new byte[4096];
         int read;
@@ -162,7 +176,7 @@ internal static class Program
                 byte[][] replies;
                 lock (device.Gate) replies = Answer(device, request);
                 Console.WriteLine(device.Name + " " + BitConverter.ToString(request, 1, 1));
-                foreach (byte[] reply in replies) stream.Write(reply, 0, reply.Length);
+                lock (device.Gate) foreach (byte[] reply in replies) stream.Write(reply, 0, reply.Length);
             }
         }
     }
@@ -241,6 +255,11 @@ internal static class Program
                 device.Types.Add(device.UploadType);
                 device.Upload = null;
                 return One(Protocol.FileSend, 255);
+            case Protocol.FirmwareUpdate:
+                // 0: ready for an image of the given length on the data channel.
+                device.FirmwareLength = BitConverter.ToInt32(request, 4);
+                device.DataBytes = 0;
+                return One(command, 0);
             case Protocol.PlayList: return FileList(device);
             case Protocol.DeleteFile:
                 // (1, 0) deletes every file, (0, n) the n-th.

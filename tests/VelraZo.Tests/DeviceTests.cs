@@ -20,6 +20,8 @@ namespace VelraZo.Tests
         public const string FanA = "A1-B2-C3-D4-E5-F1", FanB = "A1-B2-C3-D4-E5-F2";
         private readonly Process device;
         public readonly IDictionary Servers;
+        // What the device stand-in printed, a line per command it took.
+        public readonly System.Collections.Concurrent.ConcurrentQueue<string> Printed = new System.Collections.Concurrent.ConcurrentQueue<string>();
 
         public DeviceFixture()
         {
@@ -30,7 +32,7 @@ namespace VelraZo.Tests
                 UseShellExecute = false, RedirectStandardOutput = true
             });
             Assert.Equal("ready", device.StandardOutput.ReadLine());
-            new Thread(() => { while (device.StandardOutput.ReadLine() != null) { } }) { IsBackground = true }.Start();
+            new Thread(() => { string line; while ((line = device.StandardOutput.ReadLine()) != null) Printed.Enqueue(line); }) { IsBackground = true }.Start();
             var udp = typeof(TcpServer).Assembly.GetType("DRATARO.Connect.UdpServer");
             object server = udp.GetMethod("getInstance").Invoke(null, null);
             udp.GetMethod("ServiceStart").Invoke(server, null);
@@ -179,6 +181,20 @@ namespace VelraZo.Tests
             fan.Command_Send(Send.DeleteFile(0, 9));
             fan.Command_Send(Send.DeleteFile(0, 1));
             Assert.True(DeviceFixture.Until(() => fan.Files.Select(file => file.name).SequenceEqual(new[] { "first.jpg" })));
+        }
+
+        [Fact]
+        public void UpdatesTheFirmwareFromAPackage()
+        {
+            var fan = devices.Connected(DeviceFixture.FanA);
+            fan.updatePackage(Path.Combine(System.Windows.Forms.Application.StartupPath, "package", "missing.POVC"));
+            // A package: an 8-byte header (0xFF, model, version 2.22) and the image that the device takes.
+            string package = Path.Combine(System.Windows.Forms.Application.StartupPath, "package", "2.POVC");
+            Directory.CreateDirectory(Path.GetDirectoryName(package));
+            File.WriteAllBytes(package, new byte[] { 0xFF, 2, 2, 22, 0, 0, 0, 0 }.Concat(Enumerable.Range(0, 5000).Select(i => (byte)i)).ToArray());
+            fan.updatePackage(package);
+            Assert.True(DeviceFixture.Until(() => fan.IsUpgrade));
+            Assert.Equal(new[] { "Fan-A firmware 5000 bytes" }, devices.Printed.Where(line => line.Contains("firmware")));
         }
     }
 }
