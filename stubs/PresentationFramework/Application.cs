@@ -3,8 +3,8 @@
  * for driving them under Mono, which has no WPF; the tests copy it beside the app. It is not a
  * window system. Application.Current.FindResource answers the app's string keys from the en-US
  * language dictionary (Resources/StringResource.en-US.xaml beside this assembly), MessageBox.Show
- * writes its message to the error output and answers OK, and Window is there for the type of
- * UdpServer.window.
+ * writes its message to the error output and answers OK, Window is there for the type of
+ * UdpServer.window, and OnStartup for the app's App class, which overrides it.
  */
 using System.Collections.Generic;
 using System.IO;
@@ -14,6 +14,10 @@ using System.Xml.Linq;
 namespace System.Windows
 {
     public class Window
+    {
+    }
+
+    public class StartupEventArgs : EventArgs
     {
     }
 
@@ -39,6 +43,10 @@ namespace System.Windows
         });
 
         public static Application Current { get { return current; } }
+
+        protected virtual void OnStartup(StartupEventArgs e)
+        {
+        }
 
         // WPF throws for a key that no dictionary holds.
         public object FindResource(object resourceKey)

@@ -4,7 +4,8 @@
  * 12 hex digits) answers the app's protocol as Connect/Receive.cs parses it:
  * - UDP 50100: a discovery broadcast (message 1) is answered from the device's own address to the
  *   sender's port 50105 with an announcement (message 1) that names the device, its MAC and the
- *   address that the broadcast came from;
+ *   address that the broadcast came from, with status 255 while it is free and 1 (held by a PC)
+ *   while a client is connected;
  * - TCP 50110 on the device's address: the framed commands of Connect/Send.cs, each answered from
  *   the device's state (name, brightness, angle, switch, clock, Wi-Fi, display mode, volume,
  *   gesture control, timed switching, group, file list, play state, firmware version), which each
@@ -12,7 +13,8 @@
  * - TCP 50115: the data channel of an upload, whose bytes it counts; an upload that the file
  *   header ends is added to the file list, and one whose name the list holds already is refused.
  *   A firmware image announced by its length is reported as being installed (2) once that many
- *   bytes came; the device keeps its version, which the image does not carry.
+ *   bytes came; the device keeps its version, which the image does not carry. While projecting,
+ *   it reads the channel as projection packets (0xAA, a 3-byte length, a JPEG) and prints each.
  * It prints one line per command it takes, and runs until it is stopped.
  */
 using System;
@@ -37,6 +39,10 @@ internal sealed class Device
     public int Firmware = 215, Model = 2, Agreement = 2;
     public DateTime Clock = DateTime.Now;
     public int PlayState, PlayIndex;
+    public int CoordinateX, CoordinateY, CoordinateLevel = 2, JointModel, Selected;
+    public bool Projecting;
+    // Set by the connect command, cleared when that command connection ends.
+    public Stream Client;
     public readonly List<string> Files = new List<string>();
     public readonly List<int> Types = new List<int>();
     public string Upload;
@@ -127,11 +133,11 @@ internal static class Program
         return TypeConversion.GetBytes(text, length);
     }
 
-    // Status 255: the device is free, and it needs no password.
+    // Status 255: the device is free, 1: a PC holds it; it needs no password.
     private static byte[] Announcement(Device device, IPAddress client)
     {
         var payload = new byte[39];
-        payload[0] = 255;
+        lock (device.Gate) payload[0] = (byte)(device.Client == null ? 255 : 1);
         payload[1] = 0;
         Array.Copy(Text(device.Name, 24), 0, payload, 2, 24);
         Array.Copy(device.Mac, 0, payload, 27, 6);
@@ -144,11 +150,24 @@ internal static class Program
     private static void Data(Device device, NetworkStream stream)
     {
         var buffer = new byte[65536];
+        var packets = new List<byte>();
         int read;
         while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
             lock (device.Gate)
             {
                 device.DataBytes += read;
+                if (device.Projecting)
+                {
+                    packets.AddRange(buffer.Take(read));
+                    while (packets.Count >= 4 && packets[0] == Protocol.ProHeader)
+                    {
+                        int length = packets[1] | packets[2] << 8 | packets[3] << 16;
+                        if (packets.Count < length + 4) break;
+                        bool jpeg = packets[4] == 0xFF && packets[5] == 0xD8;
+                        packets.RemoveRange(0, length + 4);
+                        Console.WriteLine(device.Name + " projection " + (jpeg ? "JPEG" : "data") + " frame");
+                    }
+                }
                 if (device.FirmwareLength < 0 || device.DataBytes < device.FirmwareLength) continue;
                 Console.WriteLine(device.Name + " firmware " + device.DataBytes + " bytes");
                 device.FirmwareLength = -1;
@@ -163,21 +182,32 @@ internal static class Program
         var pending = new List<byte>();
         var buffer = new byte[4096];
         int read;
-        while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+        try
         {
-            pending.AddRange(buffer.Take(read));
-            while (pending.Count >= 6)
+            while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
             {
-                if (pending[0] != Protocol.Head) { pending.Clear(); break; }
-                int length = pending[2] | pending[3] << 8;
-                if (pending.Count < length + 6) break;
-                byte[] request = pending.Take(length + 6).ToArray();
-                pending.RemoveRange(0, length + 6);
-                byte[][] replies;
-                lock (device.Gate) replies = Answer(device, request);
-                Console.WriteLine(device.Name + " " + BitConverter.ToString(request, 1, 1));
-                lock (device.Gate) foreach (byte[] reply in replies) stream.Write(reply, 0, reply.Length);
+                pending.AddRange(buffer.Take(read));
+                while (pending.Count >= 6)
+                {
+                    if (pending[0] != Protocol.Head) { pending.Clear(); break; }
+                    int length = pending[2] | pending[3] << 8;
+                    if (pending.Count < length + 6) break;
+                    byte[] request = pending.Take(length + 6).ToArray();
+                    pending.RemoveRange(0, length + 6);
+                    byte[][] replies;
+                    lock (device.Gate) replies = Answer(device, request);
+                    Console.WriteLine(device.Name + " " + BitConverter.ToString(request, 1, 1));
+                    lock (device.Gate)
+                    {
+                        if (request[1] == Protocol.Connect) device.Client = request[4] == 1 ? stream : null;
+                        foreach (byte[] reply in replies) stream.Write(reply, 0, reply.Length);
+                    }
+                }
             }
+        }
+        finally
+        {
+            lock (device.Gate) if (device.Client == stream) device.Client = null;
         }
     }
 
@@ -260,6 +290,17 @@ internal static class Program
                 device.FirmwareLength = BitConverter.ToInt32(request, 4);
                 device.DataBytes = 0;
                 return One(command, 0);
+            case Protocol.Projection:
+                // 1 starts and 0 ends; a device switched off refuses. The reply is 0 while it projects.
+                device.Projecting = request[4] == 1 && device.Switch == 1;
+                return One(command, (byte)(device.Projecting ? 0 : 1));
+            case Protocol.SetCoord:
+                device.CoordinateX = (short)(request[4] | request[5] << 8);
+                device.CoordinateY = (short)(request[6] | request[7] << 8);
+                device.CoordinateLevel = request[8];
+                return One(command, 0);
+            case Protocol.JointModel: device.JointModel = request[4]; return One(command, request[4]);
+            case Protocol.SelectDevice: device.Selected = request[4]; return One(command, request[4]);
             case Protocol.PlayList: return FileList(device);
             case Protocol.DeleteFile:
                 // (1, 0) deletes every file, (0, n) the n-th.
@@ -336,9 +377,12 @@ internal static class Program
         put(292, BitConverter.GetBytes((short)device.Angle));
         info[294 - 4] = (byte)device.Brightness;
         info[295 - 4] = (byte)device.DisplayMode;
-        info[320 - 4] = 2;
+        put(316, BitConverter.GetBytes((short)device.CoordinateX));
+        put(318, BitConverter.GetBytes((short)device.CoordinateY));
+        info[320 - 4] = (byte)device.CoordinateLevel;
         info[321 - 4] = (byte)device.Sync;
         info[322 - 4] = (byte)device.Group;
+        info[323 - 4] = (byte)device.JointModel;
         return info;
     }
 }

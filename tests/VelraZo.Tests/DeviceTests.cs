@@ -126,12 +126,21 @@ namespace VelraZo.Tests
         private static object Call(string type, string method, params object[] args)
         {
             return typeof(TcpServer).Assembly.GetType("DRATARO.Utils." + type)
-                .GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, args);
+                .GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+                .First(found => found.Name == method && found.GetParameters().Length == args.Length).Invoke(null, args);
         }
 
         // Cuts the picture for the device and sends it, as MainWindow's SendBack does for one
         // device, then waits for the transfer to end.
         private static int Upload(TcpServer fan, string name)
+        {
+            Cut(fan, name);
+            fan.SendFile(name, 1000, 1, (string)Call("Times", "GetHexId"), 0, "");
+            Assert.True(DeviceFixture.Until(() => fan.SendCode == 2 || fan.SendCode == 4, 30), "the upload of " + name + " did not end");
+            return fan.SendCode;
+        }
+
+        private static void Cut(TcpServer fan, string name)
         {
             string picture = Path.Combine(Path.GetTempPath(), name + ".png");
             using (var bitmap = new System.Drawing.Bitmap(320, 320))
@@ -144,9 +153,6 @@ namespace VelraZo.Tests
             Assert.True((bool)Call("DrawTool", "clipImage", new System.Collections.Generic.List<DeviceCircle> { circle }, picture, "1", 320, 320, false,
                 new System.Collections.Generic.Dictionary<string, System.Drawing.Bitmap>(), null));
             fan.ResetSend();
-            fan.SendFile(name, 1000, 1, (string)Call("Times", "GetHexId"), 0, "");
-            Assert.True(DeviceFixture.Until(() => fan.SendCode == 2 || fan.SendCode == 4, 30), "the upload of " + name + " did not end");
-            return fan.SendCode;
         }
 
         [Fact]
@@ -195,6 +201,70 @@ namespace VelraZo.Tests
             fan.updatePackage(package);
             Assert.True(DeviceFixture.Until(() => fan.IsUpgrade));
             Assert.Equal(new[] { "Fan-A firmware 5000 bytes" }, devices.Printed.Where(line => line.Contains("firmware")));
+        }
+
+        [Fact]
+        public void ProjectsFramesUntilCancelled()
+        {
+            var fan = devices.Connected(DeviceFixture.FanA);
+            // A device that is switched off refuses to project; StartProjection asks again every
+            // two seconds, and the device takes it once it is on.
+            fan.Command_Send(Send.Switch(0));
+            Assert.True(DeviceFixture.Until(() => fan.Info.device_switch == 0));
+            fan.StartProjection();
+            Assert.True(DeviceFixture.Until(() => devices.Printed.Count(line => line == "Fan-A 21") >= 1));
+            Assert.False(fan.getProjectionState());
+            fan.Command_Send(Send.Switch(1));
+            Assert.True(DeviceFixture.Until(() => fan.Info.device_switch == 1 && fan.getProjectionState()));
+            // Lets StartProjection's loop see the answer before anything else changes the flag it reads.
+            Thread.Sleep(2500);
+            using (var frame = new System.Drawing.Bitmap(64, 64))
+            {
+                fan.ProjectionSend((byte[])Call("TurboLibjpeg", "BitmapToJpeg", frame));
+                fan.ProjectionSend((byte[])Call("TurboLibjpeg", "BitmapToJpeg", frame));
+            }
+            Assert.True(DeviceFixture.Until(() => devices.Printed.Count(line => line == "Fan-A projection JPEG frame") == 2));
+            int asked = devices.Printed.Count(line => line == "Fan-A 21");
+            fan.CancelProjection();
+            Assert.True(DeviceFixture.Until(() => devices.Printed.Count(line => line == "Fan-A 21") == asked + 1));
+            Assert.False(fan.getProjectionState());
+            // CancelProjection closes the data channel on a thread of its own a moment later.
+            Thread.Sleep(500);
+        }
+
+        [Fact]
+        public void PlacesSplicedDevices()
+        {
+            var fans = new[] { devices.Connected(DeviceFixture.FanA), devices.Connected(DeviceFixture.FanB) };
+            // As NewJointWindow places each unit: joint model on, then its position and tier.
+            for (int i = 0; i < fans.Length; i++)
+            {
+                fans[i].Command_Send(Send.JointModel(1));
+                fans[i].Command_Send(Send.SetCoord(100 + 200 * i, -50, i, 1));
+            }
+            Assert.True(DeviceFixture.Until(() => fans[0].Info.coordinate_x == 100 && fans[1].Info.coordinate_x == 300));
+            Assert.Equal(-50, fans[1].Info.coordinate_y);
+            Assert.Equal(1, fans[1].Info.coordinate_level);
+            Assert.True(fans[0].Info.isset && fans[1].Info.isset);
+            Assert.Equal(1, fans[0].Info.joint_model);
+        }
+
+        [Fact]
+        public void ExportsConvertedFilesToAFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "export-" + Guid.NewGuid().ToString("N"));
+            foreach (var fan in new[] { devices.Connected(DeviceFixture.FanA), devices.Connected(DeviceFixture.FanB) })
+            {
+                Cut(fan, "poster.jpg");
+                fan.SendFile("poster.jpg", 1000, 1, (string)Call("Times", "GetHexId"), 0, folder);
+                string exported = Path.Combine(folder, fan.Info.device_name + "_poster.jpg.ftlv");
+                Assert.True(DeviceFixture.Until(() => fan.SendCode == 2 && File.Exists(exported)));
+                byte[] file = File.ReadAllBytes(exported);
+                Assert.Equal("FTLV", System.Text.Encoding.ASCII.GetString(file, 0, 4));
+                // The 512-byte header, then the JPEG frame.
+                Assert.Equal(new byte[] { 0xFF, 0xD8 }, file.Skip(512).Take(2));
+            }
+            Assert.Equal(2, Directory.GetFiles(folder).Length);
         }
     }
 }
