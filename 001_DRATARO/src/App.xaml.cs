@@ -77,7 +77,7 @@ namespace DRATARO
         //获取模块最新固件
         private void PackageCheck()
         {
-            string path = "https://updates.example/api/device/package/obtainfirmwarelist";
+            string path = HttpTool.Service("https://updates.example/api/device/package/obtainfirmwarelist");
             Dictionary<String, Object> obj = new Dictionary<string, object>();
             obj.Add("platform", 1);
             HttpTool.Post(path, obj, (result) =>
@@ -108,7 +108,7 @@ namespace DRATARO
                                         Thread threadDown = new Thread(() =>
                                         {
                                             // 下载固件包到本地
-                                            HttpTool.HttpDownloadFile("https://updates.example/" + package.path, 
+                                            HttpTool.HttpDownloadFile(HttpTool.Service("https://updates.example/" + package.path), 
                                                 System.Windows.Forms.Application.StartupPath + "/package/" + package.type + ".POVC",
                                             (res) =>
                                                {

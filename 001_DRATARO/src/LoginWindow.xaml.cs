@@ -61,7 +61,7 @@ namespace DRATARO
                 return;
             }
 
-            string url = "https://device-service.example/api.php/ftl/device/binddevice";
+            string url = HttpTool.Service("https://device-service.example/api.php/ftl/device/binddevice");
             Dictionary<string, Object> map = new Dictionary<string, Object>();
             map.Add("deviceid", id);
             map.Add("code", code);

@@ -481,7 +481,7 @@ namespace DRATARO
                 helpIsExists = false;
             }
             //帮助文档更新
-            string url1 = "https://www.vendor-cloud.example/api/vendor/app/getdocument";
+            string url1 = HttpTool.Service("https://www.vendor-cloud.example/api/vendor/app/getdocument");
             Dictionary<String, Object> dic = new Dictionary<string, object>();
             dic.Add("platform", 2);
             dic.Add("packagename", "com.vendor.drataro");
@@ -539,7 +539,7 @@ namespace DRATARO
         private void VersionCheck()
         {
             System.Console.WriteLine("软件更新");
-            string url = "https://www.vendor-cloud.example/api/vendor/package/obtainapplication";
+            string url = HttpTool.Service("https://www.vendor-cloud.example/api/vendor/package/obtainapplication");
             Dictionary<String, Object> dic = new Dictionary<string, object>();
             dic.Add("platform", 2);
             dic.Add("packagename", "com.vendor.drataro");
@@ -570,7 +570,7 @@ namespace DRATARO
                                     TipBox.OkClick += (object sender, EventArgs e) => {
                                         // The download address is the server base address followed
                                         // by the package path from the reply.
-                                        ToUpdateExe("SpinDisplay", vs, (String)package["description"], "https://www.vendor-cloud.example/" + (String)package["path"]);
+                                        ToUpdateExe("SpinDisplay", vs, (String)package["description"], HttpTool.Service("https://www.vendor-cloud.example/" + (String)package["path"]));
                                     };
                                     TipBox.Show();
                                 }));
@@ -602,7 +602,7 @@ namespace DRATARO
         private void checkVersion()
         {
             System.Console.WriteLine("版本检测");
-            string url = "https://www.vendor-cloud.example/api/vendor/package/obtainapplication";
+            string url = HttpTool.Service("https://www.vendor-cloud.example/api/vendor/package/obtainapplication");
             Dictionary<String, Object> dic = new Dictionary<string, object>();
             dic.Add("platform", 2);
             dic.Add("packagename", "com.vendor.drataro");
@@ -626,7 +626,7 @@ namespace DRATARO
                             {
                                 this.Dispatcher.Invoke(new Action(() => {
                                     string vs = string.Format("{0}.{1}.{2}.{3}", nv / 1000, (nv % 1000) / 100, (nv % 100) / 10, nv % 10);
-                                    ToUpdateExe("SpinDisplay", vs, (String)package["description"], "https://www.vendor-cloud.example/" + (String)package["path"]);
+                                    ToUpdateExe("SpinDisplay", vs, (String)package["description"], HttpTool.Service("https://www.vendor-cloud.example/" + (String)package["path"]));
                                 }));
 
                             }

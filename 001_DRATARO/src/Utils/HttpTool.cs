@@ -5,6 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -12,6 +13,19 @@ using System.Text;
 namespace DRATARO.Utils {
     public class HttpTool {
         private static List<HttpWebRequest> requsts = new List<HttpWebRequest>();
+
+        /// <summary>
+        /// The web service address for a URL that the code names: the scheme and host are
+        /// replaced by the ServiceBaseAddress setting of the app's own VelraZo.exe.config when it
+        /// is set, so "https://updates.example/api/x" becomes "http://127.0.0.1:8080/api/x".
+        /// </summary>
+        public static string Service(string url) {
+            var settings = ConfigurationManager.OpenExeConfiguration(typeof(HttpTool).Assembly.Location).AppSettings.Settings;
+            string baseAddress = settings["ServiceBaseAddress"] == null ? "" : settings["ServiceBaseAddress"].Value;
+            if (baseAddress.Length == 0) return url;
+            Uri named = new Uri(url);
+            return baseAddress.TrimEnd('/') + named.PathAndQuery;
+        }
 
         public static Boolean Post(string url, Dictionary<string, object> dic, Response response) {
             try {
