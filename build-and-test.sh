@@ -16,7 +16,7 @@ chmod +x stubs/msiexec/bin/Release/net48/msiexec.exe
 cp ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/*.* "$tests/"
 runner=$tests/xunit.console.exe
 # The tests run in a network namespace of their own (loopback and one veth pair, velrazo0 on
-# 10.77.0.1/24 and velrazo1 on 10.77.1.1/24, with 10.77.1.2 and .3 for the device stand-in, and
+# 10.77.0.1/24 and velrazo1 on 10.77.1.1/24, with 10.77.1.2 to .4 for the device stand-in, and
 # /sys mounted again to show them), with a home
 # folder of their own (the runner works in the test assembly's folder). Setup starts msiexec.exe
 # from PATH; MONO_IOMAP lets its paths with backslashes (x86\avcodec-58.dll) name files.
@@ -28,7 +28,7 @@ unshare -n -m bash -c '
     ip link add velrazo0 type veth peer name velrazo1
     ip addr add 10.77.0.1/24 dev velrazo0
     ip addr add 10.77.1.1/24 dev velrazo1
-    ip addr add 10.77.1.2/24 dev velrazo1 && ip addr add 10.77.1.3/24 dev velrazo1
+    ip addr add 10.77.1.2/24 dev velrazo1 && ip addr add 10.77.1.3/24 dev velrazo1 && ip addr add 10.77.1.4/24 dev velrazo1
     ip link set velrazo0 up && ip link set velrazo1 up
     xvfb-run -a -s "-screen 0 1024x768x24" mono "$0" "$1" -noappdomain -xml "$2"
 ' "$runner" "$tests/VelraZo.Tests.dll" "$tests/results.xml" || status=$?

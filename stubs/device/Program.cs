@@ -1,7 +1,8 @@
 /*
  * Stand-in for the holographic fan (POV) display devices that the app controls, for running its
  * device jobs on this machine. Each device given on the command line as name@address@mac (mac as
- * 12 hex digits) answers the app's protocol as Connect/Receive.cs parses it:
+ * 12 hex digits; name@address@mac@android for one that an Android phone holds) answers the app's
+ * protocol as Connect/Receive.cs parses it:
  * - UDP 50100: a discovery broadcast (message 1) is answered from the device's own address to the
  *   sender's port 50105 with an announcement (message 1) that names the device, its MAC and the
  *   address that the broadcast came from, with status 255 while it is free and 1 (held by a PC)
@@ -41,6 +42,8 @@ internal sealed class Device
     public int PlayState, PlayIndex;
     public int CoordinateX, CoordinateY, CoordinateLevel = 2, JointModel, Selected;
     public bool Projecting;
+    // Held by an Android phone: announced with status 2, and not to be connected.
+    public bool HeldByPhone;
     // Set by the connect command, cleared when that command connection ends.
     public Stream Client;
     public readonly List<string> Files = new List<string>();
@@ -64,10 +67,14 @@ internal static class Program
         foreach (string arg in args)
         {
             string[] parts = arg.Split('@');
-            if (parts.Length != 3 || parts[2].Length != 12) { Console.Error.WriteLine("usage: device name@address@mac ..."); return 2; }
+            if (parts.Length < 3 || parts[2].Length != 12 || parts.Length == 4 && parts[3] != "android" || parts.Length > 4)
+            {
+                Console.Error.WriteLine("usage: device name@address@mac[@android] ...");
+                return 2;
+            }
             devices.Add(new Device
             {
-                Name = parts[0], Address = IPAddress.Parse(parts[1]),
+                Name = parts[0], Address = IPAddress.Parse(parts[1]), HeldByPhone = parts.Length == 4,
                 Mac = Enumerable.Range(0, 6).Select(i => Convert.ToByte(parts[2].Substring(i * 2, 2), 16)).ToArray()
             });
         }
@@ -133,11 +140,11 @@ internal static class Program
         return TypeConversion.GetBytes(text, length);
     }
 
-    // Status 255: the device is free, 1: a PC holds it; it needs no password.
+    // Status 255: the device is free, 1: a PC holds it, 2: a phone does; it needs no password.
     private static byte[] Announcement(Device device, IPAddress client)
     {
         var payload = new byte[39];
-        lock (device.Gate) payload[0] = (byte)(device.Client == null ? 255 : 1);
+        lock (device.Gate) payload[0] = (byte)(device.HeldByPhone ? 2 : device.Client == null ? 255 : 1);
         payload[1] = 0;
         Array.Copy(Text(device.Name, 24), 0, payload, 2, 24);
         Array.Copy(device.Mac, 0, payload, 27, 6);

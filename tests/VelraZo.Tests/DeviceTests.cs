@@ -13,7 +13,8 @@ namespace VelraZo.Tests
 {
     /// <summary>
     /// Starts the device stand-in (stubs/device) with two devices on the test network namespace's
-    /// 10.77.1.2 and 10.77.1.3, and the app's UdpServer as MainWindow starts it.
+    /// 10.77.1.2 and 10.77.1.3 and one that a phone holds on 10.77.1.4, and the app's UdpServer as
+    /// MainWindow starts it.
     /// </summary>
     public sealed class DeviceFixture : IDisposable
     {
@@ -22,12 +23,13 @@ namespace VelraZo.Tests
         public readonly IDictionary Servers;
         // What the device stand-in printed, a line per command it took.
         public readonly System.Collections.Concurrent.ConcurrentQueue<string> Printed = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        public readonly System.Collections.Concurrent.ConcurrentQueue<string> Toasts = new System.Collections.Concurrent.ConcurrentQueue<string>();
 
         public DeviceFixture()
         {
             string folder = Path.GetDirectoryName(typeof(DeviceFixture).Assembly.Location);
             string program = Path.GetFullPath(Path.Combine(folder, "..", "..", "..", "..", "..", "stubs", "device", "bin", "Release", "net48", "device.exe"));
-            device = Process.Start(new ProcessStartInfo("mono", "\"" + program + "\" Fan-A@10.77.1.2@A1B2C3D4E5F1 Fan-B@10.77.1.3@A1B2C3D4E5F2")
+            device = Process.Start(new ProcessStartInfo("mono", "\"" + program + "\" Fan-A@10.77.1.2@A1B2C3D4E5F1 Fan-B@10.77.1.3@A1B2C3D4E5F2 Fan-C@10.77.1.4@A1B2C3D4E5F3@android")
             {
                 UseShellExecute = false, RedirectStandardOutput = true
             });
@@ -35,6 +37,8 @@ namespace VelraZo.Tests
             new Thread(() => { string line; while ((line = device.StandardOutput.ReadLine()) != null) Printed.Enqueue(line); }) { IsBackground = true }.Start();
             var udp = typeof(TcpServer).Assembly.GetType("DRATARO.Connect.UdpServer");
             object server = udp.GetMethod("getInstance").Invoke(null, null);
+            // MainWindow shows these notices as toasts.
+            udp.GetEvent("onEvent").AddEventHandler(server, new PostEvent<object>((name, code, key, data) => Toasts.Enqueue(name + ": " + data)));
             udp.GetMethod("ServiceStart").Invoke(server, null);
             Servers = (IDictionary)udp.GetField("TcpHashMap").GetValue(null);
         }
@@ -94,6 +98,9 @@ namespace VelraZo.Tests
             Assert.Equal("A1-B2-C3-D4-E5-F2", fanB.Info.sn);
             Assert.Equal(215, fanA.Version.firmware);
             Assert.Equal(2, fanA.Version.agreement);
+            // The device that a phone holds is announced once and not connected.
+            Assert.True(DeviceFixture.Until(() => devices.Toasts.Contains("toast: Fan-C connected (Android)")));
+            Assert.Equal(1, devices.Toasts.Count(toast => toast.Contains("Fan-C")));
             Assert.Equal(2, devices.Servers.Count);
         }
 

@@ -9,7 +9,7 @@ namespace VelraZo.Tests
     /// <summary>
     /// build-and-test.sh runs the tests in a network namespace of their own whose only adapters are
     /// loopback and the veth pair velrazo0 (10.77.0.1/24) and velrazo1 (10.77.1.1/24, with
-    /// 10.77.1.2 and 10.77.1.3 for the device stand-in).
+    /// 10.77.1.2 to 10.77.1.4 for the device stand-in).
     /// </summary>
     [Collection("Network")]
     public class LanTests : IDisposable
@@ -27,7 +27,8 @@ namespace VelraZo.Tests
             var choices = ((IEnumerable)typeof(Lan).GetMethod("Choices", System.Reflection.BindingFlags.Static
                 | System.Reflection.BindingFlags.NonPublic).Invoke(null, null)).Cast<object>().Select(item => item.ToString()).ToList();
             Assert.Equal("自动 · 所有网卡 / Auto", choices[0]);
-            Assert.Equal(new[] { "velrazo0 (10.77.0.1)", "velrazo1 (10.77.1.1)", "velrazo1 (10.77.1.2)", "velrazo1 (10.77.1.3)" },
+            Assert.Equal(new[] { "velrazo0 (10.77.0.1)", "velrazo1 (10.77.1.1)", "velrazo1 (10.77.1.2)", "velrazo1 (10.77.1.3)",
+                "velrazo1 (10.77.1.4)" },
                 choices.Skip(1).OrderBy(label => label, StringComparer.Ordinal));
             Lan.Select("10.77.1.1");
             Assert.Equal("10.77.1.1", Lan.Selected);
