@@ -154,12 +154,15 @@ internal static class Program
         return Frame(Protocol.UdpConnect, payload);
     }
 
+    // The device stores what comes at about 2 MB/s, as a device writing to its card does.
     private static void Data(Device device, NetworkStream stream)
     {
-        var buffer = new byte[65536];
+        var buffer = new byte[4096];
         var packets = new List<byte>();
         int read;
         while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+        {
+            Thread.Sleep(2);
             lock (device.Gate)
             {
                 device.DataBytes += read;
@@ -181,6 +184,7 @@ internal static class Program
                 byte[] installing = Frame(Protocol.FirmwareUpdate, 2);
                 device.CommandStream.Write(installing, 0, installing.Length);
             }
+        }
     }
 
     private static void Commands(Device device, NetworkStream stream)

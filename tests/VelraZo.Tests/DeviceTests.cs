@@ -273,5 +273,33 @@ namespace VelraZo.Tests
             }
             Assert.Equal(2, Directory.GetFiles(folder).Length);
         }
+
+        [Fact]
+        public void SendsAConvertedFileWithProgressAndCancels()
+        {
+            var fan = devices.Connected(DeviceFixture.FanB);
+            string folder = Path.Combine(Path.GetTempPath(), "ftlv-" + Guid.NewGuid().ToString("N"));
+            Cut(fan, "clip.jpg");
+            fan.SendFile("clip.jpg", 1000, 1, (string)Call("Times", "GetHexId"), 0, folder);
+            string clip = Path.Combine(folder, fan.Info.device_name + "_clip.jpg.ftlv");
+            Assert.True(DeviceFixture.Until(() => fan.SendCode == 2 && File.Exists(clip)));
+            fan.SendFTLVFile(clip, (int)new FileInfo(clip).Length, "clip.ftlv", 1000, 1, (string)Call("Times", "GetHexId"), 2);
+            Assert.True(DeviceFixture.Until(() => fan.SendCode == 2 && fan.Files.Any(file => file.name == "clip.ftlv" && file.type == 2), 30));
+
+            // A long file, cancelled part of the way through.
+            string longer = Path.Combine(folder, "long.ftlv");
+            File.WriteAllBytes(longer, File.ReadAllBytes(clip).Take(512).Concat(new byte[12 * 1024 * 1024]).ToArray());
+            fan.SendFTLVFile(longer, (int)new FileInfo(longer).Length, "long.ftlv", 40, 300, (string)Call("Times", "GetHexId"), 2);
+            // GetProgress gives a percentage.
+            Assert.True(DeviceFixture.Until(() => fan.GetProgress(null, 0, 0) > 5, 30));
+            fan.SendCancel();
+            double cancelled = fan.GetProgress(null, 0, 0);
+            Thread.Sleep(1500);
+            Assert.InRange(cancelled, 5, 90);
+            Assert.Equal(3, fan.SendCode);
+            fan.Command_Send(Send.QueryFileList());
+            Thread.Sleep(500);
+            Assert.DoesNotContain(fan.Files, file => file.name == "long.ftlv");
+        }
     }
 }
