@@ -129,6 +129,35 @@ namespace VelraZo.Tests
             Assert.Equal(35, fan.Info.brightness);
         }
 
+        [Fact]
+        public void ChangesModesNetworkAndPairingAndResets()
+        {
+            var fan = devices.Connected(DeviceFixture.FanA);
+            var toasts = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            fan.postEvent = (name, code, key, data) => toasts.Enqueue(name + ": " + data);
+            fan.Command_Send(Send.DisplayModeSetting(1));
+            fan.Command_Send(Send.BleVolumeSetting((int)UartInstruct.BleVolume, 20));
+            fan.Command_Send(Send.GestureControl((int)GestureControl.Enable));
+            fan.Command_Send(Send.MatchCode(1));
+            fan.Command_Send(Send.LanChange(0, "Office", "secret-1"));
+            Assert.True(DeviceFixture.Until(() => toasts.Count(toast => toast == "settingwindow_toast_success: Display mode changed.") == 1
+                && toasts.Contains("settingwindow_toast_success: Bluetooth setting saved.")
+                && toasts.Contains("settingwindow_toast: Setting applied.")
+                && toasts.Contains("settingwindow_toast_matchcode: Pairing set.")));
+            // A mode the device does not have is refused, and no toast follows.
+            fan.Command_Send(Send.DisplayModeSetting(5));
+            fan.Command_Send(Send.QueryParameter());
+            Assert.True(DeviceFixture.Until(() => fan.Info.lan_name == "Office" && fan.Info.volume == 20 && fan.Info.display_mode == 1
+                && fan.Info.gesture_control == (int)GestureControl.Enable));
+            Assert.Equal("secret-1", fan.Info.lan_password);
+            Assert.Equal(1, toasts.Count(toast => toast.Contains("Display mode")));
+
+            fan.Command_Send(Send.Reset(false));
+            Assert.True(DeviceFixture.Until(() => toasts.Contains("settingwindow_toast: Device reset.")));
+            fan.Command_Send(Send.QueryParameter());
+            Assert.True(DeviceFixture.Until(() => fan.Info.display_mode == 0 && fan.Info.volume == 10));
+        }
+
         // A static method of one of the app's internal DRATARO.Utils classes.
         private static object Call(string type, string method, params object[] args)
         {
