@@ -5,7 +5,8 @@
  * through the adjust table and the per-LED ratio, writes them in the configured colour order as an
  * image of one line per row and one column per LED, and encodes that image as a JPEG at the
  * transcoding quality. bitmapSaveToJpg stores a cut frame for the send workers and returns its
- * brightness: the brightest LED value and the mean LED value, both after the adjust table.
+ * brightness: the brightest LED value and the mean LED value, both after the adjust table. The
+ * delivery times and light bar count that the callers pass shape nothing in this format.
  */
 using System;
 using System.Drawing;
@@ -24,8 +25,6 @@ namespace DRATARO.Connect
         private readonly int color;
         private readonly byte[] adjustData;
         private readonly byte[] ratioData;
-        private readonly int deliveryTimes;
-        private readonly int lightBarNum;
         private readonly int quality;
         /// <summary>
         /// Flat pixel index per LED, row by row and from the outer edge inward, for an image of
@@ -44,8 +43,6 @@ namespace DRATARO.Connect
             this.color = color;
             this.adjustData = adjustData;
             this.ratioData = ratioData ?? new byte[0];
-            this.deliveryTimes = deliveryTimes;
-            this.lightBarNum = lightBarNum;
             this.quality = quality;
         }
 

@@ -181,6 +181,14 @@ namespace DRATARO.FFYTPlayer
             ffmpeg.av_free(_pPacket);
 
             ffmpeg.avcodec_close(_pCodecContext);
+            if (isContainsAudio)
+            {
+                ffmpeg.av_frame_unref(_aFrame);
+                ffmpeg.av_free(_aFrame);
+                ffmpeg.av_packet_unref(_aPacket);
+                ffmpeg.av_free(_aPacket);
+                ffmpeg.avcodec_close(_aCodecContext);
+            }
             // avformat_close_input takes the address of a pointer variable, so a local copy of the
             // readonly field is passed.
             AVFormatContext* formatContext_p = _pFormatContext;
