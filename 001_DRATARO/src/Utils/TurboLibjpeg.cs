@@ -5,7 +5,6 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Linq;
 
 namespace DRATARO.Utils
 {
@@ -14,8 +13,7 @@ namespace DRATARO.Utils
         // The quality the projection frames are sent at.
         private const int DefaultQuality = 80;
 
-        private static readonly ImageCodecInfo JpegCodec =
-            ImageCodecInfo.GetImageEncoders().First(codec => codec.FormatID == ImageFormat.Jpeg.Guid);
+        private static readonly ImageCodecInfo JpegCodec = DrawTool.GetEncoderInfo("image/jpeg");
 
         // The folder of path is created when it is missing.
         public static void BitmapSaveToJpeg(Bitmap bitmap, string path, int quality)
