@@ -75,7 +75,9 @@ namespace DRATARO
             // ends.
             DRATARO.DataBase.SharedPreferences.getInstance().put("language", (string)now.Entity);
             Utils.HttpTool.DestroyReq();
-            System.Windows.Forms.Application.Restart();
+            // The new instance is told that it restarts this one, so its single-instance check
+            // waits for this process to end instead of giving way to it.
+            System.Diagnostics.Process.Start(System.Windows.Forms.Application.ExecutablePath, "restart");
             Application.Current.Shutdown();
         }
     }

@@ -36,7 +36,11 @@ namespace DRATARO
             {
                 if (process.Id != current.Id)
                 {
-                    if ((process.StartTime - current.StartTime).TotalMilliseconds <= 0)
+                    if (Array.IndexOf(e.Args, "restart") >= 0)
+                    {
+                        process.WaitForExit(10000);
+                    }
+                    if (!process.HasExited && (process.StartTime - current.StartTime).TotalMilliseconds <= 0)
                     {
                         IntPtr hWnd = ProcessHelper.GetProcessHandle(process.Id);
                         SetForegroundWindow(hWnd);
@@ -137,6 +141,8 @@ namespace DRATARO
                                                 );
                                         });
                                         threadDown.Start();
+                                        // The devices are updated only once every newer package is saved and recorded.
+                                        threadDown.Join();
                                     }
                                     if (dealCount == packCount)
                                     {
@@ -242,6 +248,10 @@ namespace DRATARO
                 if (dr[1] == 0xaa)
                 {
                     type = 1;
+                }
+                else
+                {
+                    type = dr[1];
                 }
                 if (entity.type != type || entity.version != ver)
                 {

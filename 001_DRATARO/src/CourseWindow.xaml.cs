@@ -87,9 +87,10 @@ namespace DRATARO
                         MaxWidth = double.PositiveInfinity;
 
                         // Sizes the window to this monitor's working area directly, instead of
-                        // using the primary-screen maximized values.
-                        Height = screen.WorkingArea.Height;
-                        Width = screen.WorkingArea.Width;
+                        // using the primary-screen maximized values; pixels become scaled units.
+                        System.Windows.Media.Matrix toDevice = PresentationSource.FromVisual(this).CompositionTarget.TransformToDevice;
+                        Height = screen.WorkingArea.Height / toDevice.M22;
+                        Width = screen.WorkingArea.Width / toDevice.M11;
 
                     }
                 }
@@ -151,7 +152,9 @@ namespace DRATARO
         {
             // 当窗体最大化（Visibility=Visible）时，使用Left和Top属性只能取到主屏幕的坐标，
             // 使用Window_StateChanged中的值能解决问题，因为此时已经渲染到目标显示器上了
-            System.Drawing.Point p = new System.Drawing.Point((int)(Left + Width / 2), (int)(Top + Height / 2));
+            // The window's scaled units are turned into the pixels that screen bounds use.
+            System.Windows.Media.Matrix toDevice = PresentationSource.FromVisual(this).CompositionTarget.TransformToDevice;
+            System.Drawing.Point p = new System.Drawing.Point((int)((Left + Width / 2) * toDevice.M11), (int)((Top + Height / 2) * toDevice.M22));
 
 
             // Returns the first monitor whose bounds contain the center point. For example, Left

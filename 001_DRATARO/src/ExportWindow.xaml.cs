@@ -287,6 +287,7 @@ namespace DRATARO
                     System.Drawing.Bitmap source = new System.Drawing.Bitmap(filePath);
                     fileWidth = source.Width;
                     fileHeight = source.Height;
+                    source.Dispose();
                     double iWidth = 0, iHeight = 0;
                     // Picks the fit that covers the layout box: the side with the smaller
                     // pixels-per-unit ratio is matched and the other side overflows. For example,
@@ -582,6 +583,7 @@ namespace DRATARO
                         System.Drawing.Bitmap source = new System.Drawing.Bitmap(filePath);
                         fileWidth = source.Width;
                         fileHeight = source.Height;
+                        source.Dispose();
                         double iWidth = 0, iHeight = 0;
                         // Same covering fit as in InitSource.
                         if (fileWidth / dWidth <= fileHeight / dHeight)

@@ -159,9 +159,9 @@ namespace DRATARO
             TextBox tb = (TextBox)sender;
             if (tb.Text != null && tb.Text != "")
             {
-                // Empty text counts as 0 and is raised to 1. For example, "300" becomes 255 and
-                // "0" becomes 1.
-                counts = int.Parse(tb.Text);
+                // Empty or unreadable text counts as 0 and is raised to 1. For example, "300"
+                // becomes 255 and "0" becomes 1.
+                int.TryParse(tb.Text, out counts);
             }
             if (counts < 1)//次数不能为0
             {

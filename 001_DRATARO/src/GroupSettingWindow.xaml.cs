@@ -457,8 +457,9 @@ namespace DRATARO
         private void Button_Click_Group(object sender, RoutedEventArgs e)
         {
             // SelectedIndex equals the item ID because the IDs were assigned by position. With
-            // nothing selected it is -1, and -1 is sent as is.
+            // nothing selected it is -1, and nothing is sent.
             int groupID = ComboBox_Group.SelectedIndex;
+            if (groupID < 0) return;
             int flag = 0;
             foreach (var item in devices)
             {

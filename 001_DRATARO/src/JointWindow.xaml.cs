@@ -339,20 +339,26 @@ namespace DRATARO
 
             Grid_Draw.Children.Clear();
 
-            // Plan mode rebuilds iDevices from the row and column boxes, so any cells bound in
-            // this session start unbound again.
+            // Plan mode rebuilds iDevices from the row and column boxes; a cell keeps the unit
+            // bound to the cell of the same name before the resize.
             if (this.intelligent)
             {   
                 //全局变量初始化
                 Grid_Draw.Children.Clear();
+                List<Device> bound = new List<Device>(iDevices);
                 iDevices.Clear();
                 selectDevice = null;
                 selectIndex = 0;
 
-                int row = int.Parse(Plan_Row.Text);
-                int col = int.Parse(Plan_Column.Text);
+                int.TryParse(Plan_Row.Text, out int row);
+                int.TryParse(Plan_Column.Text, out int col);
 
                 InitIntelligent(row, col);
+                foreach (Device device in iDevices)
+                {
+                    Device old = bound.Find(item => item.Name == device.Name);
+                    if (old != null) device.DC.Mac = old.DC.Mac;
+                }
                 GenerateIntelligent();
             }
             else if (this.custom)
@@ -558,8 +564,8 @@ namespace DRATARO
         /// <summary>
         /// Tries to rebuild the plan from device names of the form "a-b". The first pass checks
         /// every name and finds the largest a and b. The second pass binds each server's Mac to the
-        /// cell with the same name. It returns false on any name that is not two integers, on a
-        /// plan larger than the limit, or when two names share a cell.
+        /// cell with the same name. It returns false on any name that is not two integers from 1
+        /// up, on a plan larger than the limit, or when two names share a cell.
         /// </summary>
         private bool CheckIntelligent(List<TcpServer> servers)
         {
@@ -579,6 +585,10 @@ namespace DRATARO
                     tmp_column = int.Parse(nameArr[1]);
                 }
                 catch (Exception)
+                {
+                    return false;
+                }
+                if (tmp_row < 1 || tmp_column < 1)
                 {
                     return false;
                 }
@@ -658,8 +668,9 @@ namespace DRATARO
             selectDevice = null;
             selectIndex = 0;
 
-            int row = int.Parse(Plan_Row.Text);
-            int col = int.Parse(Plan_Column.Text);
+            // An empty box, which TextBox_Changed allows while retyping, counts as 0.
+            int.TryParse(Plan_Row.Text, out int row);
+            int.TryParse(Plan_Column.Text, out int col);
 
             InitIntelligent(row, col);
             GenerateIntelligent();
@@ -1362,6 +1373,12 @@ namespace DRATARO
                 selectDevice.Source = selectIndex == Index_Origin ? DrawTool.DrawDottedCircleOrange((int)selectDevice.Width) : DrawTool.DrawDottedCircle((int)selectDevice.Width);
             }
             var index = ListView_Device.SelectedIndex;
+            // A cleared selection leaves no unit highlighted.
+            if (index < 0)
+            {
+                selectDevice = null;
+                return;
+            }
             selectIndex = index;
             
             selectDevice = ControlUtils.GetChildObject<Image>(Grid_Draw, $"Device_{index}");

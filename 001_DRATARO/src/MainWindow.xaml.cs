@@ -874,8 +874,8 @@ namespace DRATARO
                     }
 
                     // Grouping needs model 2 or above and a group number above 0. Group keys are
-                    // "group_<n>" and the caption comes from the resource "Group_<n>"; a leaf with
-                    // group number 0 goes straight under root.
+                    // "group_<n>" and the caption comes from the resource "Group_<n>"; any other
+                    // leaf goes straight under root.
                     if (tcpServer.Version.model >= 2 && tcpServer.Info.group_num > 0 && item.IsLeaf)
                     {
                         string key = string.Format("group_{0}", tcpServer.Info.group_num);
@@ -915,7 +915,7 @@ namespace DRATARO
                         groupModel.Name = string.Format("{0}({1})", groupModel.Prefix, groupModel.Nodes.Count);
                         groupModel.Sort();
                     }
-                    else if(tcpServer.Info.group_num ==0 && item.IsLeaf)
+                    else if(item.IsLeaf)
                     {
                         item.Parent = root;
                         item.Host = 0;
@@ -2309,7 +2309,7 @@ namespace DRATARO
                                 if (DrawTool.clipImage(deviceList, imgPath, string.Format("{0}", loop), _width, _height, _workDevice.isPlicing, tps, jpgBinTool))
                                 {
                                     loop += step;
-                                    clipFrames[order - 1]++;
+                                    Interlocked.Increment(ref clipFrames[order - 1]);
                                 }
                             } 
                         }
@@ -2434,7 +2434,7 @@ namespace DRATARO
                                     if (!ctcp.IsSendCancel && ctcp.SendCode == 0 && _sendCount < sendLimit)
                                     {
                                         tcpServer.IsFileSendHandle = true;
-                                        tcpServer.ResendFTLVFile();
+                                        ctcp.ResendFTLVFile();
                                         _sendOffset++;
                                     }
                                     else if (ctcp.IsSendCancel || ctcp.SendCode > 0)

@@ -1674,8 +1674,9 @@ namespace DRATARO
         private void Button_Click_Plan(object sender, RoutedEventArgs e)
         {
             isClickCombobox = false;
-            int row = int.Parse(Plan_Column.Text);
-            int column = int.Parse(Plan_Row.Text);
+            // An empty box, which the clamp handler allows while retyping, counts as 0.
+            int.TryParse(Plan_Column.Text, out int row);
+            int.TryParse(Plan_Row.Text, out int column);
             JointNameList.Clear();
             this.ListView_Device1.ItemsSource = null;
             for (int i = 0; i < row; i++)

@@ -166,15 +166,15 @@ namespace DRATARO
                         }
                         else
                         {
-                            // Flags the row as failed and shows the result-specific tip when
-                            // `SendResult` is positive; the bar turns red below.
-                            progress.isError = true;
+                            // A row already flagged by a bad `SendResult` keeps its error tip.
+                            // Otherwise the failure is shown as a cancel or a disconnect, with a
+                            // Resend button; the bar turns red below.
                             if (progress.isError == true)
                             {
                                 progress.IsShow = Visibility.Hidden;
                                 if (tcp.SendResult > 0)
                                 {
-                                    progress.Tips = $"{Application.Current.FindResource("Send_Result_Error_" + tcp.SendResult)}";
+                                    progress.Tips = $"{Application.Current.TryFindResource("Send_Result_Error_" + tcp.SendResult)}";
                                 }
                             }
                             else
@@ -202,7 +202,7 @@ namespace DRATARO
                         {
                             progress.IsShow = Visibility.Visible;
                             progress.ButtonTitle = string.Format("{0}", Application.Current.FindResource("Button_End"));
-                            progress.Tips = $"{Application.Current.FindResource("Send_Result_Error_" + tcp.SendResult)}";
+                            progress.Tips = $"{Application.Current.TryFindResource("Send_Result_Error_" + tcp.SendResult)}";
                             progress.ProgressColor = "#FF0000";
                             progress.isError = true;
                         }
@@ -299,7 +299,7 @@ namespace DRATARO
                                 progress.IsShow = Visibility.Hidden;
                                 if (tcp.SendResult > 0)
                                 {
-                                    progress.Tips = $"{Application.Current.FindResource("Send_Result_Error_" + tcp.SendResult)}";
+                                    progress.Tips = $"{Application.Current.TryFindResource("Send_Result_Error_" + tcp.SendResult)}";
                                 }
                             }
                             else
@@ -324,7 +324,7 @@ namespace DRATARO
                         {
                             progress.IsShow = Visibility.Visible;
                             progress.ButtonTitle = string.Format("{0}", Application.Current.FindResource("Button_End"));
-                            progress.Tips = $"{Application.Current.FindResource("Send_Result_Error_" + tcp.SendResult)}";
+                            progress.Tips = $"{Application.Current.TryFindResource("Send_Result_Error_" + tcp.SendResult)}";
                             progress.ProgressColor = "#FF0000";
                             progress.isError = true;
                         }

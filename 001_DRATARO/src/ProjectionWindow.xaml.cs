@@ -134,15 +134,16 @@ namespace DRATARO
                 if (imageQueue.Count >= 2)
                 {
                     Console.WriteLine("destroy");
-                    imageQueue.Dequeue().Dispose();
+                    lock (imageQueue) imageQueue.Dequeue().Dispose();
                     Thread.Sleep(20);
                 }
                 else
                 {
-                    Bitmap img = screenUtil.getScreen();
-                    img = new Bitmap(img, imageWidth, imageWidth);
+                    Bitmap screen = screenUtil.getScreen();
+                    Bitmap img = new Bitmap(screen, imageWidth, imageWidth);
+                    screen.Dispose();
                     
-                    imageQueue.Enqueue(img);
+                    lock (imageQueue) imageQueue.Enqueue(img);
                     Thread.Sleep(10);
 
                 }
@@ -176,7 +177,8 @@ namespace DRATARO
                 if (imageQueue.Count > 0)
                 {
                     Console.WriteLine("send img");
-                    Bitmap img = imageQueue.Dequeue();
+                    Bitmap img;
+                    lock (imageQueue) img = imageQueue.Dequeue();
                     // Frames are only sent while the device reports its projection state as
                     // active; otherwise the frame is dropped, but it is still disposed below.
                     if (device != null && device.getProjectionState() && img != null)
@@ -245,9 +247,15 @@ namespace DRATARO
             }
             else
             {
+                // A click while the workers of the last session are still ending is ignored.
+                if (projectionWorker.IsBusy || sendWorker.IsBusy)
+                {
+                    buttonLock = false;
+                    return;
+                }
                 // Stale frames from an earlier session are dropped. `isProjection` must be true
                 // before either worker starts, or their loops would exit at once.
-                imageQueue.Clear();
+                lock (imageQueue) imageQueue.Clear();
                 
                 isProjection = true;
                 projectionWorker.RunWorkerAsync();

@@ -435,7 +435,7 @@ namespace DRATARO
                 if (indexLoc.Count > 0)
                 {
                     //按照最左下的设备为原点
-                    double distance = Distance(devices[0].DC.RealPosition.x - minX, devices[0].DC.RealPosition.y - minY, devices[indexLoc[0]].DC.RealPosition);
+                    double distance = double.MaxValue;
                     circlePosition = new CirclePosition(devices[0].DC.RealPosition.x - minX, devices[0].DC.RealPosition.y - minY, devices[0].DC.RealPosition.dia);
                     foreach (int i in indexLoc)
                     {
@@ -482,8 +482,8 @@ namespace DRATARO
                     Device device = devices[i];
                     float x = (float)(minX + device.DC.RealPosition.dia * (count + 0.5));
                     float y = (float)(minY + height1 + device.DC.RealPosition.dia * 0.5);
-                    device.DC.RealPosition.x = (float)(x - circlePosition.x);
-                    device.DC.RealPosition.y = (float)(y - circlePosition.y);
+                    device.DC.RealPosition.x = (float)(x - minX - circlePosition.x);
+                    device.DC.RealPosition.y = (float)(y - minY - circlePosition.y);
 
                     device.DC.RelativePosition.x = (float)((x - minX - device.DC.RealPosition.dia * 0.5) * scale) + x0;
                     device.DC.RelativePosition.y = (float)((y - minY - device.DC.RealPosition.dia * 0.5) * scale) + y0;
@@ -597,11 +597,17 @@ namespace DRATARO
         {
             // Makes the selected device the origin; the canvas is emptied and Image_Draw is added
             // back first so that the picture stays behind the circles that GenerateCoords adds.
+            if (selectDevice == null)
+            {
+                return;
+            }
             Index_Origin = int.Parse(selectDevice.Name.Replace("Device_", ""));
             Grid_Draw.Children.Clear();
             Grid_Draw.Children.Add(Image_Draw);
             InitDeviceLocation();
             GenerateCoords();
+            // The selection moves to the new circle that GenerateCoords drew for the origin.
+            selectDevice = ControlUtils.GetChildObject<System.Windows.Controls.Image>(Grid_Draw, "Device_" + Index_Origin);
             selectDevice.Source = DrawTool.DrawDottedCircleRed((int)selectDevice.Width);
             Grid_Draw.Children.Remove(selectDevice);
             Grid_Draw.Children.Add(selectDevice);
@@ -755,6 +761,11 @@ namespace DRATARO
         /// </summary>
         private void SelectDevice(object sender, MouseButtonEventArgs args)
         {
+            // The single centred circle stands for no listed device, so it is not selected.
+            if ((sender as System.Windows.Controls.Image).Name == "Device_Single")
+            {
+                return;
+            }
             if (selectDevice != null)
             {
                 selectDevice.Source = selectIndex == Index_Origin ? DrawTool.DrawDottedCircleOrange((int)selectDevice.Width) : DrawTool.DrawDottedCircle((int)selectDevice.Width);
@@ -801,7 +812,8 @@ namespace DRATARO
             {
                 return;
             }
-            if (isMouseDown)
+            // A release outside a circle leaves isMouseDown set, so the button itself is checked too.
+            if (isMouseDown && args.LeftButton == MouseButtonState.Pressed)
             {
                 System.Windows.Point newPoint = args.GetPosition(Grid_Draw);
                 double newX = selectDevice.Margin.Left + newPoint.X - lastPoint.X;
@@ -1815,13 +1827,12 @@ namespace DRATARO
         /// <param name="e"></param>
         private void CheckBox_TestImg_Checked(object sender, RoutedEventArgs e)
         {
-            // Size is read from the relative path "testimg/test.jpg", which depends on the working
-            // directory, while display and sending use the base-directory path; the bitmap is
-            // disposed after its size is taken.
+            // Size is read from the same base-directory path that display and sending use; the
+            // bitmap is disposed after its size is taken.
             string path = AppDomain.CurrentDomain.BaseDirectory + "/testimg/test.jpg";
 
             filePath = path;
-            Bitmap bitmap = new Bitmap("testimg/test.jpg");
+            Bitmap bitmap = new Bitmap(path);
             fileWidth = bitmap.Width;
             fileHeight = bitmap.Height;
             fileType = 0;

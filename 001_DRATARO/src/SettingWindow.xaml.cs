@@ -825,6 +825,7 @@ namespace DRATARO
         /// </summary>
         private void Button_MatchCode_Click(object sender, RoutedEventArgs e)
         {
+            MatchCodeBox.CancelClick -= Cancel_MatchCode_Click;
             MatchCodeBox.CancelClick += Cancel_MatchCode_Click;
             MatchCodeBox.Visibility = Visibility.Visible;
             server.Command_Send(Send.MatchCode(0));

@@ -224,7 +224,8 @@ namespace DRATARO
                     break;
                 }
             }
-            updateInfo();
+            if (currentTcp != null)
+                updateInfo();
         }
 
         /// <summary>
@@ -272,8 +273,14 @@ namespace DRATARO
 
         private void Click_Close(object sender, MouseButtonEventArgs e)
         {
-            // Clearing currentTcp makes the device-specific branches of TcpReceive return early.
+            // Clearing currentTcp makes the device-specific branches of TcpReceive return early,
+            // and the handlers hooked by the constructor and UdpReceive are taken off.
             this.currentTcp = null;
+            foreach (var item in Connect.UdpServer.TcpHashMap.Values)
+            {
+                item.TcpDelegate -= TcpReceive;
+            }
+            Connect.UdpServer.getInstance().UdpDelegate -= UdpReceive;
             Close();
             Utils.ProcessHelper.toTopWindow(Owner);
         }
@@ -308,13 +315,15 @@ namespace DRATARO
             }
 
             // The commands go out on their own thread, so the 100 ms pause between Switch(0) and
-            // LampTest does not hold up the window.
+            // LampTest does not hold up the window; the thread keeps its own reference, as
+            // closing the window clears currentTcp.
+            Connect.TcpServer tcp = currentTcp;
             new System.Threading.Thread(() =>
             {
-                currentTcp.Command_Send(Connect.Send.Switch(0));
+                tcp.Command_Send(Connect.Send.Switch(0));
                 System.Threading.Thread.Sleep(100);
                 Console.WriteLine(BitConverter.ToString(Connect.Send.LampTest(test)));
-                currentTcp.Command_Send(Connect.Send.LampTest(test));
+                tcp.Command_Send(Connect.Send.LampTest(test));
             }).Start();
         }
 
@@ -493,7 +502,8 @@ namespace DRATARO
             hexString = hexString.Replace(" ", "");
             if (hexString.Length % 2 != 0)
             {
-                hexString += " ";
+                // A lone last digit is read as its own byte, so "ABC" gives 0xAB and 0x0C.
+                hexString = hexString.Insert(hexString.Length - 1, "0");
             }
             byte[] array = new byte[hexString.Length / 2];
             for (int i = 0; i < array.Length; i++)

@@ -34,7 +34,7 @@ namespace VelraZo.Tests
             File.WriteAllText(Path.Combine(Files, "document", "help-2.pdf"), "%PDF-1.4 old");
             File.WriteAllText(Path.Combine(Files, "document", "help-3.pdf"), "%PDF-1.4 course");
             File.WriteAllText(Path.Combine(Files, "app", "VelraZo-2026.msi"), "package");
-            File.WriteAllText(Path.Combine(Files, "devices.txt"), "FAN0001 4821\n");
+            File.WriteAllText(Path.Combine(Files, "devices.txt"), "FAN0001 4821\nFAN0002 48+2&1\n");
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             Address = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
@@ -92,6 +92,20 @@ namespace VelraZo.Tests
         }
 
         /// <summary>
+        /// A statement that fails leaves the shared connection closed, so the settings and
+        /// firmware records that follow it are still stored.
+        /// </summary>
+        [Fact]
+        public void AFailedStatementLeavesTheDatabaseUsable()
+        {
+            Assert.True(SQLiteManager.getInstance().openDB());
+            Assert.ThrowsAny<Exception>(() => SQLiteManager.getInstance().execSQL("INSERT INTO missing_table VALUES (1)"));
+            Assert.ThrowsAny<Exception>(() => SQLiteManager.getInstance().query("SELECT * FROM missing_table"));
+            Assert.True(SharedPreferences.getInstance().put("after_failure", "kept"));
+            Assert.Equal("kept", SharedPreferences.getInstance().get("after_failure"));
+        }
+
+        /// <summary>
         /// MainWindow's document and update checks: the newest offer, then its download.
         /// </summary>
         [Fact]
@@ -129,7 +143,11 @@ namespace VelraZo.Tests
             var wrong = Post("https://device-service.example/api.php/ftl/device/binddevice",
                 new Dictionary<string, object> { { "deviceid", "FAN0001" }, { "code", "0000" } });
             Assert.NotEqual("success", wrong["msg"]);
-            Assert.Equal(new[] { "FAN0001 4821", "FAN0001 0000" }, File.ReadAllLines(Path.Combine(cloud.Files, "binds.txt")));
+            // The form is URL-encoded, so a code with + and & reaches the service whole.
+            var encoded = Post("https://device-service.example/api.php/ftl/device/binddevice",
+                new Dictionary<string, object> { { "deviceid", "FAN0002" }, { "code", "48+2&1" } });
+            Assert.Equal("success", encoded["msg"]);
+            Assert.Equal(new[] { "FAN0001 4821", "FAN0001 0000", "FAN0002 48+2&1" }, File.ReadAllLines(Path.Combine(cloud.Files, "binds.txt")));
         }
     }
 }

@@ -192,6 +192,17 @@ namespace VelraZo.Tests
         }
 
         [Fact]
+        public void DarkensAPictureAndKeepsItsAlpha()
+        {
+            using (var bitmap = new System.Drawing.Bitmap(1, 1, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
+            {
+                bitmap.SetPixel(0, 0, System.Drawing.Color.FromArgb(200, 100, 50, 20));
+                Call("DrawTool", "setBrightness", bitmap, 30);
+                Assert.Equal(System.Drawing.Color.FromArgb(200, 70, 20, 0).ToArgb(), bitmap.GetPixel(0, 0).ToArgb());
+            }
+        }
+
+        [Fact]
         public void UploadsAPicture()
         {
             var fan = devices.Connected(DeviceFixture.FanA);

@@ -274,6 +274,7 @@ namespace DRATARO.Connect
                 {
                     if (isConnectErr)
                     {
+                        sockeSafeClose(_tcpClient_1);
                         return -1;
                     }
                     // Each read overwrites _buffer and is checked only at byte 1, so any other
@@ -322,6 +323,7 @@ namespace DRATARO.Connect
             {
                 ErrorLog.log("connect", e);
                 _isConnect = false;
+                sockeSafeClose(_tcpClient_1);
             }
             return -1;
         }
@@ -376,6 +378,11 @@ namespace DRATARO.Connect
             {
                 var socket = ar.AsyncState as Socket;
                 int length = socket.EndReceive(ar);
+                if (length == 0)
+                {
+                    Close();
+                    return;
+                }
                 byte[] data = new byte[length];
                 Array.Copy(_buffer, data, length);
                 // The heartbeat status is read from the raw chunk, so it is only seen when the
@@ -1124,11 +1131,12 @@ namespace DRATARO.Connect
 
             byte[] sendFileData = Send.FileSending(filename, 1, fileid, type, 512);
             // Repeats the request every second, after a 200 ms head start, until any non-6
-            // FileSend reply sets isDataConnected or the connection drops.
+            // FileSend reply sets isDataConnected, the connection drops, or the transfer is cancelled or
+            // times out.
             new Thread(() =>
             {
                 Thread.Sleep(200);
-                while (_isConnect && !isDataConnected)
+                while (_isConnect && !isDataConnected && !_isSendCancel && SendFileTimer != null)
                 {
                     Command_Send(sendFileData);
                     Thread.Sleep(1000);
@@ -1185,7 +1193,7 @@ namespace DRATARO.Connect
             new Thread(() =>
             {
                 Thread.Sleep(200);
-                while (_isConnect && !isDataConnected)
+                while (_isConnect && !isDataConnected && !_isSendCancel && SendFileTimer != null)
                 {
                     Command_Send(sendFileData);
                     Thread.Sleep(1000);
@@ -1786,7 +1794,7 @@ namespace DRATARO.Connect
             new Thread(() =>
             {
                 Thread.Sleep(200);
-                while (_isConnect && !isDataConnected)
+                while (_isConnect && !isDataConnected && !_isSendCancel && SendFileTimer != null)
                 {
                     Command_Send(sendFileData);
                     Thread.Sleep(1000);
@@ -1799,6 +1807,10 @@ namespace DRATARO.Connect
         /// </summary>
         private void OutOfTime(object sender, ElapsedEventArgs e)
         {
+            if (sender != SendFileTimer)
+            {
+                return;
+            }
             Console.WriteLine(Info.device_name + ":out of time");
             SendCode = 3;
             SendFileTimer = null;
@@ -2253,6 +2265,10 @@ namespace DRATARO.Connect
         /// </summary>
         private void SendOutOfTime(object sender, ElapsedEventArgs e)
         {
+            if (sender != SendFileTimer)
+            {
+                return;
+            }
             Console.WriteLine(string.Format("{0} send finish:out of time:{1}", Info.device_name, SendCode));
             if (_tcpClient_2 != null)
             {
@@ -2442,6 +2458,7 @@ namespace DRATARO.Connect
             }
             if (!socket.Connected)
             {
+                socket.Close();
                 return;
             }
 

@@ -64,6 +64,8 @@ namespace DRATARO.Connect
 
         private BackgroundWorker udpworker;
         private UdpClient udpClient;
+        private Timer heartTimer;
+        private Timer broadcastTimer;
         /// <summary>
         /// MACs already announced by a "connected elsewhere" toast; entries are only ever added, so
         /// each MAC is toasted once per run.
@@ -184,13 +186,13 @@ namespace DRATARO.Connect
 
                 // System.Timers raises Elapsed on pool threads, so heartCheck and broadcastSend
                 // run concurrently with Observer.
-                Timer heartTimer = new Timer(2000);
+                heartTimer = new Timer(2000);
                 heartTimer.AutoReset = true;
                 heartTimer.Enabled = true;
                 heartTimer.Elapsed += new ElapsedEventHandler(heartCheck);
                 heartTimer.Start();
 
-                Timer broadcastTimer = new Timer(1000); //1秒广播一次
+                broadcastTimer = new Timer(1000); //1秒广播一次
                 broadcastTimer.AutoReset = true;
                 broadcastTimer.Enabled = true;
                 broadcastTimer.Elapsed += new ElapsedEventHandler(broadcastSend);
@@ -305,7 +307,11 @@ namespace DRATARO.Connect
                                             {
                                                 // An entry here means a check for this address is
                                                 // already waiting for its reply.
-                                                if (timeOutTimers.Keys.Contains(device.address)) return;
+                                                if (timeOutTimers.Keys.Contains(device.address))
+                                                {
+                                                    isDeviceLogin = false;
+                                                    return;
+                                                }
 
                                                 // Sends the stored password with the session value
                                                 // to the device's broadcastPort, then allows 10 s
@@ -316,11 +322,12 @@ namespace DRATARO.Connect
                                                 Timer timer = new Timer(10000);
                                                 timer.AutoReset = false;
                                                 timer.Enabled = true;
-                                                // On timeout only the pending entry is dropped, so
-                                                // the next announcement can retry with the stored
-                                                // password.
+                                                // On timeout the pending entry and this timer are
+                                                // dropped, so the next announcement can retry with
+                                                // the stored password.
                                                 timer.Elapsed += delegate(object s, ElapsedEventArgs ev)
                                                 {
+                                                    timeOutTimers.Remove(device.address);
                                                     if (loginDevices.ContainsKey(device.address))
                                                     {
                                                         loginDevices.Remove(device.address);
@@ -488,9 +495,10 @@ namespace DRATARO.Connect
                     Timer timer = new Timer(10000);
                     timer.AutoReset = false;
                     timer.Enabled = true;
-                    // On timeout only the pending entry is dropped, as in Observer.
+                    // On timeout the pending entry and this timer are dropped, as in Observer.
                     timer.Elapsed += delegate(object sender, ElapsedEventArgs e)
                     {
+                        timeOutTimers.Remove(device.address);
                         if (loginDevices.ContainsKey(device.address))
                         {
                             loginDevices.Remove(device.address);
@@ -529,8 +537,12 @@ namespace DRATARO.Connect
                 Console.WriteLine("udp result:");
             }
 
-            // Restarts the worker after every completion, whether cancelled, failed or normal.
-            udpworker.RunWorkerAsync();
+            // Restarts the worker after every completion, whether cancelled, failed or normal,
+            // until destroy.
+            if (!isDestroy)
+            {
+                udpworker.RunWorkerAsync();
+            }
         }
 
         /***
@@ -723,8 +735,11 @@ namespace DRATARO.Connect
 
         public void destroy()
         {
-            // The receive loop sees this flag only after its blocking Receive returns.
+            // Closing the socket ends the blocking Receive, so the receive loop sees this flag.
             isDestroy = true;
+            heartTimer?.Stop();
+            broadcastTimer?.Stop();
+            udpClient?.Close();
             foreach (var tcp in TcpHashMap.Values)
             {
                 tcp.Close();

@@ -150,26 +150,33 @@ namespace DRATARO.DataBase
                 // statements.
                 conn.Open();
 
-                using (System.Data.SQLite.SQLiteCommand cmd = conn.CreateCommand())
+                try
                 {
-                    cmd.CommandText = SQL;
-                    if (parameters != null)
-                        foreach (System.Data.SQLite.SQLiteParameter pra in parameters)
-                            cmd.Parameters.Add(pra);
-                    int i = cmd.ExecuteNonQuery();
+                    using (System.Data.SQLite.SQLiteCommand cmd = conn.CreateCommand())
+                    {
+                        cmd.CommandText = SQL;
+                        if (parameters != null)
+                            foreach (System.Data.SQLite.SQLiteParameter pra in parameters)
+                                cmd.Parameters.Add(pra);
+                        int i = cmd.ExecuteNonQuery();
+
+                        // ExecuteNonQuery returns the affected row count, so any count from zero up,
+                        // including an UPDATE or DELETE that matched nothing, counts as success.
+                        if (i > -1)
+                        {
+                            return true;
+                        }
+                        else
+                        {
+                            return false;
+                        }
+
+                    }
+                }
+                finally
+                {
+                    // Closed on every path, so a failed statement leaves the next Open working.
                     conn.Close();
-
-                    // ExecuteNonQuery returns the affected row count, so any count from zero up,
-                    // including an UPDATE or DELETE that matched nothing, counts as success.
-                    if (i > -1)
-                    {
-                        return true;
-                    }
-                    else
-                    {
-                        return false;
-                    }
-
                 }
             }
         }
@@ -188,23 +195,30 @@ namespace DRATARO.DataBase
 
                 conn.Open();
 
-                using (System.Data.SQLite.SQLiteCommand cmd = conn.CreateCommand())
+                try
                 {
-                    cmd.CommandText = SQL;
+                    using (System.Data.SQLite.SQLiteCommand cmd = conn.CreateCommand())
+                    {
+                        cmd.CommandText = SQL;
 
-                    if (parameters != null)
-                        foreach (System.Data.SQLite.SQLiteParameter pra in parameters)
-                            cmd.Parameters.Add(pra);
+                        if (parameters != null)
+                            foreach (System.Data.SQLite.SQLiteParameter pra in parameters)
+                                cmd.Parameters.Add(pra);
 
-                    // The adapter fills a DataSet and its first table is returned; for a single
-                    // SELECT that is the result set, possibly with no rows.
-                    System.Data.SQLite.SQLiteDataAdapter da = new System.Data.SQLite.SQLiteDataAdapter(cmd);
-                    DataSet dt = new DataSet();
+                        // The adapter fills a DataSet and its first table is returned; for a single
+                        // SELECT that is the result set, possibly with no rows.
+                        System.Data.SQLite.SQLiteDataAdapter da = new System.Data.SQLite.SQLiteDataAdapter(cmd);
+                        DataSet dt = new DataSet();
 
-                    da.Fill(dt);
+                        da.Fill(dt);
+
+                        return dt.Tables[0];
+                    }
+                }
+                finally
+                {
+                    // Closed on every path, so a failed statement leaves the next Open working.
                     conn.Close();
-
-                    return dt.Tables[0];
                 }
             }
             

@@ -2,7 +2,7 @@
  * Stores string settings as key/value rows in preferences_table through the shared SQLiteManager,
  * using one shared SharedPreferences instance. put calls get first to choose between an INSERT and
  * an UPDATE, and each statement then goes through SQLiteManager, whose own lock serialises it.
- * remove also holds this class's lock. SQLiteManager.openDB must have succeeded first, because
+ * put and remove also hold this class's lock. SQLiteManager.openDB must have succeeded first, because
  * without a connection query returns null and execSQL returns false.
  */
 using System;
@@ -114,15 +114,18 @@ namespace DRATARO.DataBase
         {
             bool result = false;
 
-            // This check is what keeps one row per key, since the table itself does not enforce
-            // unique keys.
-            if (get(key) == "null")
+            // This check, under the lock, is what keeps one row per key, since the table itself
+            // does not enforce unique keys.
+            lock (locker)
             {
-                result = this.insert(key,value);
-            }
-            else
-            {
-                result = this.update(key, value);
+                if (get(key) == "null")
+                {
+                    result = this.insert(key,value);
+                }
+                else
+                {
+                    result = this.update(key, value);
+                }
             }
             return result;
         }

@@ -213,6 +213,7 @@ namespace DRATARO.FFYTPlayer
                             frame = *_pFrame;
                             return false;
                         }
+                        FFmpegHelper.ThrowExceptionIfError(error);
                     } while (_pPacket->stream_index != _streamIndex);
 
                     FFmpegHelper.ThrowExceptionIfError(ffmpeg.avcodec_send_packet(_pCodecContext, _pPacket));
@@ -225,9 +226,9 @@ namespace DRATARO.FFYTPlayer
                 }
 
                 // EAGAIN means the decoder needs more input, so the loop reads another packet;
-                // frames with pts below video_move_pts are dropped the same way.
+                // decoded frames with a pts below video_move_pts are dropped the same way.
                 error = ffmpeg.avcodec_receive_frame(_pCodecContext, _pFrame);
-            } while (error == ffmpeg.AVERROR(ffmpeg.EAGAIN) || _pFrame->pts < video_move_pts);
+            } while (error == ffmpeg.AVERROR(ffmpeg.EAGAIN) || error == 0 && _pFrame->pts != ffmpeg.AV_NOPTS_VALUE && _pFrame->pts < video_move_pts);
             FFmpegHelper.ThrowExceptionIfError(error);
 
 

@@ -58,7 +58,7 @@ namespace DRATARO.FFYTPlayer
             InitializeComponent();
             DrawView = Draw;
 
-            mainThread = Parent.Dispatcher;
+            mainThread = Dispatcher;
             frames = new Queue<BitmapImage>();
             isPlay = false;
             Fps = new AVRational();
@@ -152,9 +152,9 @@ namespace DRATARO.FFYTPlayer
                     {
                         // Output frame startTime*fps+index maps to source position (that*div)
                         // rounded. With startTime 2, fps 10, div 3 and index 1 this gives 21*3+0.5
-                        // = 63.5, truncated to 63, and only a frame whose raw pts equals it is
-                        // saved.
-                        if (frame.pts == (long)((startTime * fps + index) * div + 0.5))
+                        // = 63.5, truncated to 63, and only the frame whose frame number (VSD.Pts)
+                        // equals it is saved.
+                        if (VSD.Pts == (long)((startTime * fps + index) * div + 0.5))
                         {
                             AVFrame convert = converter.Convert(frame);
                             // Format24bppRgb stores bytes in blue, green, red order, which matches
@@ -199,12 +199,14 @@ namespace DRATARO.FFYTPlayer
                     if (frames.Count < 3)
                     {
                         ret = VSD.TryDecodeNextFrame(out AVFrame frame);
+                        if (!ret) break;
                         AVFrame convert = converter.Convert(frame);
 
                         var bitmap = new Bitmap(convert.width, convert.height, convert.linesize[0], System.Drawing.Imaging.PixelFormat.Format24bppRgb, (IntPtr)convert.data[0]);
                         // Copied into a frozen BitmapImage so the draw thread's dispatcher
                         // callback can use it.
-                        frames.Enqueue(BitmapToBitmapImage(bitmap));
+                        lock (frames) frames.Enqueue(BitmapToBitmapImage(bitmap));
+                        bitmap.Dispose();
                     }
 
                     Thread.Sleep(0);
@@ -213,6 +215,8 @@ namespace DRATARO.FFYTPlayer
                 // Sender 1 means stopped by Stop, 0 means the stream ran out; the event is raised
                 // on the worker thread.
                 if (MediaEnd != null) MediaEnd(isStop ? 1 : 0, "");
+                // Lets the draw thread end once the queue drains, also at the stream's end.
+                isStop = true;
             }
             catch (Exception ex)
             {
@@ -222,12 +226,12 @@ namespace DRATARO.FFYTPlayer
 
         private void DrawBitmap()
         {
-            if (Fps.den == 0) throw new InvalidOperationException("fps is null");
-            // Frame delay in milliseconds, less 2: 25/1 fps gives 1000/25 - 2 = 38 ms. The check
-            // above throws on the draw thread, outside the try, when Fps was never set.
-            int fr = Fps.den * 1000 / Fps.num - 2;
             try
             {
+                if (Fps.den == 0) throw new InvalidOperationException("fps is null");
+                // Frame delay in milliseconds, less 2: 25/1 fps gives 1000/25 - 2 = 38 ms. The
+                // check above ends the draw thread through the catch when Fps was never set.
+                int fr = Fps.den * 1000 / Fps.num - 2;
                 while (isPlay)
                 {
                     if (frames.Count > 0)
@@ -236,7 +240,8 @@ namespace DRATARO.FFYTPlayer
                         // and shown it.
                         mainThread.Invoke(new Action(() =>
                         {
-                            var frm = frames.Dequeue();
+                            BitmapImage frm;
+                            lock (frames) frm = frames.Dequeue();
                             DrawView.Source = frm;
                         }));
                     }

@@ -60,7 +60,8 @@ namespace DRATARO.Utils
         [DllImport("gdi32.dll")]
         public static extern IntPtr SelectObject(IntPtr hDC, IntPtr hObject);//选择物件到设备场景中
         /// <summary>
-        /// Frees the HBITMAP that BitmapToBitmapSource gets from GetHbitmap.
+        /// Frees the HBITMAPs that BitmapToBitmapSource, GenerateTemplate and ImageMerging get from
+        /// GetHbitmap.
         /// </summary>
         [DllImport("gdi32.dll")]
         private static extern int DeleteObject(IntPtr o);
@@ -449,6 +450,13 @@ namespace DRATARO.Utils
                     temp.Dispose();
 
                 }
+                GraphicsSource.Dispose();
+                GraphicsSource1.Dispose();
+                zoomImage.Dispose();
+                zoomImage1.Dispose();
+                image.Dispose();
+                image1.Dispose();
+                ins.Dispose();
 
                 return true;
             }
@@ -522,6 +530,9 @@ namespace DRATARO.Utils
                     }
                 }
                 temp.Dispose();
+                GraphicsSource.Dispose();
+                zoomImage.Dispose();
+                image.Dispose();
 
                 return true;
             }
@@ -788,7 +799,7 @@ namespace DRATARO.Utils
 
             foreach (var dc in dcList)
             {
-                if (dc.Tier == 1)
+                if (dc.Tier == 2)
                 {
                     graphicImg.DrawImage(tier2, (float)dc.RealPosition.x, (float)dc.RealPosition.y, (float)dc.RealPosition.dia , (float)dc.RealPosition.dia);
                 }
@@ -853,7 +864,8 @@ namespace DRATARO.Utils
 
             // GetHbitmap creates a GDI bitmap from the second canvas after all discs are drawn,
             // and that bitmap becomes the TransparentBlt source.
-            SelectObject(destinationDc, blackImage2.GetHbitmap());
+            IntPtr hBitmap = blackImage2.GetHbitmap();
+            SelectObject(destinationDc, hBitmap);
             Graphics graphics2 = Graphics.FromHdc(destinationDc);
 
             Graphics graphics1 = Graphics.FromImage(blackImage);
@@ -874,7 +886,11 @@ namespace DRATARO.Utils
             blackGraphics2.Dispose();
             graphics2.Dispose();
             graphics1.Dispose();
+            ScreenUtil.DeleteDC(destinationDc);
+            DeleteObject(hBitmap);
+            g1.ReleaseHdc();
             g1.Dispose();
+            pictureBox.Dispose();
             blackImage2.Dispose();
 
             return blackImage;
@@ -893,7 +909,8 @@ namespace DRATARO.Utils
             //获取指向绘图表面的句柄
             IntPtr destinationDc = CreateCompatibleDC(g1.GetHdc());
 
-            SelectObject(destinationDc, b2.GetHbitmap());
+            IntPtr hBitmap = b2.GetHbitmap();
+            SelectObject(destinationDc, hBitmap);
 
             Graphics graphics2 = Graphics.FromHdc(destinationDc);
 
@@ -905,6 +922,13 @@ namespace DRATARO.Utils
             TransparentBlt(ptrDc1, 0, 0, b1.Width, b1.Height, ptrDc2, 0, 0, b2.Width, b2.Height, ParseRGB(System.Drawing.Color.White));
             graphics2.ReleaseHdc(ptrDc2);
             graphics1.ReleaseHdc(ptrDc1);
+            graphics2.Dispose();
+            graphics1.Dispose();
+            ScreenUtil.DeleteDC(destinationDc);
+            DeleteObject(hBitmap);
+            g1.ReleaseHdc();
+            g1.Dispose();
+            pictureBox.Dispose();
             return b1;
         }
 
@@ -1753,8 +1777,9 @@ namespace DRATARO.Utils
             return bitmap;
         }
         /// <summary>
-        /// Subtracts brightness from bytes 1 to 3 of every 4-byte pixel, clamping at 0, and leaves
-        /// byte 0 unchanged; the pixel format is printed to the console first. Example: brightness
+        /// Subtracts brightness from the blue, green and red bytes 0 to 2 of every 4-byte pixel,
+        /// clamping at 0, and leaves the alpha byte 3 unchanged; the pixel format is printed to the
+        /// console first. Example: brightness
         /// 30 turns 100 into 70 and 20 into 0. It edits and returns the same bitmap under the same
         /// 4-bytes-per-pixel assumption.
         /// </summary>
@@ -1769,7 +1794,7 @@ namespace DRATARO.Utils
             var scan0 = (byte*)bitData.Scan0;
             for (int i = 0; i < width * height * 4; i++)
             {
-                if (i % 4 > 0)
+                if (i % 4 != 3)
                 {
                     if (scan0[i] < brightness)
                     {

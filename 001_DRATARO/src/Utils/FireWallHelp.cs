@@ -37,7 +37,7 @@ namespace DRATARO.Utils {
             //检查端口
             bool exist = false;
             foreach (INetFwOpenPort mPort in netFwMgr.LocalPolicy.CurrentProfile.GloballyOpenPorts) {
-                if (openPort == mPort) {
+                if (openPort.Port == mPort.Port && openPort.Protocol == mPort.Protocol) {
                     exist = true;
                     break;
                 }

@@ -28,9 +28,10 @@ namespace DRATARO.Utils {
         }
 
         public static Boolean Post(string url, Dictionary<string, object> dic, Response response) {
+            HttpWebRequest wReq = null;
             try {
                 string result = string.Empty;
-                HttpWebRequest wReq = (HttpWebRequest)HttpWebRequest.Create(url);
+                wReq = (HttpWebRequest)HttpWebRequest.Create(url);
                 wReq.Method = "POST";
                 wReq.ContentType = "application/x-www-form-urlencoded";
                 StringBuilder buffer = new StringBuilder();
@@ -39,16 +40,15 @@ namespace DRATARO.Utils {
                     if (i > 0) {
                         buffer.Append("&");
                     }
-                    // Keys and values are inserted as they are, with no URL encoding; {a:1, b:"x"}
-                    // gives "a=1&b=x".
-                    buffer.AppendFormat("{0}={1}", pair.Key, pair.Value);
+                    // Keys and values are URL-encoded; {a:1, b:"x y"} gives "a=1&b=x+y".
+                    buffer.AppendFormat("{0}={1}", WebUtility.UrlEncode(pair.Key), WebUtility.UrlEncode(Convert.ToString(pair.Value)));
                     i++;
                 }
                 byte[] postData = Encoding.UTF8.GetBytes(buffer.ToString());
                 wReq.ContentLength = postData.Length;
                 // The request is listed before its stream opens, so DestroyReq can abort it while
                 // it is sending or waiting for the reply.
-                requsts.Add(wReq);
+                lock (requsts) requsts.Add(wReq);
                 using (Stream reqStream = wReq.GetRequestStream()) {
                     reqStream.Write(postData, 0, postData.Length);
                     reqStream.Close();
@@ -56,8 +56,7 @@ namespace DRATARO.Utils {
                 using (StreamReader sr = new StreamReader(((HttpWebResponse)wReq.GetResponse()).GetResponseStream(), Encoding.UTF8)) {
                     result = sr.ReadToEnd();
                 }
-                // The request leaves the list only on success; after an exception it stays listed.
-                requsts.Remove(wReq);
+                lock (requsts) requsts.Remove(wReq);
 
                 // The callback receives the whole response body. On failure it is not called, and
                 // false is returned instead.
@@ -65,6 +64,7 @@ namespace DRATARO.Utils {
                 return true;
             } catch (Exception e) {
                 Console.WriteLine("http err:" + e.Message);
+                lock (requsts) requsts.Remove(wReq);
                 return false;
             }
         }
@@ -103,10 +103,12 @@ namespace DRATARO.Utils {
         public static void DestroyReq() {
             // Each abort has its own try, so one failure does not stop the rest; the list itself
             // is not cleared.
-            foreach (var url in requsts) {
-                try {
-                    url.Abort();
-                } catch { }
+            lock (requsts) {
+                foreach (var url in requsts) {
+                    try {
+                        url.Abort();
+                    } catch { }
+                }
             }
         }
     }

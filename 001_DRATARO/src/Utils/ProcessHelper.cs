@@ -76,12 +76,12 @@ namespace DRATARO.Utils
 
         /// <summary>
         /// WindowInteropHelper.Handle is zero until the window has a native handle, so call this
-        /// once the window has been shown. The flag sum is SWP_NOSIZE, SWP_NOMOVE, SWP_NOZORDER,
-        /// SWP_NOREDRAW and SWP_SHOWWINDOW, so the zero position and size arguments are ignored.
+        /// once the window has been shown. The flag sum is SWP_NOSIZE, SWP_NOMOVE, SWP_NOREDRAW and
+        /// SWP_SHOWWINDOW, so the zero position and size arguments are ignored and HWND_TOP raises it.
         /// </summary>
         public static void toTopWindow(Window window) {
             WindowInteropHelper wih = new WindowInteropHelper(window);
-            Win32.SetWindowPos(wih.Handle, Win32.HWND_TOP, 0, 0, 0, 0, 0x0001 | 0x0002 | 0x0004 | 0x0008 | 0x0040);
+            Win32.SetWindowPos(wih.Handle, Win32.HWND_TOP, 0, 0, 0, 0, 0x0001 | 0x0002 | 0x0008 | 0x0040);
         }
     }
 }

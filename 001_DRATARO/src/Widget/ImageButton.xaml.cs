@@ -95,8 +95,9 @@ namespace DRATARO.Widget
         {
             this.isMouseDown = true;
             // Passing true makes the handler run even when a child element has already marked the
-            // release as handled. Each press adds another registration. Because the flag is
-            // cleared by the first call, only one ClickEvent is raised per release.
+            // release as handled. The registration of an earlier press is removed first, so one
+            // stays.
+            this.RemoveHandler(UIElement.MouseLeftButtonUpEvent, new System.Windows.Input.MouseButtonEventHandler(this.UserControl_MouseLeftButtonUp));
             this.AddHandler(UIElement.MouseLeftButtonUpEvent, new System.Windows.Input.MouseButtonEventHandler(this.UserControl_MouseLeftButtonUp), true);
         }
 
