@@ -104,6 +104,33 @@ namespace VelraZo.Tests
             Assert.Equal(2, devices.Servers.Count);
         }
 
+        /// <summary>
+        /// A device that ends the command connection is seen as gone at once. The connection
+        /// runs through a relay on loopback that the test can close.
+        /// </summary>
+        [Fact]
+        public void NoticesADeviceThatClosesTheConnection()
+        {
+            var relay = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 50110);
+            relay.Start();
+            var accepted = relay.AcceptTcpClientAsync();
+            var tcp = new TcpServer();
+            int result = 0;
+            var connecting = new Thread(() => result = tcp.Connect(2, "127.0.0.1", "127.0.0.1", DeviceFixture.FanA));
+            connecting.Start();
+            using (var app = accepted.Result)
+            using (var fan = new System.Net.Sockets.TcpClient("10.77.1.2", 50110))
+            {
+                app.GetStream().CopyToAsync(fan.GetStream());
+                fan.GetStream().CopyToAsync(app.GetStream());
+                connecting.Join();
+                Assert.Equal(1, result);
+                Assert.Equal("Fan-A", tcp.Info.device_name);
+            }
+            relay.Stop();
+            Assert.True(DeviceFixture.Until(() => !tcp.IsConnect, 3));
+        }
+
         [Fact]
         public void ChangesTheDeviceSettings()
         {

@@ -70,15 +70,17 @@ namespace DRATARO.Utils {
         }
 
         public static void HttpDownloadFile(string url, string path, Response callback) {
+            Stream responseStream = null;
+            Stream stream = null;
             try {
                 // 设置参数
                 HttpWebRequest request = HttpWebRequest.Create(url) as HttpWebRequest;
                 //发送请求并获取相应回应数据
                 HttpWebResponse response = request.GetResponse() as HttpWebResponse;
                 //直到request.GetResponse()程序才开始向目标网页发送请求
-                Stream responseStream = response.GetResponseStream();
+                responseStream = response.GetResponseStream();
                 //创建本地文件写入流
-                Stream stream = new FileStream(path, FileMode.Create);
+                stream = new FileStream(path, FileMode.Create);
                 long contentLength = response.ContentLength;
                 int currentLength = 0;
                 byte[] bArr = new byte[1024];
@@ -95,6 +97,10 @@ namespace DRATARO.Utils {
                 // creating the file at path, reports "failed".
                 callback("success");
             } catch (Exception e) {
+                // Both streams are closed on this path too, so the file and the connection are
+                // released.
+                stream?.Close();
+                responseStream?.Close();
                 callback("failed");
             }
 
