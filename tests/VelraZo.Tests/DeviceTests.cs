@@ -105,30 +105,97 @@ namespace VelraZo.Tests
         }
 
         /// <summary>
-        /// A device that ends the command connection is seen as gone at once. The connection
-        /// runs through a relay on loopback that the test can close.
+        /// A relay on loopback between a TcpServer of the test's own and the phone-held Fan-C, so
+        /// that a test can count the transfer requests the app sends, silence the device's
+        /// replies, or end the connection as the device would.
+        /// </summary>
+        private sealed class Relay : IDisposable
+        {
+            private readonly System.Net.Sockets.TcpListener commands = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 50110);
+            private readonly System.Net.Sockets.TcpListener data = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 50115);
+            private readonly System.Net.Sockets.TcpClient app, fan;
+            public readonly TcpServer Server = new TcpServer();
+            public int FileRequests;
+            public volatile bool Silent;
+
+            public Relay()
+            {
+                commands.Start();
+                data.Start();
+                var accepted = commands.AcceptTcpClientAsync();
+                int result = 0;
+                var connecting = new Thread(() => result = Server.Connect(2, "127.0.0.1", "127.0.0.1", "A1-B2-C3-D4-E5-F3"));
+                connecting.Start();
+                app = accepted.Result;
+                fan = new System.Net.Sockets.TcpClient("10.77.1.4", 50110);
+                Pump(app.GetStream(), fan.GetStream(), true);
+                Pump(fan.GetStream(), app.GetStream(), false);
+                connecting.Join();
+                Assert.Equal(1, result);
+            }
+
+            private void Pump(Stream from, Stream to, bool fromApp)
+            {
+                new Thread(() =>
+                {
+                    var buffer = new byte[65536];
+                    int read;
+                    try
+                    {
+                        while ((read = from.Read(buffer, 0, buffer.Length)) > 0)
+                        {
+                            if (fromApp && read > 1 && buffer[1] == Protocol.FileSend) Interlocked.Increment(ref FileRequests);
+                            if (fromApp || !Silent) to.Write(buffer, 0, read);
+                        }
+                    }
+                    catch (IOException) { }
+                    catch (ObjectDisposedException) { }
+                }) { IsBackground = true }.Start();
+            }
+
+            public void Dispose()
+            {
+                app.Close();
+                fan.Close();
+                commands.Stop();
+                data.Stop();
+            }
+        }
+
+        /// <summary>
+        /// A device that ends the command connection is seen as gone at once.
         /// </summary>
         [Fact]
         public void NoticesADeviceThatClosesTheConnection()
         {
-            var relay = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 50110);
-            relay.Start();
-            var accepted = relay.AcceptTcpClientAsync();
-            var tcp = new TcpServer();
-            int result = 0;
-            var connecting = new Thread(() => result = tcp.Connect(2, "127.0.0.1", "127.0.0.1", DeviceFixture.FanA));
-            connecting.Start();
-            using (var app = accepted.Result)
-            using (var fan = new System.Net.Sockets.TcpClient("10.77.1.2", 50110))
+            TcpServer tcp;
+            using (var relay = new Relay())
             {
-                app.GetStream().CopyToAsync(fan.GetStream());
-                fan.GetStream().CopyToAsync(app.GetStream());
-                connecting.Join();
-                Assert.Equal(1, result);
-                Assert.Equal("Fan-A", tcp.Info.device_name);
+                tcp = relay.Server;
+                Assert.Equal("Fan-C", tcp.Info.device_name);
             }
-            relay.Stop();
             Assert.True(DeviceFixture.Until(() => !tcp.IsConnect, 3));
+        }
+
+        /// <summary>
+        /// A transfer that the device leaves unanswered is requested once a second until the user
+        /// cancels it.
+        /// </summary>
+        [Fact]
+        public void StopsRequestingATransferOnceCancelled()
+        {
+            using (var relay = new Relay())
+            {
+                relay.Silent = true;
+                relay.Server.SendFile("quiet.jpg", 1000, 1, (string)Call("Times", "GetHexId"), 0, "");
+                Assert.True(DeviceFixture.Until(() => relay.FileRequests >= 2, 5));
+                relay.Server.SendCancel();
+                Thread.Sleep(1500);
+                int requests = relay.FileRequests;
+                Thread.Sleep(2500);
+                Assert.Equal(requests, relay.FileRequests);
+                relay.Server.Close();
+            }
         }
 
         [Fact]
