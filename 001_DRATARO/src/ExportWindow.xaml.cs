@@ -435,8 +435,9 @@ namespace DRATARO
             // stays beneath the circles.
             Grid_Draw.Children.Clear();
             devices.Clear();
-            int row = int.Parse(Plan_Row.Text);
-            int column = int.Parse(Plan_Column.Text);
+            // An empty box, which TextBox_Changed allows while retyping, counts as 0.
+            int.TryParse(Plan_Row.Text, out int row);
+            int.TryParse(Plan_Column.Text, out int column);
             if (CheckBox_Single.IsChecked.Value)
             {
                 row = column = 1;
@@ -538,8 +539,9 @@ namespace DRATARO
             Grid_Draw.Children.Clear();
             devices.Clear();
             Grid_Draw.Children.Add(Image_Draw);
-            int row = int.Parse(Plan_Row.Text);
-            int column = int.Parse(Plan_Column.Text);
+            // An empty box, which TextBox_Changed allows while retyping, counts as 0.
+            int.TryParse(Plan_Row.Text, out int row);
+            int.TryParse(Plan_Column.Text, out int column);
             InitIntelligent(row, column);
             GenerateIntelligent();
             foreach (Device device in devices)
@@ -1093,8 +1095,9 @@ namespace DRATARO
                 Grid_Draw.Children.Clear();
                 devices.Clear();
                 Grid_Draw.Children.Add(Image_Draw);
-                int row = int.Parse(Plan_Row.Text);
-                int column = int.Parse(Plan_Column.Text);
+                // An empty box, which TextBox_Changed allows while retyping, counts as 0.
+                int.TryParse(Plan_Row.Text, out int row);
+                int.TryParse(Plan_Column.Text, out int column);
                 InitIntelligent(row, column);
                 GenerateIntelligent();
             }
@@ -1131,8 +1134,9 @@ namespace DRATARO
                 Grid_Draw.Children.Clear();
                 devices.Clear();
                 Grid_Draw.Children.Add(Image_Draw);
-                int row = int.Parse(Plan_Row.Text);
-                int column = int.Parse(Plan_Column.Text);
+                // An empty box, which TextBox_Changed allows while retyping, counts as 0.
+                int.TryParse(Plan_Row.Text, out int row);
+                int.TryParse(Plan_Column.Text, out int column);
                 InitIntelligent(row, column);
                 GenerateIntelligent();
             }

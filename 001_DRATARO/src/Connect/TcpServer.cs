@@ -1257,6 +1257,7 @@ namespace DRATARO.Connect
                     {
                         Bitmap imgBitmap = new Bitmap(path);
                         byte[] data = binTool.toBin(imgBitmap);
+                        imgBitmap.Dispose();
 
                         int len = Data_Send(data);
                         if (len > 0)
@@ -1360,6 +1361,7 @@ namespace DRATARO.Connect
                     {
                         Bitmap imgBitmap = new Bitmap(path);
                         byte[] data = jpgBinTool.toBin(imgBitmap);
+                        imgBitmap.Dispose();
 
                         int len = Data_Send(data);
                         if (len > 0)
@@ -1474,6 +1476,7 @@ namespace DRATARO.Connect
             Bitmap map1 = new Bitmap(new MemoryStream(idata));
             int dper_width = map1.Width;
             int dper_height = map1.Height;
+            map1.Dispose();
             BinTool binTool = new BinTool();
             binTool.setConfigure(binConfigure);
             binTool.takeMold(dper_width, dper_height);
@@ -1508,6 +1511,7 @@ namespace DRATARO.Connect
                         Bitmap imgBitmap = new Bitmap(new MemoryStream(idata));
 
                         byte[] data = binTool.toBin(imgBitmap);
+                        imgBitmap.Dispose();
                         int len = Data_Send(data);
                         if (len > 0)
                         {
@@ -1549,10 +1553,10 @@ namespace DRATARO.Connect
                 {
                     if (audio_len > 0)
                     {
-                        // The audio size uses whole seconds, because frameCount / sendFileFps is
-                        // integer division: 260 frames at 25 fps give 10 × 44100 = 441000 bytes.
-                        // The read also stops at audio_len.
-                        int afFrameLen = 44100 * (frameCount / sendFileFps);
+                        // The audio size uses whole seconds of the frames sent at the device's rate,
+                        // because vframerate2 / sendFileFps is integer division: 260 frames at 25
+                        // fps give 10 × 44100 = 441000 bytes. The read also stops at audio_len.
+                        int afFrameLen = 44100 * (vframerate2 / sendFileFps);
                         byte[] afByte = new byte[afFrameLen];
                         fileStream.Seek(idxItems[idxItems.Length - 1].offset, SeekOrigin.Begin);
                         fileStream.Read(afByte, 0, Math.Min(audio_len, afFrameLen));
@@ -1616,6 +1620,7 @@ namespace DRATARO.Connect
             fileStream.Seek(idxItems[0].offset, SeekOrigin.Begin);
             fileStream.Read(idata, 0, idata.Length);
             Bitmap map1 = new Bitmap(new MemoryStream(idata));
+            map1.Dispose();
             JpgBinTool jpgBinTool = new JpgBinTool(deviceType, transcoding.ledNum, transcoding.rows, transcoding.direction, binConfigure.color,
                     transcoding.adjustData, transcoding.ratioData,
                     transcoding.deliveryTimes, transcoding.lightBarNum, transcoding.quality);
@@ -1644,6 +1649,7 @@ namespace DRATARO.Connect
                         Bitmap imgBitmap = new Bitmap(new MemoryStream(idata));
 
                         byte[] data = jpgBinTool.toBin(imgBitmap);
+                        imgBitmap.Dispose();
                         int len = Data_Send(data);
                         if (len > 0)
                         {
@@ -1684,7 +1690,7 @@ namespace DRATARO.Connect
                 {
                     if (audio_len > 0)
                     {
-                        int afFrameLen = 44100 * (frameCount / sendFileFps);
+                        int afFrameLen = 44100 * (vframerate2 / sendFileFps);
                         byte[] afByte = new byte[afFrameLen];
                         fileStream.Seek(idxItems[idxItems.Length - 1].offset, SeekOrigin.Begin);
                         fileStream.Read(afByte, 0, Math.Min(audio_len, afFrameLen));

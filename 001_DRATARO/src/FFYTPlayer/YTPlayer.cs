@@ -317,6 +317,7 @@ namespace DRATARO.FFYTPlayer
                         try
                         {
                             ret = VSD.TryDecodeNextFrame(out AVFrame frame);
+                            if (!ret) break;
                             AVFrame convert = converter.Convert(frame);
                             var bitmap = new Bitmap(convert.width, convert.height, convert.linesize[0], System.Drawing.Imaging.PixelFormat.Format24bppRgb, (IntPtr)convert.data[0]);
 
@@ -326,10 +327,11 @@ namespace DRATARO.FFYTPlayer
                             // blackBmp keeps the latest image, which the padding after the loop
                             // reuses.
                             blackBmp = BitmapToBitmapImage(bitmap);
+                            bitmap.Dispose();
                             _af.image = blackBmp;
 
 
-                            playFrames.Enqueue(_af);
+                            lock (playFrames) playFrames.Enqueue(_af);
                             pPts++;
                         }
                         catch (Exception) { }
@@ -357,7 +359,7 @@ namespace DRATARO.FFYTPlayer
                         avFrame _af = new avFrame();
                         _af.pts = pPts;
                         _af.image = blackBmp;
-                        playFrames.Enqueue(_af);
+                        lock (playFrames) playFrames.Enqueue(_af);
                         pPts++;
                     }
                 }
@@ -370,6 +372,8 @@ namespace DRATARO.FFYTPlayer
                     Thread.Sleep(playFrames.Count * Fps.den *1000/ Fps.num);
                     MediaEnd(isStop ? 1 : 0, "");
                 }
+                // Lets the draw thread end once the queue drains, also at the video's end.
+                isStop = true;
             }
             catch (Exception ex)
             {
@@ -379,11 +383,11 @@ namespace DRATARO.FFYTPlayer
 
         private void DrawBitmap()
         {
-            if (Fps.den == 0) throw new InvalidOperationException("fps is null");
-            // Frame delay in milliseconds, less 2: 25/1 fps gives 38 ms.
-            int fr = Fps.den * 1000 / Fps.num-2;
             try
             {
+                if (Fps.den == 0) throw new InvalidOperationException("fps is null");
+                // Frame delay in milliseconds, less 2: 25/1 fps gives 38 ms.
+                int fr = Fps.den * 1000 / Fps.num-2;
                 while (isPlay)
                 {
                     if (playFrames.Count > 0)
@@ -392,7 +396,7 @@ namespace DRATARO.FFYTPlayer
                         // run between this test and the callback.
                         if (isClose)
                         {
-                            playFrames.Clear();
+                            lock (playFrames) playFrames.Clear();
                             break;
                         }
                         else
@@ -401,11 +405,12 @@ namespace DRATARO.FFYTPlayer
                             {
                                 if (isClose)
                                 {
-                                    playFrames.Clear();
+                                    lock (playFrames) playFrames.Clear();
                                 }
                                 else
                                 {
-                                    avFrame _af = playFrames.Dequeue();
+                                    avFrame _af;
+                                    lock (playFrames) _af = playFrames.Dequeue();
                                     currentPts = _af.pts;
                                     DrawView.Source = _af.image;
                                     

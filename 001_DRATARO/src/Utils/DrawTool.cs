@@ -359,9 +359,8 @@ namespace DRATARO.Utils
             /// <summary>
             /// Overload that overlays whole-picture masks instead of per-device templates. It
             /// returns false without any message when either tmp/temp1.png or tmp/temp2.png is
-            /// missing under the startup folder, then reads those files through relative paths,
-            /// which resolve against the current directory. Two composites of the source are built,
-            /// one with each mask on top, and every device picks one by tier.
+            /// missing under the startup folder, then reads those same files. Two composites of the
+            /// source are built, one with each mask on top, and every device picks one by tier.
             /// </summary>
             public static bool ImageTemplateClip(List<DeviceCircle> dcList, string filepath, string filename, int fileWidth, int fileHeight)
         {
@@ -381,7 +380,7 @@ namespace DRATARO.Utils
                 Graphics GraphicsSource = Graphics.FromImage(zoomImage);
 
 
-                Bitmap ins1 = new Bitmap("tmp/temp1.png");
+                Bitmap ins1 = new Bitmap(Application.StartupPath + "/tmp/temp1.png");
 
                 GraphicsSource.SmoothingMode = SmoothingMode.AntiAlias;
 
@@ -399,7 +398,7 @@ namespace DRATARO.Utils
 
                 Graphics GraphicsSource1 = Graphics.FromImage(zoomImage1);
 
-                Bitmap ins = new Bitmap("tmp/temp2.png");
+                Bitmap ins = new Bitmap(Application.StartupPath + "/tmp/temp2.png");
 
                 GraphicsSource1.SmoothingMode = SmoothingMode.AntiAlias;
                 GraphicsSource1.DrawImage(image1, 0, 0, fileWidth, fileHeight);
