@@ -141,7 +141,8 @@ namespace DRATARO
                                                 );
                                         });
                                         threadDown.Start();
-                                        // The devices are updated only once every newer package is saved and recorded.
+                                        // The devices are updated only once every newer
+                                        // package is saved and recorded.
                                         threadDown.Join();
                                     }
                                     if (dealCount == packCount)

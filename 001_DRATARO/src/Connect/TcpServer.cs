@@ -1131,8 +1131,8 @@ namespace DRATARO.Connect
 
             byte[] sendFileData = Send.FileSending(filename, 1, fileid, type, 512);
             // Repeats the request every second, after a 200 ms head start, until any non-6
-            // FileSend reply sets isDataConnected, the connection drops, or the transfer is cancelled or
-            // times out.
+            // FileSend reply sets isDataConnected, the connection drops, or the transfer is
+            // cancelled or times out.
             new Thread(() =>
             {
                 Thread.Sleep(200);

@@ -60,8 +60,7 @@ namespace DRATARO.Utils
         [DllImport("gdi32.dll")]
         public static extern IntPtr SelectObject(IntPtr hDC, IntPtr hObject);//选择物件到设备场景中
         /// <summary>
-        /// Frees the HBITMAPs that BitmapToBitmapSource, GenerateTemplate and ImageMerging get from
-        /// GetHbitmap.
+        /// Frees the HBITMAPs that BitmapToBitmapSource and ImageMerging get from GetHbitmap.
         /// </summary>
         [DllImport("gdi32.dll")]
         private static extern int DeleteObject(IntPtr o);
@@ -854,42 +853,15 @@ namespace DRATARO.Utils
                 }
             }
 
-            // The PictureBox graphics only provide a display-compatible device context for the
-            // memory DC that will hold the second canvas.
-            PictureBox pictureBox = new PictureBox();
-            Graphics g1 = pictureBox.CreateGraphics();
-            //获取指向绘图表面的句柄
-            IntPtr destinationDc = CreateCompatibleDC(g1.GetHdc());
-
-            // GetHbitmap creates a GDI bitmap from the second canvas after all discs are drawn,
-            // and that bitmap becomes the TransparentBlt source.
-            IntPtr hBitmap = blackImage2.GetHbitmap();
-            SelectObject(destinationDc, hBitmap);
-            Graphics graphics2 = Graphics.FromHdc(destinationDc);
-
-            Graphics graphics1 = Graphics.FromImage(blackImage);
-            //获取图形表面句柄
-            IntPtr ptrDc2 = graphics2.GetHdc();
-            // Both contexts are released before MakeTransparent works on blackImage.
-            IntPtr ptrDc1 = graphics1.GetHdc();
-            //源（图形表面）传输到目的（指向绘图表面的句柄）
-            TransparentBlt(ptrDc1, 0, 0, width, height, ptrDc2, 0, 0, width, height, ParseRGB(System.Drawing.Color.White));
-
-            graphics2.ReleaseHdc(ptrDc2);
-            graphics1.ReleaseHdc(ptrDc1);
+            // ImageMerging copies the second canvas onto the first, skipping its white pixels, and
+            // releases its GDI objects before MakeTransparent works on blackImage.
+            ImageMerging(blackImage, blackImage2);
 
             // Pure white pixels become fully transparent; black stays opaque.
             blackImage.MakeTransparent(Color.White);
 
             blackGraphics.Dispose();
             blackGraphics2.Dispose();
-            graphics2.Dispose();
-            graphics1.Dispose();
-            ScreenUtil.DeleteDC(destinationDc);
-            DeleteObject(hBitmap);
-            g1.ReleaseHdc();
-            g1.Dispose();
-            pictureBox.Dispose();
             blackImage2.Dispose();
 
             return blackImage;
@@ -1778,9 +1750,8 @@ namespace DRATARO.Utils
         /// <summary>
         /// Subtracts brightness from the blue, green and red bytes 0 to 2 of every 4-byte pixel,
         /// clamping at 0, and leaves the alpha byte 3 unchanged; the pixel format is printed to the
-        /// console first. Example: brightness
-        /// 30 turns 100 into 70 and 20 into 0. It edits and returns the same bitmap under the same
-        /// 4-bytes-per-pixel assumption.
+        /// console first. Example: brightness 30 turns 100 into 70 and 20 into 0. It edits and
+        /// returns the same bitmap under the same 4-bytes-per-pixel assumption.
         /// </summary>
         public static unsafe Bitmap setBrightness(Bitmap bitMap, int brightness)
         {
