@@ -552,8 +552,7 @@ public static class Theme {
         Type serverType=window.GetType().Assembly.GetType("DRATARO.Connect.UdpServer");
         FieldInfo serverField=serverType==null ? null : serverType.GetField(
             "TcpHashMap",BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static);
-        foreach(SpaceAction knownAction in specs) {
-            SpaceAction spec=knownAction;
+        foreach(SpaceAction spec in specs) {
             bool emphasized=spec.Name=="ITB_Play";
             spec.Button=MakeButton("",
                 emphasized?Navy:Ink,
@@ -574,7 +573,7 @@ public static class Theme {
                 // left-button event. Each handler must therefore take an object and a
                 // MouseButtonEventArgs.
                 spec.Method.Invoke(window,new object[]{spec.Legacy,
-                new System.Windows.Input.MouseButtonEventArgs(
+                new MouseButtonEventArgs(
                         Mouse.PrimaryDevice,Environment.TickCount,MouseButton.Left)});
             };
             layout.Children.Add(spec.Button);
@@ -596,8 +595,8 @@ public static class Theme {
             normalTree.Background=Brushes.Transparent;
             normalTree.Resources[SystemColors.HighlightBrushKey]=Paint("#1D3950");
         }
-        TextBlock workspace=SectionLabel(LocalText(window,"播放列表","Playlist"),Muted,12);
-        layout.Children.Add(workspace);
+        TextBlock playlist=SectionLabel(LocalText(window,"播放列表","Playlist"),Muted,12);
+        layout.Children.Add(playlist);
 
         // LayoutUpdated fires after every layout pass. SetLocation and SetSize assign only changed
         // values, so repeated calls settle instead of causing layout after layout.
@@ -635,7 +634,7 @@ public static class Theme {
                 SetSize(specs[i].Button,actionWidth,28);
                 SetLocation(specs[i].Button,x+(i-2)*(actionWidth+6),y+height+7);
             }
-            SetLocation(workspace,x+3,point.Y-21);
+            SetLocation(playlist,x+3,point.Y-21);
         };
         window.LayoutUpdated+=delegate { arrange(); };
         Action refresh=delegate {
