@@ -321,7 +321,6 @@ internal sealed class Setup : Form {
             Environment.SpecialFolder.LocalApplicationData), "VelraZoInstaller", PackageVersion);
         Directory.CreateDirectory(packageDirectory);
         string msi = Path.Combine(packageDirectory, "VelraZo.msi");
-        string log = InstallationLog;
         // A unique temporary name means a crashed or concurrent extraction cannot leave a partial
         // file at the MSI path itself.
         string temporaryMsi = Path.Combine(packageDirectory, Guid.NewGuid().ToString("N") + ".tmp");
@@ -342,7 +341,7 @@ internal sealed class Setup : Form {
                 "/i \"" + msi + "\" INSTALLDIR=\"" + target + "\" DESKTOPSHORTCUT=" +
                     (addDesktop ? "1" : "0") + (reinstall
                         ? " REINSTALL=ALL REINSTALLMODE=vamus" : " REINSTALLMODE=amus")
-                    + " /qn /norestart /l*v \"" + log + "\"") { UseShellExecute = false });
+                    + " /qn /norestart /l*v \"" + InstallationLog + "\"") { UseShellExecute = false });
             // The finally block below removes the temporary file whenever extraction or the move
             // did not consume it.
             using (process) { process.WaitForExit(); return process.ExitCode; }
