@@ -29,7 +29,6 @@ namespace DRATARO
             this.InitializeComponent();
 
             string id = SharedPreferences.getInstance().get("deviceid");
-            string code = SharedPreferences.getInstance().get("devicecode");
 
             // Fills the ID box from the saved value unless it is the literal string "null"; the
             // code box always starts empty.

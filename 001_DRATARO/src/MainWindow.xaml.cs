@@ -1747,7 +1747,7 @@ namespace DRATARO
                         fs.Close();
 
                         String head = Encoding.UTF8.GetString(_dataInput.Skip(0).Take(3).ToArray()).Trim('\0');
-                        if (!"VALSARIX".Equals(head))
+                        if (!"FTL".Equals(head))
                         {
                             this.AlterToast(String.Format("{0} {1}", fileName, Application.Current.FindResource("file_error")));
                             return;
@@ -3636,7 +3636,7 @@ namespace DRATARO
                         fs.Close();
 
                         String head = Encoding.UTF8.GetString(_dataInput.Skip(0).Take(3).ToArray()).Trim('\0');
-                        if (!"VALSARIX".Equals(head))
+                        if (!"FTL".Equals(head))
                         {
                             this.AlterToast(String.Format("{0}", Application.Current.FindResource("file_error")));
                             return;

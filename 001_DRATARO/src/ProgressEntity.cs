@@ -28,7 +28,6 @@ namespace DRATARO
         {
             this.IsShow = Visibility.Hidden;
             this.isError = false;
-            BrushConverter bc = new BrushConverter();
             ProgressColor = "#09BB07";
         }
 

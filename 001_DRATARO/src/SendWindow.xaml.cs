@@ -1603,7 +1603,6 @@ namespace DRATARO
             {
                 return;
             }
-            System.Windows.Point centerPoint = e.GetPosition(Shade_Draw);
             // One wheel notch of 120 gives a factor of 1 + 120/6000 = 1.02, and a notch the other
             // way gives 0.98.
             double multi = 1.0 * e.Delta / 6000;

@@ -279,7 +279,7 @@ namespace DRATARO
             Label_Version.Content = $"{server.Version.firmware / 100}.{server.Version.firmware % 100 / 10}.{server.Version.firmware % 10}";
             // Shows the share of free space with one decimal, e.g. 8 available of 32 total gives
             // 25%; a total of 0 shows "0" and so avoids dividing by zero.
-            Label_Space.Content = server.Info.sd_capacity_total == 0 ? "0" : $"{Math.Round(((double)server.Info.sd_capacity_availabel / (double)server.Info.sd_capacity_total) * 100, 1)}%({Application.Current.FindResource("Setting_Label_Usable")})";
+            Label_Space.Content = server.Info.sd_capacity_total == 0 ? "0" : $"{Math.Round(((double)server.Info.sd_capacity_availabel / server.Info.sd_capacity_total) * 100, 1)}%({Application.Current.FindResource("Setting_Label_Usable")})";
             // Hyphens are removed from the serial number before display.
             Label_Mac.Content = server.Info.sn.Replace("-", ""); ;
             TextBox_Name.Text = server.Info.device_name;
@@ -635,7 +635,6 @@ namespace DRATARO
 
         private void CheckBox_Syn_Click(object sender, RoutedEventArgs e)
         {
-            bool sync = (bool)(sender as CheckBox).IsChecked;
         }
 
         /// <summary>

@@ -208,8 +208,8 @@ namespace DRATARO.Connect
                 index += 1;
                 info.gesture_control = data[index];
                 index += 1;
-                info.ble_switch = (int)data[index] >> 7;
-                info.volume = (int)data[index] & 0x01f;
+                info.ble_switch = data[index] >> 7;
+                info.volume = data[index] & 0x01f;
                 index += 1;
                 index += 15;
                 info.angle = BitConverter.ToInt16(data, index);

@@ -261,7 +261,7 @@ namespace DRATARO.FFYTPlayer
         /// </summary>
         public double r2d(AVRational r)
         {
-            return r.num == 0 || r.den == 0 ? 0.0 : (double)r.num / (double)r.den;
+            return r.num == 0 || r.den == 0 ? 0.0 : (double)r.num / r.den;
         }
     }
 }

@@ -138,11 +138,11 @@ namespace DRATARO.FFYTPlayer
             VSD.Seek(startTime);
             int index = 1;
             // Source frames per output frame: a 30/1 source sampled at fps 10 gives 3.
-            double div = ((double)Fps.num / (double)Fps.den) / fps;
+            double div = ((double)Fps.num / Fps.den) / fps;
             try
             {
-                AVPixelFormat ffmpeg_src = (AVPixelFormat)VSD.PixelFormat;
-                AVPixelFormat ffmpeg_dst = (AVPixelFormat)AVPixelFormat.AV_PIX_FMT_BGR24;
+                AVPixelFormat ffmpeg_src = VSD.PixelFormat;
+                AVPixelFormat ffmpeg_dst = AVPixelFormat.AV_PIX_FMT_BGR24;
 
                 VideoFrameConverter converter = new VideoFrameConverter(videoSize, ffmpeg_src, videoSize, ffmpeg_dst);
                 while (true)

@@ -205,7 +205,7 @@ namespace DRATARO.FFYTPlayer
             int index = 1;
             // Source frames per output frame: a 30/1 source at fps 10 gives 3, a 25/1 source at
             // fps 50 gives 0.5.
-            double div = ((double)Fps.num / (double)Fps.den) / fps;
+            double div = ((double)Fps.num / Fps.den) / fps;
 
             try
             {

@@ -192,7 +192,7 @@ namespace DRATARO.Utils
                 GraphicsPath gp = new GraphicsPath();
 
                 // 缩放系数
-                double scale = (double)imageWidth / dcList[0].RelativePosition.dia;
+                double scale = imageWidth / dcList[0].RelativePosition.dia;
 
 
 
@@ -284,7 +284,7 @@ namespace DRATARO.Utils
                 GraphicsPath gp = new GraphicsPath();
 
                 // 缩放系数
-                double scale = (double)imageWidth / dcList[0].RelativePosition.dia;
+                double scale = imageWidth / dcList[0].RelativePosition.dia;
 
 
 
@@ -416,7 +416,7 @@ namespace DRATARO.Utils
                     // Unlike the other paths, the scale is taken from each device's own diameter,
                     // and the ellipse margin is 2 pixels rather than 9; noClipping is not
                     // consulted here.
-                    double scale = (double)imageWidth / dc.RelativePosition.dia;
+                    double scale = imageWidth / dc.RelativePosition.dia;
 
                     // 椭圆绘制
                     gp.AddEllipse(-2, -2, imageWidth + 4, imageWidth + 4);
@@ -491,7 +491,7 @@ namespace DRATARO.Utils
 
                 // Example: imageWidth 672 and diameter 224 give scale 3, so a device at x 10, y 20
                 // draws the redrawn source at (-30, -60) at three times its size.
-                double scale = (double)imageWidth / dc.RelativePosition.dia;
+                double scale = imageWidth / dc.RelativePosition.dia;
 
                 GraphicsPath gp = new GraphicsPath();
 
@@ -611,7 +611,7 @@ namespace DRATARO.Utils
             // 672.
             double width = maxX - minX, height = maxY - minY;
 
-            double scale = (double)imageWidth / cp.dia;
+            double scale = imageWidth / cp.dia;
 
 
             List<DeviceCircle> newDevices = new List<DeviceCircle>();
@@ -1275,7 +1275,7 @@ namespace DRATARO.Utils
                 if (i % 4 == 3)
                 {
                     if (scan0[i] == 255)
-                        scan0[i] = (byte)0;
+                        scan0[i] = 0;
                 }
             }
 
@@ -1393,7 +1393,6 @@ namespace DRATARO.Utils
            
             g.SmoothingMode = SmoothingMode.AntiAlias;//设置平滑模式
             Brush p = new SolidBrush(Color.FromArgb(213, 128, 37));
-            Brush None = new SolidBrush(Color.FromArgb(240, 240, 240));
             for (int i = 1; i <= width / interval; i++)
             {
                 for(int j = 1; j<=width/interval; j++)
@@ -1739,7 +1738,7 @@ namespace DRATARO.Utils
             {
                 if (i % 4 != 3)
                 {
-                    scan0[i] = (byte)0;
+                    scan0[i] = 0;
 
                 }
             }

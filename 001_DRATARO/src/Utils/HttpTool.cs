@@ -84,11 +84,11 @@ namespace DRATARO.Utils {
                 long contentLength = response.ContentLength;
                 int currentLength = 0;
                 byte[] bArr = new byte[1024];
-                int size = responseStream.Read(bArr, 0, (int)bArr.Length);
+                int size = responseStream.Read(bArr, 0, bArr.Length);
                 // Copies in 1 KB chunks until Read returns 0 at the end of the stream.
                 while (size > 0) {
                     stream.Write(bArr, 0, size);
-                    size = responseStream.Read(bArr, 0, (int)bArr.Length);
+                    size = responseStream.Read(bArr, 0, bArr.Length);
                     currentLength += size;
                 }
                 stream.Close();
