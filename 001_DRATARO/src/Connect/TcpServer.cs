@@ -56,12 +56,12 @@ namespace DRATARO.Connect
         /// Command socket, created once per Connect and shared by every command send and by both
         /// the synchronous and asynchronous receive paths.
         /// </summary>
-        private Socket _tcpClient_1;
+        private Socket _commandClient;
         /// <summary>
         /// Data socket, replaced at the start of each transfer, projection or upgrade, and set to
         /// null whenever a transfer ends or fails.
         /// </summary>
-        private Socket _tcpClient_2;
+        private Socket _dataClient;
 
         public event TcpReceive TcpDelegate;
         public string Mac { get; set; }
@@ -74,8 +74,8 @@ namespace DRATARO.Connect
 
         public DeviceVersion Version { get; set; }
         public int PlayControl { get; set; }
-        private int _port_1 = 50110;
-        private int _port_2 = 50115;
+        private int _commandPort = 50110;
+        private int _dataPort = 50115;
         /// <summary>
         /// Liveness flag. It is set to true whenever any bytes arrive on the command socket or a
         /// transfer ends, and sendHeart clears it every tenth beat; if it is still false at the
@@ -243,13 +243,13 @@ namespace DRATARO.Connect
             Mac = mac;
             try
             {
-                _tcpClient_1 = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                _commandClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 // Small send buffer with a 10-second send timeout, so a stalled device makes
                 // Command_Send throw and trigger Close instead of blocking indefinitely.
-                _tcpClient_1.SendBufferSize = 1024;
-                _tcpClient_1.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, 10000);
-                _tcpClient_1.Bind(new IPEndPoint(this.netcard, 0));
-                _tcpClient_1.Connect(new IPEndPoint(IpAddress, _port_1));
+                _commandClient.SendBufferSize = 1024;
+                _commandClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, 10000);
+                _commandClient.Bind(new IPEndPoint(this.netcard, 0));
+                _commandClient.Connect(new IPEndPoint(IpAddress, _commandPort));
                 pingStatus = false;
                 // Handshake: this thread resends the Connect command every 200 ms while the loop
                 // below waits for the reply. The device may need several attempts before it
@@ -260,7 +260,7 @@ namespace DRATARO.Connect
                     {
                         while (!pingStatus)
                         {
-                            _tcpClient_1.Send(Send.CommandConnect());
+                            _commandClient.Send(Send.CommandConnect());
                             Thread.Sleep(200);
                         }
                     }
@@ -274,12 +274,12 @@ namespace DRATARO.Connect
                 {
                     if (isConnectErr)
                     {
-                        sockeSafeClose(_tcpClient_1);
+                        sockeSafeClose(_commandClient);
                         return -1;
                     }
                     // Each read overwrites _buffer and is checked only at byte 1, so any other
                     // reply that arrives during the handshake is discarded.
-                    _tcpClient_1.Receive(_buffer, _buffer.Length, SocketFlags.None);
+                    _commandClient.Receive(_buffer, _buffer.Length, SocketFlags.None);
                     if (_buffer[1] == Protocol.Connect)
                     {
                         pingStatus = true;
@@ -291,7 +291,7 @@ namespace DRATARO.Connect
                 // armed, so their replies are read here and not consumed by ReceiveMessage.
                 QueryVersion();
                 QueryInfo();
-                _tcpClient_1.BeginReceive(_buffer, 0, _buffer.Length, SocketFlags.None, new AsyncCallback(ReceiveMessage), _tcpClient_1);
+                _commandClient.BeginReceive(_buffer, 0, _buffer.Length, SocketFlags.None, new AsyncCallback(ReceiveMessage), _commandClient);
                 Command_Send(Send.QueryFileList());
                 // Created but not started; Command_Heart decides when to start a heartbeat thread.
                 sendHeartThread = new Thread(() =>
@@ -323,7 +323,7 @@ namespace DRATARO.Connect
             {
                 ErrorLog.log("connect", e);
                 _isConnect = false;
-                sockeSafeClose(_tcpClient_1);
+                sockeSafeClose(_commandClient);
             }
             return -1;
         }
@@ -335,7 +335,7 @@ namespace DRATARO.Connect
         private void QueryInfo()
         {
             Command_Send(Send.QueryParameter());
-            int len = _tcpClient_1.Receive(_buffer, _buffer.Length, SocketFlags.None);
+            int len = _commandClient.Receive(_buffer, _buffer.Length, SocketFlags.None);
             if (_buffer[1] == Protocol.QueryParameter)
             {
                 byte[] data = new byte[len];
@@ -354,7 +354,7 @@ namespace DRATARO.Connect
         private void QueryVersion()
         {
             Command_Send(Send.QueryVersion());
-            int len = _tcpClient_1.Receive(_buffer, _buffer.Length, SocketFlags.None);
+            int len = _commandClient.Receive(_buffer, _buffer.Length, SocketFlags.None);
             if (_buffer[1] == Protocol.QueryVersion)
             {
                 byte[] data = new byte[len];
@@ -408,7 +408,7 @@ namespace DRATARO.Connect
                 Thread.Sleep(2);
                 if (IsConnect)
                 {
-                    _tcpClient_1.BeginReceive(_buffer, 0, _buffer.Length, SocketFlags.None, new AsyncCallback(ReceiveMessage), _tcpClient_1);
+                    _commandClient.BeginReceive(_buffer, 0, _buffer.Length, SocketFlags.None, new AsyncCallback(ReceiveMessage), _commandClient);
                 }
             }
             catch (Exception e)
@@ -537,11 +537,11 @@ namespace DRATARO.Connect
                                 }
                                 _heart = true;
                                 _isFileSend = false;
-                                if (_tcpClient_2 != null)
+                                if (_dataClient != null)
                                 {
-                                    sockeSafeClose(_tcpClient_2);
+                                    sockeSafeClose(_dataClient);
                                 }
-                                _tcpClient_2 = null;
+                                _dataClient = null;
                             }
                         }
                     }
@@ -600,11 +600,11 @@ namespace DRATARO.Connect
                                 }
                                 _heart = true;
                                 _isFileSend = false;
-                                if (_tcpClient_2 != null)
+                                if (_dataClient != null)
                                 {
-                                    sockeSafeClose(_tcpClient_2);
+                                    sockeSafeClose(_dataClient);
                                 }
-                                _tcpClient_2 = null;
+                                _dataClient = null;
                             }
                         }
                     }
@@ -910,7 +910,7 @@ namespace DRATARO.Connect
         {
             try
             {
-                _tcpClient_1.BeginSend(data, 0, data.Length, SocketFlags.None, null, null);
+                _commandClient.BeginSend(data, 0, data.Length, SocketFlags.None, null, null);
             }
             catch (Exception e)
             {
@@ -928,7 +928,7 @@ namespace DRATARO.Connect
             int result = 0;
             try
             {
-                result = _tcpClient_1.Send(data);
+                result = _commandClient.Send(data);
                 return result;
             }
             catch (Exception e)
@@ -940,7 +940,7 @@ namespace DRATARO.Connect
         }
         /// <summary>
         /// Same contract as Command_Send but on the data socket. A failure closes the whole device
-        /// connection, not only the data channel, and a null _tcpClient_2 also ends up in the
+        /// connection, not only the data channel, and a null _dataClient also ends up in the
         /// catch.
         /// </summary>
         public int Data_Send(byte[] data)
@@ -948,7 +948,7 @@ namespace DRATARO.Connect
             int result = 0;
             try
             {
-                result = _tcpClient_2.Send(data);
+                result = _dataClient.Send(data);
                 return result;
             }
             catch (Exception e)
@@ -971,8 +971,8 @@ namespace DRATARO.Connect
             {
                 Console.WriteLine(string.Format("Close:{0}-ip:{1}", Mac, IpAddress));
                 _isConnect = false;
-                sockeSafeClose(_tcpClient_1);
-                sockeSafeClose(_tcpClient_2);
+                sockeSafeClose(_commandClient);
+                sockeSafeClose(_dataClient);
                 if (_isFileSend)
                 {
                     SendCode = 3;
@@ -1107,21 +1107,21 @@ namespace DRATARO.Connect
             SendFileTimer.Elapsed += new ElapsedEventHandler(OutOfTime);
             SendFileTimer.Start();
             isDataConnected = false;
-            if (_tcpClient_2 != null)
+            if (_dataClient != null)
             {
-                sockeSafeClose(_tcpClient_2);
+                sockeSafeClose(_dataClient);
             }
-            _tcpClient_2 = null;
+            _dataClient = null;
             try
             {
                 // Data socket with a 1 MiB send buffer. If connecting fails, the whole device
                 // connection is closed, and the request loop below then ends because _isConnect is
                 // false.
-                _tcpClient_2 = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                _tcpClient_2.SendBufferSize = 1048576;
-                _tcpClient_2.Bind(new IPEndPoint(netcard, 0));
+                _dataClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                _dataClient.SendBufferSize = 1048576;
+                _dataClient.Bind(new IPEndPoint(netcard, 0));
 
-                _tcpClient_2.Connect(IpAddress, _port_2);
+                _dataClient.Connect(IpAddress, _dataPort);
             }
             catch (Exception e)
             {
@@ -1169,18 +1169,18 @@ namespace DRATARO.Connect
             SendFileTimer.Elapsed += new ElapsedEventHandler(OutOfTime);
             SendFileTimer.Start();
             isDataConnected = false;
-            if (_tcpClient_2 != null)
+            if (_dataClient != null)
             {
-                sockeSafeClose(_tcpClient_2);
+                sockeSafeClose(_dataClient);
             }
-            _tcpClient_2 = null;
+            _dataClient = null;
             try
             {
-                _tcpClient_2 = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                _tcpClient_2.SendBufferSize = 1048576;
-                _tcpClient_2.Bind(new IPEndPoint(netcard, 0));
+                _dataClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                _dataClient.SendBufferSize = 1048576;
+                _dataClient.Bind(new IPEndPoint(netcard, 0));
 
-                _tcpClient_2.Connect(IpAddress, _port_2);
+                _dataClient.Connect(IpAddress, _dataPort);
 
             }
             catch (Exception e)
@@ -1285,11 +1285,11 @@ namespace DRATARO.Connect
             {
                 _heart = true;
                 _isFileSend = false;
-                if (_tcpClient_2 != null)
+                if (_dataClient != null)
                 {
-                    sockeSafeClose(_tcpClient_2);
+                    sockeSafeClose(_dataClient);
                 }
-                _tcpClient_2 = null;
+                _dataClient = null;
                 return;
             }
             // Audio follows the frames only when voice is enabled and there is more than one
@@ -1315,18 +1315,18 @@ namespace DRATARO.Connect
                     fs.Seek(44, SeekOrigin.Begin);
                     fs.Read(temp, 0, Math.Min(audioDataLen, frameAudioLen));
                     fs.Close();
-                    int adn_1 = 1048576;
-                    int ano_1 = 0;
+                    int chunkLength = 1048576;
+                    int sentLength = 0;
                     // Sends the audio in chunks of at most 1 MiB with 100 ms pauses. For example,
                     // 2,500,000 bytes go out as 1048576, 1048576 and 402848. These sends use the
                     // socket directly, so a failure throws out of the worker and appears as
                     // e.Error in SendVideoCompleted.
-                    while (ano_1 < temp.Length)
+                    while (sentLength < temp.Length)
                     {
 
-                        adn_1 = (ano_1 + adn_1 <= temp.Length) ? adn_1 : temp.Length - ano_1;
-                        _tcpClient_2.Send(temp, ano_1, adn_1, SocketFlags.None);
-                        ano_1 += adn_1;
+                        chunkLength = (sentLength + chunkLength <= temp.Length) ? chunkLength : temp.Length - sentLength;
+                        _dataClient.Send(temp, sentLength, chunkLength, SocketFlags.None);
+                        sentLength += chunkLength;
 
                         Thread.Sleep(100);
                     }
@@ -1387,11 +1387,11 @@ namespace DRATARO.Connect
             {
                 _heart = true;
                 _isFileSend = false;
-                if (_tcpClient_2 != null)
+                if (_dataClient != null)
                 {
-                    sockeSafeClose(_tcpClient_2);
+                    sockeSafeClose(_dataClient);
                 }
-                _tcpClient_2 = null;
+                _dataClient = null;
                 return;
             }
             if (Info.voice_diable == 0 && frameCount > 1)
@@ -1411,14 +1411,14 @@ namespace DRATARO.Connect
                     fs.Seek(44, SeekOrigin.Begin);
                     fs.Read(temp, 0, Math.Min(audioDataLen, frameAudioLen));
                     fs.Close();
-                    int adn_1 = 1048576;
-                    int ano_1 = 0;
-                    while (ano_1 < temp.Length)
+                    int chunkLength = 1048576;
+                    int sentLength = 0;
+                    while (sentLength < temp.Length)
                     {
 
-                        adn_1 = (ano_1 + adn_1 <= temp.Length) ? adn_1 : temp.Length - ano_1;
-                        _tcpClient_2.Send(temp, ano_1, adn_1, SocketFlags.None);
-                        ano_1 += adn_1;
+                        chunkLength = (sentLength + chunkLength <= temp.Length) ? chunkLength : temp.Length - sentLength;
+                        _dataClient.Send(temp, sentLength, chunkLength, SocketFlags.None);
+                        sentLength += chunkLength;
 
                         Thread.Sleep(100);
                     }
@@ -1541,11 +1541,11 @@ namespace DRATARO.Connect
                 {
                     _heart = true;
                     _isFileSend = false;
-                    if (_tcpClient_2 != null)
+                    if (_dataClient != null)
                     {
-                        sockeSafeClose(_tcpClient_2);
+                        sockeSafeClose(_dataClient);
                     }
-                    _tcpClient_2 = null;
+                    _dataClient = null;
                     fileStream.Close();
                     return;
                 }
@@ -1560,14 +1560,14 @@ namespace DRATARO.Connect
                         byte[] afByte = new byte[afFrameLen];
                         fileStream.Seek(idxItems[idxItems.Length - 1].offset, SeekOrigin.Begin);
                         fileStream.Read(afByte, 0, Math.Min(audio_len, afFrameLen));
-                        int adn = 1048576;
-                        int ano = 0;
-                        while (ano < afByte.Length)
+                        int chunkLength = 1048576;
+                        int sentLength = 0;
+                        while (sentLength < afByte.Length)
                         {
 
-                            adn = (ano + adn <= afByte.Length) ? adn : afByte.Length - ano;
-                            _tcpClient_2.Send(afByte, ano, adn, SocketFlags.None);
-                            ano += adn;
+                            chunkLength = (sentLength + chunkLength <= afByte.Length) ? chunkLength : afByte.Length - sentLength;
+                            _dataClient.Send(afByte, sentLength, chunkLength, SocketFlags.None);
+                            sentLength += chunkLength;
 
                             Thread.Sleep(100);
 
@@ -1678,11 +1678,11 @@ namespace DRATARO.Connect
                 {
                     _heart = true;
                     _isFileSend = false;
-                    if (_tcpClient_2 != null)
+                    if (_dataClient != null)
                     {
-                        sockeSafeClose(_tcpClient_2);
+                        sockeSafeClose(_dataClient);
                     }                   
-                    _tcpClient_2 = null;
+                    _dataClient = null;
                     fileStream.Close();
                     return;
                 }
@@ -1694,14 +1694,14 @@ namespace DRATARO.Connect
                         byte[] afByte = new byte[afFrameLen];
                         fileStream.Seek(idxItems[idxItems.Length - 1].offset, SeekOrigin.Begin);
                         fileStream.Read(afByte, 0, Math.Min(audio_len, afFrameLen));
-                        int adn = 1048576;
-                        int ano = 0;
-                        while (ano < afByte.Length)
+                        int chunkLength = 1048576;
+                        int sentLength = 0;
+                        while (sentLength < afByte.Length)
                         {
 
-                            adn = (ano + adn <= afByte.Length) ? adn : afByte.Length - ano;
-                            _tcpClient_2.Send(afByte, ano, adn, SocketFlags.None);
-                            ano += adn;
+                            chunkLength = (sentLength + chunkLength <= afByte.Length) ? chunkLength : afByte.Length - sentLength;
+                            _dataClient.Send(afByte, sentLength, chunkLength, SocketFlags.None);
+                            sentLength += chunkLength;
 
                             Thread.Sleep(100);
 
@@ -1777,18 +1777,18 @@ namespace DRATARO.Connect
             SendFileTimer.Elapsed += new ElapsedEventHandler(OutOfTime);
             SendFileTimer.Start();
             isDataConnected = false;
-            if (_tcpClient_2 != null)
+            if (_dataClient != null)
             {
-                sockeSafeClose(_tcpClient_2);
+                sockeSafeClose(_dataClient);
             }
-            _tcpClient_2 = null;
+            _dataClient = null;
             try
             {
-                _tcpClient_2 = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                _tcpClient_2.SendBufferSize = 1048576;
-                _tcpClient_2.Bind(new IPEndPoint(netcard, 0));
+                _dataClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                _dataClient.SendBufferSize = 1048576;
+                _dataClient.Bind(new IPEndPoint(netcard, 0));
 
-                _tcpClient_2.Connect(IpAddress, _port_2);
+                _dataClient.Connect(IpAddress, _dataPort);
             }
             catch (Exception e)
             {
@@ -1877,11 +1877,11 @@ namespace DRATARO.Connect
                 {
                     _heart = true;
                     _isFileSend = false;
-                    if (_tcpClient_2 != null)
+                    if (_dataClient != null)
                     {
-                        sockeSafeClose(_tcpClient_2);
+                        sockeSafeClose(_dataClient);
                     } 
-                    _tcpClient_2 = null;
+                    _dataClient = null;
                     return;
                 }
                 Thread.Sleep(1000);
@@ -2171,11 +2171,11 @@ namespace DRATARO.Connect
             {
                 _heart = true;
                 _isFileSend = false;
-                if (_tcpClient_2 != null)
+                if (_dataClient != null)
                 {
-                    sockeSafeClose(_tcpClient_2);
+                    sockeSafeClose(_dataClient);
                 } 
-                _tcpClient_2 = null;
+                _dataClient = null;
                 return;
             }
             while (!App.isExtractAudioFinish)
@@ -2194,16 +2194,16 @@ namespace DRATARO.Connect
                 fileStream.Read(buffer, 0, len);
                 fileStream.Close();
                 fTLV.appendFrame(AVFlag.Audio, frameCount * 1000 * 1000 / sendFileFps, len, fillLen - len);
-                int adn = 1048576;
-                int ano = 0;
-                while (ano < buffer.Length)
+                int chunkLength = 1048576;
+                int sentLength = 0;
+                while (sentLength < buffer.Length)
                 {
 
-                    adn = (ano + adn <= buffer.Length) ? adn : buffer.Length - ano;
+                    chunkLength = (sentLength + chunkLength <= buffer.Length) ? chunkLength : buffer.Length - sentLength;
                     // Audio goes out in chunks of at most 1 MiB with 100 ms pauses, straight
                     // through the socket, so a failure throws out of the worker.
-                    _tcpClient_2.Send(buffer, ano, adn, SocketFlags.None);
-                    ano += adn;
+                    _dataClient.Send(buffer, sentLength, chunkLength, SocketFlags.None);
+                    sentLength += chunkLength;
 
                     Thread.Sleep(100);
 
@@ -2276,11 +2276,11 @@ namespace DRATARO.Connect
                 return;
             }
             Console.WriteLine(string.Format("{0} send finish:out of time:{1}", Info.device_name, SendCode));
-            if (_tcpClient_2 != null)
+            if (_dataClient != null)
             {
-                sockeSafeClose(_tcpClient_2);
+                sockeSafeClose(_dataClient);
             } 
-            _tcpClient_2 = null;
+            _dataClient = null;
             if (SendCode == 4)
             {
                 SendCode = 3;
@@ -2325,18 +2325,18 @@ namespace DRATARO.Connect
             isDataConnected = false;
             new Thread(() =>
             {
-                if (_tcpClient_2 != null)
+                if (_dataClient != null)
                 {
-                    sockeSafeClose(_tcpClient_2);
+                    sockeSafeClose(_dataClient);
                 }
-                _tcpClient_2 = null;
+                _dataClient = null;
                 try
                 {
-                    _tcpClient_2 = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    _tcpClient_2.SendBufferSize = 1024 * 100;
-                    _tcpClient_2.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, 2000);
-                    _tcpClient_2.Bind(new IPEndPoint(netcard, 0));
-                    _tcpClient_2.Connect(IpAddress, _port_2);
+                    _dataClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    _dataClient.SendBufferSize = 1024 * 100;
+                    _dataClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, 2000);
+                    _dataClient.Bind(new IPEndPoint(netcard, 0));
+                    _dataClient.Connect(IpAddress, _dataPort);
                 }
                 catch (Exception e)
                 {
@@ -2363,11 +2363,11 @@ namespace DRATARO.Connect
             {
                 byte[] projectionData = Send.Projection(0);
                 Command_SendAnsy(projectionData);
-                if (_tcpClient_2 != null)
+                if (_dataClient != null)
                 {
-                    sockeSafeClose(_tcpClient_2);
+                    sockeSafeClose(_dataClient);
                 }
-                _tcpClient_2 = null;
+                _dataClient = null;
             }).Start();
         }
         /// <summary>
@@ -2381,9 +2381,9 @@ namespace DRATARO.Connect
             IEnumerable<byte> comdata = new byte[] { Protocol.ProHeader, len[0], len[1], len[2] }.Concat(data);
             try
             {
-                if (_tcpClient_2 != null)
+                if (_dataClient != null)
                 {
-                    _tcpClient_2.Send(comdata.ToArray());
+                    _dataClient.Send(comdata.ToArray());
                 }
             }
             catch (Exception)
@@ -2400,17 +2400,17 @@ namespace DRATARO.Connect
                 if (File.Exists(path))
                 {
                     isDataConnected = false;
-                    if (_tcpClient_2 != null)
+                    if (_dataClient != null)
                     {
-                        sockeSafeClose(_tcpClient_2);
+                        sockeSafeClose(_dataClient);
                     } 
-                    _tcpClient_2 = null;
+                    _dataClient = null;
                     try
                     {
-                        _tcpClient_2 = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                        _tcpClient_2.SendBufferSize = 1048576;
-                        _tcpClient_2.Bind(new IPEndPoint(netcard, 0));
-                        _tcpClient_2.Connect(IpAddress, _port_2);
+                        _dataClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                        _dataClient.SendBufferSize = 1048576;
+                        _dataClient.Bind(new IPEndPoint(netcard, 0));
+                        _dataClient.Connect(IpAddress, _dataPort);
                     }
                     catch (Exception e)
                     {
