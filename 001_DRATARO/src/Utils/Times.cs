@@ -20,7 +20,7 @@ namespace DRATARO.Utils
             long days = (long)span.TotalDays; // 计算整数天 
             long hours = (long)span.TotalHours; // 计算整数小时 
             long minutes = (long)span.TotalMinutes; // 计算整数分钟 
-            long@seconds = (long)span.TotalSeconds; // 计算整数秒
+            long seconds = (long)span.TotalSeconds; // 计算整数秒
             String sminutes;
             String shours;
             String sseconds;
@@ -28,7 +28,7 @@ namespace DRATARO.Utils
             shours = (hours - days * 24).ToString();
             // Each part is its whole count minus the next larger unit, without padding: a span of
             // 1 day 3 h 4 min 5.9 s gives "3:4:5".
-            sseconds = (@seconds - minutes * 60).ToString();
+            sseconds = (seconds - minutes * 60).ToString();
             string outstr = string.Format("{0}:{1}:{2}", shours, sminutes, sseconds);
             return outstr;
         }
