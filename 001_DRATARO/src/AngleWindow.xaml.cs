@@ -7,7 +7,6 @@ using DRATARO.Connect;
 using System;
 
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 
 namespace DRATARO

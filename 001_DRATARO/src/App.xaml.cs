@@ -1,19 +1,15 @@
 using DRATARO.Connect;
 using DRATARO.DataBase;
 using DRATARO.Entity;
-using DRATARO.FFYTPlayer;
 using DRATARO.Utils;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Runtime.Remoting.Contexts;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows;
-using System.Windows.Forms;
 
 namespace DRATARO
 {

@@ -9,7 +9,6 @@
 using DRATARO.Utils;
 using MoonPdfLib;
 using System;
-using System.Drawing;
 using System.Threading;
 using System.Windows;
 using System.Windows.Input;

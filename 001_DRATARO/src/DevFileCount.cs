@@ -2,7 +2,6 @@
  * Holds a name with an integer count, as a plain value type with no behavior.
  */
 using System;
-using System.Management;
 using System.Windows;
 using DRATARO.Connect;
 using DRATARO.Entity;

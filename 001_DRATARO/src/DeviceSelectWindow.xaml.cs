@@ -7,9 +7,7 @@
  * window and passes the checked servers to CallBack.
  */
 using DRATARO.Connect;
-using DRATARO.Entity;
 using DRATARO.Widget.MultiComboBox;
-using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows;

@@ -10,7 +10,6 @@ using DRATARO.Connect;
 using DRATARO.DataBase;
 using System.Collections.Generic;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 
 namespace DRATARO

@@ -4,7 +4,6 @@
  * change but not when Mac or JTag change.
  */
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
 
 namespace DRATARO
 {

@@ -4,7 +4,6 @@
  * quality.
  */
 using System.Collections.Generic;
-using System.Web.Script.Serialization;
 using DRATARO.Connect;
 using DRATARO.Entity;
 

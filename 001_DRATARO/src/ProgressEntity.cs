@@ -3,11 +3,9 @@
  * auto-properties raise no change notifications, which is why the progress window rebinds its
  * ItemsSource to show updates. New rows start with the button hidden, no error and a green bar.
  */
-using DRATARO.Utils;
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using System.Windows.Media;
 
 namespace DRATARO
 {

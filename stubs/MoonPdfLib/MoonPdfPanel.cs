@@ -3,7 +3,6 @@
  * It is a plain stand-in, not a PDF renderer: it holds the members CourseWindow calls, keeps the
  * open file, zoom and view type, and shows the open file's name.
  */
-using System;
 using System.IO;
 using System.Windows.Controls;
 

@@ -7,7 +7,6 @@
  * size.
  */
 using System;
-using System.Linq;
 
 
 namespace DRATARO.Connect

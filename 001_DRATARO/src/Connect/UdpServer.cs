@@ -18,7 +18,6 @@ using System.Threading;
 using System.Timers;
 using System.Windows;
 using DRATARO.DataBase;
-using DRATARO.UDP;
 using DRATARO.Utils;
 using VelraZo;
 using Timer = System.Timers.Timer;

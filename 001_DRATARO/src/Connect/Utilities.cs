@@ -3,13 +3,10 @@
  * that pairs a presentation timestamp with its image, and an enum that tags a stream as audio or
  * video.
  */
-using System;
 using System.Collections.Generic;
-using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using DRATARO.Connect;
 using DRATARO.FFYTPlayer;
 using FFmpeg.AutoGen;
 using NetFwTypeLib;

@@ -6,7 +6,6 @@
  * while ints are formatted directly.
  */
 using DRATARO.Entity;
-using System;
 using System.Collections.Generic;
 using System.Data;
 

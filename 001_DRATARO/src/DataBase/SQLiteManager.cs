@@ -8,7 +8,6 @@
  */
 using System;
 using System.Data;
-using System.Windows;
 using System.IO;
 
 namespace DRATARO.DataBase

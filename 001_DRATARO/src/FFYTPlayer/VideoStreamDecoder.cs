@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
 using VelraZo.Utils;
 
 namespace DRATARO.FFYTPlayer

@@ -13,12 +13,9 @@ using System.ComponentModel;
 using System.IO;
 using System.Windows.Controls;
 using System.Drawing;
-using System.Windows;
 using System.Windows.Media.Imaging;
-using System.Windows.Media;
 using System.Windows.Threading;
 using FFmpeg.AutoGen;
-using System.Reflection.Emit;
 using Image = System.Windows.Controls.Image;
 using Size = System.Drawing.Size;
 

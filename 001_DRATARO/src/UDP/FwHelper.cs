@@ -4,7 +4,6 @@
  * and protocol, or authorize an executable. AddFireWall takes the executable route.
  */
 using System;
-using System.Collections.Generic;
 using System.Security.Principal;
 using NetFwTypeLib;
 

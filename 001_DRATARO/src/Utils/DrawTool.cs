@@ -23,7 +23,6 @@ using PixelFormat = System.Drawing.Imaging.PixelFormat;
 using MessageBox = System.Windows.MessageBox;
 using Application = System.Windows.Forms.Application;
 
-using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.IO;
@@ -32,7 +31,6 @@ using Rectangle = System.Drawing.Rectangle;
 using System.Runtime.InteropServices;
 using DRATARO.Entity;
 using DRATARO.Connect;
-using Image = System.Drawing.Image;
 using Size = System.Drawing.Size;
 
 

@@ -3,7 +3,6 @@
  * holds the status and bits 1 to 7 each hold one flag.
  */
 using System.Collections.Generic;
-using DRATARO.Utils;
 using DRATARO.Widget;
 namespace DRATARO.Utils {
     public class FileTime {

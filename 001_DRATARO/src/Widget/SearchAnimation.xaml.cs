@@ -2,9 +2,7 @@
  * Waiting indicator: a centered horizontal row of six gray 8x8 squares defined in markup, which
  * the code-behind only loads.
  */
-using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media.Animation;
 using System.Windows.Threading;
 
 namespace DRATARO.Widget {

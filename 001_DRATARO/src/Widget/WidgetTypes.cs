@@ -3,7 +3,6 @@
  * a weekday bit-flag enum.
  */
 using System;
-using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using DRATARO.Connect;
