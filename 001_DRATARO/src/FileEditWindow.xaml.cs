@@ -145,7 +145,7 @@ namespace DRATARO
             ///主键盘上0~9键
             else if (e.Key >= Key.D0 && e.Key <= Key.D9)
             {
-                e.Handled = false; ;
+                e.Handled = false;
             }
             else
             {

@@ -38,7 +38,7 @@ namespace DRATARO
         /// </summary>
         public void OnPropertyChanged(PropertyChangedEventArgs e)
         {
-            PropertyChangedEventHandler handler = PropertyChanged;{ if (PropertyChanged != null) PropertyChanged(this, e); } 
+            if (PropertyChanged != null) PropertyChanged(this, e);
         }
         public event PropertyChangedEventHandler PropertyChanged;
     }

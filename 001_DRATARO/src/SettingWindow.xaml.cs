@@ -281,7 +281,7 @@ namespace DRATARO
             // 25%; a total of 0 shows "0" and so avoids dividing by zero.
             Label_Space.Content = server.Info.sd_capacity_total == 0 ? "0" : $"{Math.Round(((double)server.Info.sd_capacity_availabel / server.Info.sd_capacity_total) * 100, 1)}%({Application.Current.FindResource("Setting_Label_Usable")})";
             // Hyphens are removed from the serial number before display.
-            Label_Mac.Content = server.Info.sn.Replace("-", ""); ;
+            Label_Mac.Content = server.Info.sn.Replace("-", "");
             TextBox_Name.Text = server.Info.device_name;
             Label_Status.Content = $"{server.HeartStatus}";
             Label_HotSpot.Content = server.Info.wifi_name ?? "";

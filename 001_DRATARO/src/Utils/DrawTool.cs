@@ -998,7 +998,7 @@ namespace DRATARO.Utils
                 // Example for R_Width 30 (200 to 10): loop 0 gives 190·900/900 + 10 = 200, loop 15
                 // gives 190·225/900 + 10 = 57.5, stored as 57, and loop 29 gives about 10.2,
                 // stored as 10.
-                rate = rate / (range * range) + minAlpha; ;
+                rate = rate / (range * range) + minAlpha;
                 
                 // width1 is this step's radius, one pixel less per loop. Both inner loops walk the
                 // band within radius/√2 of the centre, plus one, where one pixel per step gives a
@@ -1397,7 +1397,7 @@ namespace DRATARO.Utils
                 {
                     if(i % 2 == 1 && j % 2 == 0 || i % 2 == 0 && j % 2 == 1)
                     {
-                        g.FillRectangle(p, (i-1) * interval, (j-1) * interval, interval, interval); ;
+                        g.FillRectangle(p, (i-1) * interval, (j-1) * interval, interval, interval);
                     } 
                 }
             }
