@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build VelraZo.sln -c Release -nologo -clp:ErrorsOnly
-setup=$PWD/002_part/bin/Release/net48
+setup=$PWD/Setup/bin/Release/net48
 tests=$PWD/tests/VelraZo.Tests/bin/Release/net48
 for folder in "$setup" "$tests"; do
     gcc -shared -fPIC -O2 -o "$folder/libwinapi.so" stubs/winapi/winapi.c

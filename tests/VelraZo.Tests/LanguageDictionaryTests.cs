@@ -13,7 +13,7 @@ namespace VelraZo.Tests
     public class LanguageDictionaryTests
     {
         private static readonly string Source = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(LanguageDictionaryTests).Assembly.Location),
-            "..", "..", "..", "..", "..", "001_DRATARO", "src"));
+            "..", "..", "..", "..", "..", "DRATARO", "src"));
 
         [Fact]
         public void EveryLanguageHoldsEveryKeyTheAppReads()
