@@ -25,10 +25,10 @@ namespace DRATARO
             InitializeComponent();
             Label_Version.Content = string.Format("{0}{1}", Application.Current.FindResource("About_Label_Version"), System.Windows.Forms.Application.ProductVersion.ToString());
 
-            initLanuage();
+            initLanguage();
         }
 
-        private void initLanuage()
+        private void initLanguage()
         {
             // i gives each entry a 1-based ID, and j keeps the ID of the current language. If
             // App.Language is not in App.LGArr, j stays 0, which matches no ID, so nothing is
@@ -67,7 +67,7 @@ namespace DRATARO
         {
             var now = e.AddedItems[0] as MultiCbxBaseData;
 
-            // Setting SelectedValue in initLanuage raises this handler for the current language,
+            // Setting SelectedValue in initLanguage raises this handler for the current language,
             // so this return keeps opening the window from restarting the program.
             if (App.Language == (string)now.Entity) { return; }
 

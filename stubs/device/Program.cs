@@ -255,7 +255,7 @@ internal static class Program
                 var clock = device.Clock;
                 return One(command, 0, (byte)(clock.Year - 2000), (byte)clock.Month, (byte)clock.Day,
                     (byte)(clock.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)clock.DayOfWeek), (byte)clock.Hour, (byte)clock.Minute, (byte)clock.Second, 0, 0);
-            case Protocol.SwitchParamter:
+            case Protocol.SwitchParameter:
                 device.AutoOn = request[4]; device.TimeShutdown = request[5]; device.TimeBoot = request[6];
                 device.ShutdownHour = request[7]; device.ShutdownMinute = request[8]; device.BootHour = request[9]; device.BootMinute = request[10];
                 return One(command, 0);

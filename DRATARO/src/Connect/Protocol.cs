@@ -16,7 +16,7 @@ namespace DRATARO.Connect
         public const byte OtherControl = 0x03;
         public const byte LanChange = 0x04;
         public const byte Reset = 0x05;
-        public const byte SwitchParamter = 0x06;
+        public const byte SwitchParameter = 0x06;
         public const byte UdpConnect = 0x01;
         public const byte UdpPasswordCheck = 0x02;
         public const byte ClockSet = 0x09;

@@ -81,7 +81,7 @@ namespace DRATARO.Connect
         /// </summary>
         /// <param name="data"></param>
         /// <returns></returns>
-        public static bool LanChage(byte[] data)
+        public static bool LanChange(byte[] data)
         {
             bool success = false;
             if (data[1] == Protocol.LanChange && data.Length >= 7)
@@ -336,7 +336,7 @@ namespace DRATARO.Connect
         /// <summary>
         /// 解析角度
         /// </summary>
-        public static int AnalyticAngel(byte[] data)
+        public static int AnalyticAngle(byte[] data)
         {
             if (data[1] == Protocol.Angle && data.Length >= 7)
             {
@@ -363,9 +363,9 @@ namespace DRATARO.Connect
         /// <summary>
         /// 开关参数设置
         /// </summary>
-        public static int SwitchParamterSetting(byte[] data)
+        public static int SwitchParameterSetting(byte[] data)
         {
-            if (data[1] == Protocol.SwitchParamter && data.Length >= 7)
+            if (data[1] == Protocol.SwitchParameter && data.Length >= 7)
             {
                 return data[4];
             }

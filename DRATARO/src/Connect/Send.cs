@@ -292,7 +292,7 @@ namespace DRATARO.Connect
         {
             byte[] datas = new byte[]{
                 Protocol.Head,
-                Protocol.SwitchParamter,
+                Protocol.SwitchParameter,
                 7,//1+1+1+1+1+1+1
                 0,
                 (byte)autoOn,
@@ -390,7 +390,7 @@ namespace DRATARO.Connect
         /// <summary>
         /// 音频提前通知
         /// </summary>
-        public static byte[] NoticAudio()
+        public static byte[] NoticeAudio()
         {
             byte[] data = new byte[6];
             data[0] = Protocol.Head;

@@ -618,7 +618,7 @@ namespace DRATARO.Connect
                     }
                     else if (data[1] == Protocol.Angle)
                     {
-                        Info.angle = Receive.AnalyticAngel(data);
+                        Info.angle = Receive.AnalyticAngle(data);
                     }
                     else if (data[1] == Protocol.Transconding)
                     {
@@ -679,9 +679,9 @@ namespace DRATARO.Connect
                             postEvent("settingwindow_toast", Protocol.DeviceName, Mac, str);
                         }
                     }
-                    else if (data[1] == Protocol.SwitchParamter)
+                    else if (data[1] == Protocol.SwitchParameter)
                     {
-                        string str = Receive.SwitchParamterSetting(data) == 0 ? getString("setting_success") : getString("setting_failer");
+                        string str = Receive.SwitchParameterSetting(data) == 0 ? getString("setting_success") : getString("setting_failer");
                         if (postEvent != null)
                         {
                             postEvent("settingwindow_toast", Protocol.DeviceName, Mac, str);
@@ -1334,7 +1334,7 @@ namespace DRATARO.Connect
                 }
                 else
                 {
-                    Command_Send(Send.NoticAudio());
+                    Command_Send(Send.NoticeAudio());
                 }
 
             }
@@ -1426,7 +1426,7 @@ namespace DRATARO.Connect
                 }
                 else
                 {
-                    Command_Send(Send.NoticAudio());
+                    Command_Send(Send.NoticeAudio());
                 }
 
             }
@@ -1575,7 +1575,7 @@ namespace DRATARO.Connect
                     }
                     else
                     {
-                        Command_Send(Send.NoticAudio());
+                        Command_Send(Send.NoticeAudio());
                     }
                 }
                 fileStream.Close();
@@ -1709,7 +1709,7 @@ namespace DRATARO.Connect
                     }
                     else
                     {
-                        Command_Send(Send.NoticAudio());
+                        Command_Send(Send.NoticeAudio());
                     }
                 }
                 fileStream.Close();
