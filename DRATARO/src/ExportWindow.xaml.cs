@@ -191,7 +191,7 @@ namespace DRATARO
             ComboBox_Group.SelectedIndex = deviceType;
             // The code treats the text "null" as no saved value and defaults to index 2 (width
             // 20); otherwise a stored index n gives width n*10, e.g. "3" gives 30. Changing the
-            // combo's selection raises Blur_SelectionChaned, which sets IsBlur and R_Width from
+            // combo's selection raises Blur_SelectionChanged, which sets IsBlur and R_Width from
             // the index again and stores it.
             String blur_index = SharedPreferences.getInstance().get("blur_index");
             if (blur_index == "null")
@@ -754,7 +754,7 @@ namespace DRATARO
             // Converts currentPts to seconds by dividing by the frame rate num/den, multiplying
             // first to keep integer precision: 750 at 25/1 gives 30, shown as 00:30.
             int i = player.currentPts * player.Fps.den / player.Fps.num;
-            string time = formateTime(i);
+            string time = formatTime(i);
             Label_Play_Progress.Content = string.Format("{0}{1}", Application.Current.FindResource("Send_Play_Progress"), time);
             pTimer.Start();
         }
@@ -1028,7 +1028,7 @@ namespace DRATARO
             return name[name.Length - 1];
         }
 
-        private String formateTime(int time)
+        private String formatTime(int time)
         {
             // Formats seconds as mm:ss with two-digit minutes and seconds, adding unpadded hours
             // when there are any: 65 gives 01:05 and 3725 gives 1:02:05.
@@ -1105,7 +1105,7 @@ namespace DRATARO
             Shade_Splicing.Visibility = Visibility.Hidden;
         }
         //  模糊度
-        private void Blur_SelectionChaned(Object sender, SelectionChangedEventArgs e)
+        private void Blur_SelectionChanged(Object sender, SelectionChangedEventArgs e)
         {
             // The index is saved for the next session; index 0 turns blur off with width 30, and
             // any other index sets width index*10, e.g. 3 gives 30.

@@ -193,7 +193,7 @@ namespace DRATARO
                 // per-device checks in the handlers still skip any later device that disables a
                 // feature.
                 DeviceInfo info = devices[0].Info;
-                if (info.router_diable == 1)
+                if (info.router_disable == 1)
                 {
                     TabItem_Net.Visibility = Visibility.Hidden;
                 }
@@ -205,7 +205,7 @@ namespace DRATARO
                 {
                     TabItem_Group.Visibility = Visibility.Hidden;
                 }
-                if (info.voice_diable == 1)
+                if (info.voice_disable == 1)
                 {
                     TabItem_Voice.Visibility = Visibility.Hidden;
                 }

@@ -6,7 +6,7 @@
  * named "Device_{i}", and every handler turns that name back into an index into iDevices or
  * devices, depending on the mode. Each redraw therefore clears Grid_Draw and rebuilds the images
  * in list order. Drags, the +/- buttons and the X/Y boxes move the selected image, and
- * RecaculateCoords turns its screen margin back into unit coordinates relative to an origin unit.
+ * RecalculateCoords turns its screen margin back into unit coordinates relative to an origin unit.
  * Save or Close sends names, coordinates and tiers on a background thread and then sends
  * JointModel(0) to every server.
  */
@@ -1187,7 +1187,7 @@ namespace DRATARO
                 double _y = selectDevice.Margin.Top + point.Y - lastPoint.Y;
                 selectDevice.Margin = new Thickness(_x, _y, 0, 0);
                 lastPoint = point;
-                RecaculateCoords(selectDevice.Name, _x, _y);
+                RecalculateCoords(selectDevice.Name, _x, _y);
 
             }
         }
@@ -1196,7 +1196,7 @@ namespace DRATARO
         /// Converts an image's new top-left margin into unit coordinates relative to the origin.
         /// Example: with scale 0.5, a margin 200 pixels right of the origin's gives x = 400.
         /// </summary>
-        private void RecaculateCoords(string name, double x_r, double y_r)
+        private void RecalculateCoords(string name, double x_r, double y_r)
         {
             isCoordChange = true;
             isUpdateCoord = false;
@@ -1281,7 +1281,7 @@ namespace DRATARO
             {
                 thick.Left -= 1 / showScale * scale;
                 selectDevice.Margin = thick;
-                // The label is stepped with the guard off, and RecaculateCoords then rewrites it
+                // The label is stepped with the guard off, and RecalculateCoords then rewrites it
                 // from the new rounded position.
                 Label_X.Text = $"{int.Parse(Label_X.Text.ToString()) - 1}";
             }
@@ -1293,7 +1293,7 @@ namespace DRATARO
             }
             isUpdateCoord = true;
 
-            RecaculateCoords(selectDevice.Name, thick.Left, thick.Top);
+            RecalculateCoords(selectDevice.Name, thick.Left, thick.Top);
         }
 
         /// <summary>
@@ -1321,7 +1321,7 @@ namespace DRATARO
             }
             isUpdateCoord = true;
 
-            RecaculateCoords(selectDevice.Name, thick.Left, thick.Top);
+            RecalculateCoords(selectDevice.Name, thick.Left, thick.Top);
         }
 
 
@@ -1422,7 +1422,7 @@ namespace DRATARO
                 Thickness thick = selectDevice.Margin;
                 thick.Left = k * scale / showScale + o.DC.RelativePosition.x;
                 selectDevice.Margin = thick;
-                RecaculateCoords(selectDevice.Name, thick.Left, thick.Top);
+                RecalculateCoords(selectDevice.Name, thick.Left, thick.Top);
             }
             catch (Exception)
             {
@@ -1448,7 +1448,7 @@ namespace DRATARO
                 Thickness thick = selectDevice.Margin;
                 thick.Top = k * scale / showScale + o.DC.RelativePosition.y;
                 selectDevice.Margin = thick;
-                RecaculateCoords(selectDevice.Name, thick.Left, thick.Top);
+                RecalculateCoords(selectDevice.Name, thick.Left, thick.Top);
             }
             catch (Exception)
             {

@@ -125,7 +125,7 @@ namespace DRATARO
         ProgressWindow _progressWindow;
 
         //remove file
-        private int delectIndex = -1;
+        private int deleteIndex = -1;
 
         /// <summary>
         /// Three frame counters, one per clip-thread order 1 to 3, passed to TcpServer.GetProgress.
@@ -1405,7 +1405,7 @@ namespace DRATARO
             fileEditWindow.ShowDialog();
         }
 
-        private void Button_Click_Delecte(object sender, MouseButtonEventArgs e)
+        private void Button_Click_Delete(object sender, MouseButtonEventArgs e)
         {
             // Deleting is refused while a job runs.
             if (_workDevice != null)
@@ -1416,9 +1416,9 @@ namespace DRATARO
             int index = GetCurrentIndex(e.GetPosition);
             if (index > -1)
             {
-                // The 1-based file number is kept for Button_Delecte_Ok. The prompt names a group
+                // The 1-based file number is kept for Button_Delete_Ok. The prompt names a group
                 // by Prefix, without the member count, and a device by Name.
-                delectIndex = index + 1;
+                deleteIndex = index + 1;
                 string fileName = files[index].FileName;
                 MultiSelOrgTreeItemModel model = treeMap[selectKey];
                 string text = "";
@@ -1433,16 +1433,16 @@ namespace DRATARO
                 TipBox.Reset();
                 TipBox.Message = text;
                 TipBox.InvoClear();
-                TipBox.OkClick += Button_Delecte_Ok;
+                TipBox.OkClick += Button_Delete_Ok;
                 TipBox.Show();
             }
         }
 
-        void Button_Delecte_Ok(object sender, EventArgs e)
+        void Button_Delete_Ok(object sender, EventArgs e)
         {
-            // DeleteFile(0, delectIndex) goes to each member of the selected group without
+            // DeleteFile(0, deleteIndex) goes to each member of the selected group without
             // waiting, or to the one device with Command_Send.
-            byte[] bytes = Send.DeleteFile(0, delectIndex);
+            byte[] bytes = Send.DeleteFile(0, deleteIndex);
             MultiSelOrgTreeItemModel model = treeMap[selectKey];
             if(!model.IsLeaf)
             {
@@ -1982,7 +1982,7 @@ namespace DRATARO
             model.Mac = key;
         }
 
-        private void SendBack(List<DeviceCircle> devices, SendFile file, bool isplicing, string exportPath, int quality)
+        private void SendBack(List<DeviceCircle> devices, SendFile file, bool isSplicing, string exportPath, int quality)
         {
 
             // Starts an upload chosen in SendWindow: job state is set up on the UI thread, a clip
@@ -2026,7 +2026,7 @@ namespace DRATARO
             _workDevice.file = file;
             _workDevice.devices = devices;
             _workDevice.exportPath = exportPath;
-            _workDevice.isPlicing = isplicing;
+            _workDevice.isSplicing = isSplicing;
             if (_progressWindow != null)
             {
                 _progressWindow.Close();
@@ -2048,10 +2048,10 @@ namespace DRATARO
 
             Thread clipThread = new Thread(() => 
             {
-                FileTool.CreatDictionary("/tmp/");
+                FileTool.CreateDirectory("/tmp/");
                 foreach (DeviceCircle item in devices)
                 {
-                    FileTool.CreatDictionary("/tmp/" + item.Mac + "/");
+                    FileTool.CreateDirectory("/tmp/" + item.Mac + "/");
                     SharedPreferences.getInstance().put("ReSend_" + item.Mac, fileJson);
                 }
 
@@ -2069,14 +2069,14 @@ namespace DRATARO
                 // frames while transfers run.
                 if (file.type == 0)
                 {
-                    if (!DrawTool.clipImage(devices, file.path, "1", file.width, file.height, isplicing, templates, jpgBinTool))
+                    if (!DrawTool.clipImage(devices, file.path, "1", file.width, file.height, isSplicing, templates, jpgBinTool))
                     {
                         return;
                     }
                 }
                 else
                 {
-                    FileTool.CreatDictionary("/tmp/video/");
+                    FileTool.CreateDirectory("/tmp/video/");
                     SendWorker = new BackgroundWorker();
                     SendWorker.DoWork += new DoWorkEventHandler(SendWork);
                     SendWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(SendWorkCompleted);
@@ -2114,7 +2114,7 @@ namespace DRATARO
 
         }
 
-        private void ExportBack(List<DeviceCircle> devices, SendFile file, bool isPlicing, String exportPath, JpgBinTool tool, int quality)
+        private void ExportBack(List<DeviceCircle> devices, SendFile file, bool isSplicing, String exportPath, JpgBinTool tool, int quality)
         {
             // Writes the converted file to exportPath through TcpServer objects created here
             // instead of those in UdpServer.TcpHashMap. With a JpgBinTool they get content type 3
@@ -2149,7 +2149,7 @@ namespace DRATARO
             _workDevice.file = file;
             _workDevice.devices = devices;
             _workDevice.exportPath = exportPath;
-            _workDevice.isPlicing = isPlicing;
+            _workDevice.isSplicing = isSplicing;
             if (_progressWindow != null)
             {
                 _progressWindow.Close();
@@ -2159,10 +2159,10 @@ namespace DRATARO
             _progressWindow.CallBack += ProgressWindowCallback;
             Thread clipThread = new Thread(() =>
             {
-                FileTool.CreatDictionary("/tmp/");
+                FileTool.CreateDirectory("/tmp/");
                 foreach (DeviceCircle item in devices)
                 {
-                    FileTool.CreatDictionary("/tmp/" + item.Mac + "/");
+                    FileTool.CreateDirectory("/tmp/" + item.Mac + "/");
                 }
 
                 templates = DrawTool.GenerateTemplate(devices);
@@ -2178,7 +2178,7 @@ namespace DRATARO
                 }
                 else
                 {
-                    FileTool.CreatDictionary("/tmp/video/");
+                    FileTool.CreateDirectory("/tmp/video/");
                     SendWorker = new BackgroundWorker();
                     SendWorker.DoWork += new DoWorkEventHandler(SendWork);
                     SendWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(SendWorkCompleted);
@@ -2306,7 +2306,7 @@ namespace DRATARO
                             {
                                 // The counter and position advance only after a successful clip,
                                 // so a failed clip or an exception retries the same frame.
-                                if (DrawTool.clipImage(deviceList, imgPath, string.Format("{0}", loop), _width, _height, _workDevice.isPlicing, tps, jpgBinTool))
+                                if (DrawTool.clipImage(deviceList, imgPath, string.Format("{0}", loop), _width, _height, _workDevice.isSplicing, tps, jpgBinTool))
                                 {
                                     loop += step;
                                     Interlocked.Increment(ref clipFrames[order - 1]);

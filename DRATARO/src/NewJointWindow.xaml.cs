@@ -4,7 +4,7 @@
  * unit. The constructor switches every connected unit into joint mode 1 and builds one Device and
  * one JointIntelligent per server, in server order. It then lays out the canvas through
  * InitDeviceLocation and GenerateCoords. Canvas edits (drag, step buttons, typed values) all go
- * through RecaculateCoords, which turns an image's pixel margin into a position relative to the
+ * through RecalculateCoords, which turns an image's pixel margin into a position relative to the
  * origin device. Grid mode stores each cell as row*1000+column and saves it as a "row-column" name
  * plus coordinates spaced 400 units apart. Selecting a unit deselects the previous one on the
  * device, and angle changes reach the unit through a 100 ms debounce timer.
@@ -195,7 +195,7 @@ namespace DRATARO
             bool isIntelligent = CheckIntelligent(this.servers);
             // Grid names are reused as the starting plan only when every unit already has a valid
             // "row-column" name.
-            CreatIntelligent(this.servers, isIntelligent);
+            CreateIntelligent(this.servers, isIntelligent);
             selectDevice = null;
             selectIndex = 0;
             InitDeviceLocation();
@@ -579,7 +579,7 @@ namespace DRATARO
         /// count. Plan_Column receives the row count and Plan_Row the column count, the same
         /// pairing Button_Click_Plan reads back.
         /// </summary>
-        private void CreatIntelligent(List<TcpServer> servers, bool intelligent)
+        private void CreateIntelligent(List<TcpServer> servers, bool intelligent)
         {
             intelligents.Clear();
             JointNameList.Clear();
@@ -940,7 +940,7 @@ namespace DRATARO
 
         /// <summary>
         /// While a drag is on, moves the selected image by the pointer's movement since the last
-        /// event and converts the new margin to internal coordinates through RecaculateCoords.
+        /// event and converts the new margin to internal coordinates through RecalculateCoords.
         /// </summary>
         private void Mouse_Move(object sender, MouseEventArgs args)
         {
@@ -955,7 +955,7 @@ namespace DRATARO
                 double top = selectDevice.Margin.Top + curPoint.Y - lastPoint.Y;
                 selectDevice.Margin = new Thickness(left, top, 0, 0);
                 lastPoint = curPoint;
-                RecaculateCoords(selectDevice.Name, left, top);
+                RecalculateCoords(selectDevice.Name, left, top);
             }
         }
 
@@ -1023,7 +1023,7 @@ namespace DRATARO
         /// internal position while the others stay put on screen; moving any other image changes
         /// only its own.
         /// </summary>
-        private void RecaculateCoords(string name, double x, double y)
+        private void RecalculateCoords(string name, double x, double y)
         {
             isCoordChange = true;
             isUpdateCoord = false;
@@ -1094,7 +1094,7 @@ namespace DRATARO
         /// <summary>
         /// Moves the selected image by one shown unit left or up: 1 / showScale internal units, or
         /// scale / showScale pixels, so showScale 1 and scale 0.5 give half a pixel. Any sender not
-        /// named "Sub_X" moves along Y. The box is decremented directly, and RecaculateCoords then
+        /// named "Sub_X" moves along Y. The box is decremented directly, and RecalculateCoords then
         /// rewrites both boxes from the rounded new position.
         /// </summary>
         private void TextButton_ClickEvent_Sub(object sender, MouseButtonEventArgs e)
@@ -1122,7 +1122,7 @@ namespace DRATARO
             }
 
             isUpdateCoord = true;
-            RecaculateCoords(selectDevice.Name, margin.Left, margin.Top);
+            RecalculateCoords(selectDevice.Name, margin.Left, margin.Top);
         }
 
         /// <summary>
@@ -1153,7 +1153,7 @@ namespace DRATARO
                 Label_Y.Text = string.Format("{0}", (int.Parse(Label_Y.Text.ToString()) + 1));
             }
             isUpdateCoord = true;
-            RecaculateCoords(selectDevice.Name, margin.Left, margin.Top);
+            RecalculateCoords(selectDevice.Name, margin.Left, margin.Top);
         }
 
         /// <summary>
@@ -1354,7 +1354,7 @@ namespace DRATARO
 
         /// <summary>
         /// Turns a typed X back into a margin: pixels = x * scale / showScale past the origin's
-        /// pixel x, and RecaculateCoords then stores it. The handler does nothing while the code
+        /// pixel x, and RecalculateCoords then stores it. The handler does nothing while the code
         /// itself writes the box, and text that does not parse, such as "-" during entry, is
         /// ignored.
         /// </summary>
@@ -1373,7 +1373,7 @@ namespace DRATARO
                 Thickness margin = selectDevice.Margin;
                 margin.Left = (x * scale / showScale) + origin.DC.RelativePosition.x;
                 selectDevice.Margin = margin;
-                RecaculateCoords(selectDevice.Name, margin.Left, margin.Top);
+                RecalculateCoords(selectDevice.Name, margin.Left, margin.Top);
             }
             catch (Exception)
             {
@@ -1398,7 +1398,7 @@ namespace DRATARO
                 Thickness margin = selectDevice.Margin;
                 margin.Top = (y * scale / showScale) + origin.DC.RelativePosition.y;
                 selectDevice.Margin = margin;
-                RecaculateCoords(selectDevice.Name, margin.Left, margin.Top);
+                RecalculateCoords(selectDevice.Name, margin.Left, margin.Top);
             }
             catch (Exception)
             {

@@ -125,7 +125,7 @@ namespace DRATARO
 
                     // Reset on every pass, so the loop only ends when all devices are finished at
                     // the same moment; one failed device keeps it polling.
-                    int sucessCount = 0;
+                    int successCount = 0;
                     BrushConverter bc = new BrushConverter();
                     string successColor = "#09BB07";
                     string errorColor = "#FF0000";
@@ -162,7 +162,7 @@ namespace DRATARO
                             progress.Tips = $"{Application.Current.FindResource("Label_Finish")}";
                             progress.Progress = 100;
                             progress.ProgressColor = successColor;
-                            sucessCount += 1;
+                            successCount += 1;
                         }
                         else
                         {
@@ -210,7 +210,7 @@ namespace DRATARO
 
                     // `deviceCount` is read from `_workDevice.devices`, which has the same length
                     // as `servers`, because the constructor adds one server per device.
-                    if (sucessCount == deviceCount)
+                    if (successCount == deviceCount)
                     {
                         SendSuccess = true;
 
@@ -223,7 +223,7 @@ namespace DRATARO
                         ListView_Progress.ItemsSource = list;
                         ListView_Progress.ItemsSource = _progresses;
                         Label_Speed.Content = "";
-                        Label_Finish.Content = sucessCount.ToString() + "/" + deviceCount.ToString();
+                        Label_Finish.Content = successCount.ToString() + "/" + deviceCount.ToString();
                     }));
                     updateCount++;
                     Thread.Sleep(100);
@@ -257,7 +257,7 @@ namespace DRATARO
                         updateCount = 5;
                     }
 
-                    int sucessCount = 0;
+                    int successCount = 0;
                     BrushConverter bc = new BrushConverter();
                     string successColor = "#09BB07";
                     string errorColor = "#FF0000";
@@ -287,7 +287,7 @@ namespace DRATARO
                             progress.Tips = $"{Application.Current.FindResource("Label_Finish")}";
                             progress.Progress = 100;
                             progress.ProgressColor = successColor;
-                            sucessCount += 1;
+                            successCount += 1;
                         }
                         else
                         {
@@ -329,7 +329,7 @@ namespace DRATARO
                             progress.isError = true;
                         }
                     }
-                    if (sucessCount == deviceCount)
+                    if (successCount == deviceCount)
                     {
                         SendSuccess = true;
 
@@ -342,7 +342,7 @@ namespace DRATARO
                         ListView_Progress.ItemsSource = list;
                         ListView_Progress.ItemsSource = _progresses;
                         Label_Speed.Content = "";
-                        Label_Finish.Content = sucessCount.ToString() + "/" + deviceCount.ToString();
+                        Label_Finish.Content = successCount.ToString() + "/" + deviceCount.ToString();
                         return;
                     }));
                     updateCount++;

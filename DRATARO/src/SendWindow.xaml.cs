@@ -4,7 +4,7 @@
  * details to the CallBack subscriber. The constructor builds the devices collection from each
  * server's info. InitDeviceLocation turns real layout coordinates into canvas positions through
  * scale, x0 and y0, and dragging or nudging turns canvas margins back into real coordinates
- * through RecaculateCoords. Image_Draw's margin and size, fileWidth and fileHeight, Index_Origin
+ * through RecalculateCoords. Image_Draw's margin and size, fileWidth and fileHeight, Index_Origin
  * and scale are shared by every handler. Send_File relies on that state to map each circle into
  * file pixels before it closes the window.
  */
@@ -230,7 +230,7 @@ namespace DRATARO
             // every device name has the form "<int>-<int>"; it rebuilds the devices collection.
             if (CheckJointModel(servers) != 1 && CheckIntelligent(servers))
             {
-                CreatIntelligent(servers);
+                CreateIntelligent(servers);
             }
 
             // Setting IsChecked raises the Checked handler straight away, which lays out the
@@ -253,7 +253,7 @@ namespace DRATARO
             // it.
             string path1 = System.AppDomain.CurrentDomain.BaseDirectory + "/testimg/test.jpg";
 
-            FileTool.CreatDictionary("/testimg/");
+            FileTool.CreateDirectory("/testimg/");
             if (!File.Exists(path1))
             {
                 DrawTool.DrawTestPic1(2000,200);
@@ -275,7 +275,7 @@ namespace DRATARO
             ComboBox_Blur.SelectedValuePath = "ID";
             ComboBox_Blur.DisplayMemberPath = "ViewName";
             // The string "null" from SharedPreferences counts as no stored choice. Setting
-            // SelectedIndex in either branch raises Blur_SelectionChaned, which stores the index
+            // SelectedIndex in either branch raises Blur_SelectionChanged, which stores the index
             // and sets IsBlur and R_Width again from it, so the values finally in effect follow
             // the selected index.
             string blurIndex = SharedPreferences.getInstance().get("blur_index");
@@ -651,7 +651,7 @@ namespace DRATARO
             {
                 t.Left = t.Left - scale;
                 selectDevice.Margin = t;
-                // This label step is provisional: RecaculateCoords rewrites both labels from the
+                // This label step is provisional: RecalculateCoords rewrites both labels from the
                 // rounded real position.
                 Label_X.Content = String.Format("{0}", int.Parse(Label_X.Content.ToString()) - 1);
             }
@@ -661,7 +661,7 @@ namespace DRATARO
                 selectDevice.Margin = t;
                 Label_Y.Content = String.Format("{0}", int.Parse(Label_Y.Content.ToString()) - 1);
             }
-            RecaculateCoords(selectDevice.Name, t.Left, t.Top);
+            RecalculateCoords(selectDevice.Name, t.Left, t.Top);
         }
 
         /// <summary>
@@ -692,7 +692,7 @@ namespace DRATARO
                 selectDevice.Margin = t;
                 Label_Y.Content = String.Format("{0}", int.Parse(Label_Y.Content.ToString()) + 1);
             }
-            RecaculateCoords(selectDevice.Name, t.Left, t.Top);
+            RecalculateCoords(selectDevice.Name, t.Left, t.Top);
         }
 
         private void Radio_Tier_1_Checked(object sender, RoutedEventArgs e)
@@ -818,7 +818,7 @@ namespace DRATARO
                 double newY = selectDevice.Margin.Top + newPoint.Y - lastPoint.Y;
                 selectDevice.Margin = new Thickness(newX, newY, 0, 0);
                 lastPoint = newPoint;
-                RecaculateCoords(selectDevice.Name, newX, newY);
+                RecalculateCoords(selectDevice.Name, newX, newY);
             }
         }
 
@@ -827,7 +827,7 @@ namespace DRATARO
         /// corner; with the origin at 30, a device at 350 and scale 0.576, real x = 320/0.576 ≈
         /// 555.6.
         /// </summary>
-        private void RecaculateCoords(string name, double x, double y)
+        private void RecalculateCoords(string name, double x, double y)
         {
             isCoordChange = true;
             int index = int.Parse(name.Replace("Device_", ""));
@@ -1155,7 +1155,7 @@ namespace DRATARO
             // Converts the current timestamp to seconds through the frame rate fraction:
             // currentPts 750 at Fps 25/1 gives 750*1/25 = 30, shown as "00:30".
             int ct = player.currentPts * player.Fps.den / player.Fps.num;
-            string time = formateTime(ct);
+            string time = formatTime(ct);
             Label_Play_Progress.Content = String.Format("{0}{1}", Application.Current.FindResource("Send_Play_Progress"), time);
             pTimer.Start();
         }
@@ -1724,16 +1724,16 @@ namespace DRATARO
         /// 智能拼接生成设备
         /// </summary>
         /// <param name="servers"></param>
-        private void CreatIntelligent(List<TcpServer> servers)
+        private void CreateIntelligent(List<TcpServer> servers)
         {
             // Centre pitch is 400, or 394 for content type 3; with a diameter of 556 neighbouring
             // circles overlap.
             int contentType = servers[0].Info.content_type;
             int dcWidth = 556;
-            int dcCentert = 400;
+            int pitch = 400;
             if (contentType == 3)
             {
-                dcCentert = 394;
+                pitch = 394;
             }
             // The collection is rebuilt in server order, so the indices already in indexLoc and
             // indexNotLoc still point at the matching devices.
@@ -1755,8 +1755,8 @@ namespace DRATARO
                 }
                 // Name "row-col" places the device at ((col-1)*pitch, (row-1)*pitch): "2-3" gives
                 // 800,400 at pitch 400.
-                int x = (j - 1) * dcCentert;
-                int y = (i - 1) * dcCentert;
+                int x = (j - 1) * pitch;
+                int y = (i - 1) * pitch;
                 CirclePosition cc0 = new CirclePosition(x, y, dcWidth);
                 CirclePosition cc1 = new CirclePosition(x, y, dcWidth);
                 // Tiers alternate like a checkerboard: an even row plus column gives tier 1, so
@@ -1783,7 +1783,7 @@ namespace DRATARO
         /// </summary>
         /// <param name="time"></param>
         /// <returns></returns>
-        private string formateTime(int time)
+        private string formatTime(int time)
         {
             string s = "";
             int h = 0;
@@ -1955,7 +1955,7 @@ namespace DRATARO
             
         }
 
-        private void Blur_SelectionChaned(object sender, SelectionChangedEventArgs e)
+        private void Blur_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Stores the index as text so the constructor can restore it next time.
             int index = (sender as ComboBox).SelectedIndex;

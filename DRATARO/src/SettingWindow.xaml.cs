@@ -46,7 +46,7 @@ namespace DRATARO
         /// Remembers whether the last rename also renamed the hotspot; onEvent uses it to pick
         /// which message to show when the device confirms the name change.
         /// </summary>
-        private bool syscChangeWifi = false;
+        private bool syncChangeWifi = false;
 
         /// <summary>
         /// Debounce timer for the volume slider, built lazily like AngleTimer.
@@ -113,7 +113,7 @@ namespace DRATARO
             {
                 // When the hotspot was renamed too, a fixed localized success text replaces the
                 // device's own message.
-                if(syscChangeWifi)
+                if(syncChangeWifi)
                 {
                     string info = (string)Application.Current.FindResource("Setting_ChangeName_Success");
                     AlterToast(info);
@@ -279,7 +279,7 @@ namespace DRATARO
             Label_Version.Content = $"{server.Version.firmware / 100}.{server.Version.firmware % 100 / 10}.{server.Version.firmware % 10}";
             // Shows the share of free space with one decimal, e.g. 8 available of 32 total gives
             // 25%; a total of 0 shows "0" and so avoids dividing by zero.
-            Label_Space.Content = server.Info.sd_capacity_total == 0 ? "0" : $"{Math.Round(((double)server.Info.sd_capacity_availabel / server.Info.sd_capacity_total) * 100, 1)}%({Application.Current.FindResource("Setting_Label_Usable")})";
+            Label_Space.Content = server.Info.sd_capacity_total == 0 ? "0" : $"{Math.Round(((double)server.Info.sd_capacity_available / server.Info.sd_capacity_total) * 100, 1)}%({Application.Current.FindResource("Setting_Label_Usable")})";
             // Hyphens are removed from the serial number before display.
             Label_Mac.Content = server.Info.sn.Replace("-", "");
             TextBox_Name.Text = server.Info.device_name;
@@ -397,7 +397,7 @@ namespace DRATARO
 
             // Each disable flag either collapses a whole tab or shows the shade over a single
             // control; all of these only hide or block controls.
-            if (info.router_diable == (int)RouterDisable.Disable)
+            if (info.router_disable == (int)RouterDisable.Disable)
             {
                 TabItem_Net.Visibility = Visibility.Collapsed;
             }
@@ -412,7 +412,7 @@ namespace DRATARO
                 TabItem_TimingSwitch.Visibility = Visibility.Collapsed;
             }
 
-            if (info.voice_diable == (int)VoiceDisable.Disable)
+            if (info.voice_disable == (int)VoiceDisable.Disable)
             {
                 TabItem_Voice.Visibility = Visibility.Collapsed;
             }
@@ -424,7 +424,7 @@ namespace DRATARO
             {
                 Remote_Shade.Visibility = Visibility.Visible;
             }
-            if (info.clock_diable == (int)ClickControlDisable.Disable)
+            if (info.clock_disable == (int)ClickControlDisable.Disable)
             {
                 SystemTime_Shade.Visibility = Visibility.Visible;
             }
@@ -590,8 +590,8 @@ namespace DRATARO
                 return;
             }
             // Kept for onEvent, which chooses the confirmation text from it.
-            syscChangeWifi = CheckBox_ChangeName.IsChecked.Value;
-            server.Command_Send(Send.DeviceNameSetting(name, syscChangeWifi));
+            syncChangeWifi = CheckBox_ChangeName.IsChecked.Value;
+            server.Command_Send(Send.DeviceNameSetting(name, syncChangeWifi));
             server.Info.device_name = name;
         }
 

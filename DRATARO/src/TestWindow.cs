@@ -242,7 +242,7 @@ namespace DRATARO
             // Both capacities are divided by 1,000,000 and rounded to one decimal, so 15600000
             // shows as 15.6.
             Label_Space.Content = string.Format("{0}(可用)/{1}G",
-                Math.Round((currentTcp.Info.sd_capacity_availabel / 1000.0 / 1000.0), 1),
+                Math.Round((currentTcp.Info.sd_capacity_available / 1000.0 / 1000.0), 1),
                 Math.Round((currentTcp.Info.sd_capacity_total / 1000.0 / 1000.0), 1));
             string lightStatus = "";
             // Brightness 0, 1 and 2 map to high, medium and low; any other value shows as none.
@@ -363,19 +363,19 @@ namespace DRATARO
                     if (paths.Length == 0)
                     {
                         string file = dir + "/1.jpg";
-                        System.Drawing.Bitmap bitmap = Utils.DrawTool.CreatWhiteImage(800, 800, System.Drawing.Color.Red);
+                        System.Drawing.Bitmap bitmap = Utils.DrawTool.CreateWhiteImage(800, 800, System.Drawing.Color.Red);
                         bitmap.Save(file);
                         bitmap.Dispose();
                         file = dir + "/2.jpg";
-                        bitmap = Utils.DrawTool.CreatWhiteImage(800, 800, System.Drawing.Color.Green);
+                        bitmap = Utils.DrawTool.CreateWhiteImage(800, 800, System.Drawing.Color.Green);
                         bitmap.Save(file);
                         bitmap.Dispose();
                         file = dir + "/3.jpg";
-                        bitmap = Utils.DrawTool.CreatWhiteImage(800, 800, System.Drawing.Color.Blue);
+                        bitmap = Utils.DrawTool.CreateWhiteImage(800, 800, System.Drawing.Color.Blue);
                         bitmap.Save(file);
                         bitmap.Dispose();
                         file = dir + "/4.jpg";
-                        bitmap = Utils.DrawTool.CreatWhiteImage(800, 800, System.Drawing.Color.White);
+                        bitmap = Utils.DrawTool.CreateWhiteImage(800, 800, System.Drawing.Color.White);
                         bitmap.Save(file);
                         bitmap.Dispose();
                         // The paths are listed in order 1 to 4: red, green, blue and white.

@@ -11,6 +11,6 @@ namespace DRATARO
         public SendFile file { get; set; }
         public List<DeviceCircle> devices { get; set; }
         public string exportPath { get; set; }
-        public bool isPlicing { get; set; }
+        public bool isSplicing { get; set; }
     }
 }

@@ -278,7 +278,7 @@ namespace VelraZo.Tests
                 using (var graphics = System.Drawing.Graphics.FromImage(bitmap)) graphics.Clear(System.Drawing.Color.OrangeRed);
                 bitmap.Save(picture, System.Drawing.Imaging.ImageFormat.Png);
             }
-            Call("FileTool", "CreatDictionary", "/tmp/" + fan.Mac + "/");
+            Call("FileTool", "CreateDirectory", "/tmp/" + fan.Mac + "/");
             var circle = new DeviceCircle(fan.Mac, new CirclePosition(0, 0, 320), new CirclePosition(0, 0, 320), 1);
             Assert.True((bool)Call("DrawTool", "clipImage", new System.Collections.Generic.List<DeviceCircle> { circle }, picture, "1", 320, 320, false,
                 new System.Collections.Generic.Dictionary<string, System.Drawing.Bitmap>(), null));

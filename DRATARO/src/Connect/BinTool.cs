@@ -168,9 +168,9 @@ namespace DRATARO.Connect
             //每个灯条对应的行数
             int c_barCount = row_count / bar_count;
             //一行需要的字节数
-            int lenthPerLight = led_count * 3;
+            int lengthPerLight = led_count * 3;
             //分段问题
-            int subsectionLight = lenthPerLight / subsection;
+            int subsectionLight = lengthPerLight / subsection;
             //通道数
             int daPerCount = bar_count / per_bar;
             //一个通道需要的字节数
@@ -195,7 +195,7 @@ namespace DRATARO.Connect
                             // With led_count 4 (12 bytes per row), subsection 2 and per_bar 1, c 0
                             // reads bytes 0 and 6 and c 1 reads 1 and 7, so the row's two halves
                             // alternate.
-                            int k = daPer * c_byteCount2 + c_barL * lenthPerLight + c;
+                            int k = daPer * c_byteCount2 + c_barL * lengthPerLight + c;
                             for (int s = 0; s < bar_count / daPerCount; s++)
                             {
                                 int m = k + s * c_byteCount;

@@ -50,7 +50,7 @@ namespace DRATARO.Connect
         public const byte OnOff = 0x25;
         public const byte GestureControl = 0x26;
         public const byte DisplayMode = 0x27;
-        public const byte Transconding = 0x28;
+        public const byte Transcoding = 0x28;
         /// <summary>
         /// First byte of each projection packet on the data channel.
         /// </summary>

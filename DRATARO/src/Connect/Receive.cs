@@ -133,7 +133,7 @@ namespace DRATARO.Connect
                 int index = 4;
                 info.sd_capacity_total = BitConverter.ToInt32(data, index);
                 index += 4;
-                info.sd_capacity_availabel = BitConverter.ToInt32(data, index);
+                info.sd_capacity_available = BitConverter.ToInt32(data, index);
                 index += 4;
                 info.sn = BitConverter.ToString(data, index, 6);
                 index += 6;
@@ -169,9 +169,9 @@ namespace DRATARO.Connect
                 info.projection_disable = (function_switch >> 3) & 0x1;
                 info.sync_disable = (function_switch >> 4) & 0x1;
                 info.remote_disable = (function_switch >> 5) & 0x1;
-                info.router_diable = (function_switch >> 6) & 0x1;
-                info.clock_diable = (function_switch >> 7) & 0x1;
-                info.voice_diable = (function_switch >> 8) & 0x1;
+                info.router_disable = (function_switch >> 6) & 0x1;
+                info.clock_disable = (function_switch >> 7) & 0x1;
+                info.voice_disable = (function_switch >> 8) & 0x1;
                 info.gesture_control_disable = (function_switch >> 9) & 0x1;
                 index += 2 + 10;
                 info.wifi_name = Encoding.UTF8.GetString(data.Skip(index).Take(24).ToArray()).Trim('\0');
@@ -247,7 +247,7 @@ namespace DRATARO.Connect
         {
             Console.WriteLine("info:" + BitConverter.ToString(data));
             Transcoding info = new Transcoding();
-            if (data[1] == Protocol.Transconding && data.Length >= 268)
+            if (data[1] == Protocol.Transcoding && data.Length >= 268)
             {
                 int index = 4;
                 info.ledNum = BitConverter.ToInt16(data, index);
@@ -284,7 +284,7 @@ namespace DRATARO.Connect
         /// </summary>
         /// <param name="data"></param>
         /// <returns></returns>
-        public static int HeartVerfy(byte[] data)
+        public static int HeartVerify(byte[] data)
         {
             if (data[1] == Protocol.Heart && data.Length >= 7)
             {

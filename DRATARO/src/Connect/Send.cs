@@ -152,7 +152,7 @@ namespace DRATARO.Connect
         {
             byte[] datas = new byte[]{
                 Protocol.Head,
-                Protocol.Transconding,
+                Protocol.Transcoding,
                 0,0,0,0
             };
             AddCrc(datas);

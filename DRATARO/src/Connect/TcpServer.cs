@@ -176,7 +176,7 @@ namespace DRATARO.Connect
         /// Path of the firmware package chosen by updatePackage and read back by sendPackage when
         /// the device accepts the upgrade.
         /// </summary>
-        private string _packege = "";
+        private string _package = "";
         private bool projectionState = false;
         public BinConfigure binConfigure;
         /// <summary>
@@ -274,7 +274,7 @@ namespace DRATARO.Connect
                 {
                     if (isConnectErr)
                     {
-                        sockeSafeClose(_commandClient);
+                        socketSafeClose(_commandClient);
                         return -1;
                     }
                     // Each read overwrites _buffer and is checked only at byte 1, so any other
@@ -323,7 +323,7 @@ namespace DRATARO.Connect
             {
                 ErrorLog.log("connect", e);
                 _isConnect = false;
-                sockeSafeClose(_commandClient);
+                socketSafeClose(_commandClient);
             }
             return -1;
         }
@@ -389,7 +389,7 @@ namespace DRATARO.Connect
                 // heartbeat reply is at the start of a chunk.
                 if (length > 1 && data[1] == Protocol.Heart)
                 {
-                    _heartStatus = Receive.HeartVerfy(data);
+                    _heartStatus = Receive.HeartVerify(data);
                 }
                 hearttime = Times.GetTimeStamp();
                 // Any received bytes count as proof of life for sendHeart, not only heartbeat
@@ -539,7 +539,7 @@ namespace DRATARO.Connect
                                 _isFileSend = false;
                                 if (_dataClient != null)
                                 {
-                                    sockeSafeClose(_dataClient);
+                                    socketSafeClose(_dataClient);
                                 }
                                 _dataClient = null;
                             }
@@ -602,7 +602,7 @@ namespace DRATARO.Connect
                                 _isFileSend = false;
                                 if (_dataClient != null)
                                 {
-                                    sockeSafeClose(_dataClient);
+                                    socketSafeClose(_dataClient);
                                 }
                                 _dataClient = null;
                             }
@@ -620,7 +620,7 @@ namespace DRATARO.Connect
                     {
                         Info.angle = Receive.AnalyticAngle(data);
                     }
-                    else if (data[1] == Protocol.Transconding)
+                    else if (data[1] == Protocol.Transcoding)
                     {
                         transcoding = Receive.AnalyticTranscoding(data);
                     }
@@ -971,8 +971,8 @@ namespace DRATARO.Connect
             {
                 Console.WriteLine(string.Format("Close:{0}-ip:{1}", Mac, IpAddress));
                 _isConnect = false;
-                sockeSafeClose(_commandClient);
-                sockeSafeClose(_dataClient);
+                socketSafeClose(_commandClient);
+                socketSafeClose(_dataClient);
                 if (_isFileSend)
                 {
                     SendCode = 3;
@@ -1109,7 +1109,7 @@ namespace DRATARO.Connect
             isDataConnected = false;
             if (_dataClient != null)
             {
-                sockeSafeClose(_dataClient);
+                socketSafeClose(_dataClient);
             }
             _dataClient = null;
             try
@@ -1171,7 +1171,7 @@ namespace DRATARO.Connect
             isDataConnected = false;
             if (_dataClient != null)
             {
-                sockeSafeClose(_dataClient);
+                socketSafeClose(_dataClient);
             }
             _dataClient = null;
             try
@@ -1287,14 +1287,14 @@ namespace DRATARO.Connect
                 _isFileSend = false;
                 if (_dataClient != null)
                 {
-                    sockeSafeClose(_dataClient);
+                    socketSafeClose(_dataClient);
                 }
                 _dataClient = null;
                 return;
             }
             // Audio follows the frames only when voice is enabled and there is more than one
             // frame. The wait for App.isExtractAudioFinish has no timeout.
-            if (Info.voice_diable == 0 && frameCount > 1)
+            if (Info.voice_disable == 0 && frameCount > 1)
             {
                 while (!App.isExtractAudioFinish)
                 {
@@ -1389,12 +1389,12 @@ namespace DRATARO.Connect
                 _isFileSend = false;
                 if (_dataClient != null)
                 {
-                    sockeSafeClose(_dataClient);
+                    socketSafeClose(_dataClient);
                 }
                 _dataClient = null;
                 return;
             }
-            if (Info.voice_diable == 0 && frameCount > 1)
+            if (Info.voice_disable == 0 && frameCount > 1)
             {
                 while (!App.isExtractAudioFinish)
                 {
@@ -1543,13 +1543,13 @@ namespace DRATARO.Connect
                     _isFileSend = false;
                     if (_dataClient != null)
                     {
-                        sockeSafeClose(_dataClient);
+                        socketSafeClose(_dataClient);
                     }
                     _dataClient = null;
                     fileStream.Close();
                     return;
                 }
-                if (Info.voice_diable == 0 && frameCount > 1)
+                if (Info.voice_disable == 0 && frameCount > 1)
                 {
                     if (audio_len > 0)
                     {
@@ -1680,13 +1680,13 @@ namespace DRATARO.Connect
                     _isFileSend = false;
                     if (_dataClient != null)
                     {
-                        sockeSafeClose(_dataClient);
+                        socketSafeClose(_dataClient);
                     }                   
                     _dataClient = null;
                     fileStream.Close();
                     return;
                 }
-                if (Info.voice_diable == 0 && frameCount > 1)
+                if (Info.voice_disable == 0 && frameCount > 1)
                 {
                     if (audio_len > 0)
                     {
@@ -1779,7 +1779,7 @@ namespace DRATARO.Connect
             isDataConnected = false;
             if (_dataClient != null)
             {
-                sockeSafeClose(_dataClient);
+                socketSafeClose(_dataClient);
             }
             _dataClient = null;
             try
@@ -1845,8 +1845,8 @@ namespace DRATARO.Connect
             string filePath = ftlvPath;
             if (File.Exists(filePath))
             {
-                FileInfo fileInfpo = new FileInfo(filePath);
-                int total = (int)fileInfpo.Length;
+                FileInfo fileInfo = new FileInfo(filePath);
+                int total = (int)fileInfo.Length;
                 FileStream fileStream = new FileStream(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
                 fileStream.Seek(0, SeekOrigin.Begin);
                 byte[] header = new byte[48];
@@ -1879,7 +1879,7 @@ namespace DRATARO.Connect
                     _isFileSend = false;
                     if (_dataClient != null)
                     {
-                        sockeSafeClose(_dataClient);
+                        socketSafeClose(_dataClient);
                     } 
                     _dataClient = null;
                     return;
@@ -2052,7 +2052,7 @@ namespace DRATARO.Connect
             }
             string eAudio = Application.StartupPath + "/tmp/audio.wav";
             // Unlike the device paths, the export includes audio whenever there is more than one
-            // frame, whatever voice_diable says.
+            // frame, whatever voice_disable says.
             if (frameCount > 1)
             {
                 while (!App.isExtractAudioFinish)
@@ -2126,7 +2126,7 @@ namespace DRATARO.Connect
         /// then sends the audio and the index. After a 1-second pause the header goes through the
         /// command channel. This ordering means the device receives the header only after all the
         /// data. Unlike the bin workers, it always waits for audio extraction, whatever
-        /// voice_diable and the frame count are.
+        /// voice_disable and the frame count are.
         /// </summary>
         public void SendVideoWork(object sender, DoWorkEventArgs e)
         {
@@ -2173,7 +2173,7 @@ namespace DRATARO.Connect
                 _isFileSend = false;
                 if (_dataClient != null)
                 {
-                    sockeSafeClose(_dataClient);
+                    socketSafeClose(_dataClient);
                 } 
                 _dataClient = null;
                 return;
@@ -2185,8 +2185,8 @@ namespace DRATARO.Connect
             string path1 = Application.StartupPath + "/tmp/audio.wav";
             if (File.Exists(path1))
             {
-                FileInfo fileInfpo = new FileInfo(path1);
-                int len = (int)fileInfpo.Length - 44;
+                FileInfo fileInfo = new FileInfo(path1);
+                int len = (int)fileInfo.Length - 44;
                 int fillLen = (len / 4 + 1) * 4 - len != 4 ? (len / 4 + 1) * 4 : len;
                 byte[] buffer = new byte[fillLen];
                 FileStream fileStream = new FileStream(path1, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
@@ -2278,7 +2278,7 @@ namespace DRATARO.Connect
             Console.WriteLine(string.Format("{0} send finish:out of time:{1}", Info.device_name, SendCode));
             if (_dataClient != null)
             {
-                sockeSafeClose(_dataClient);
+                socketSafeClose(_dataClient);
             } 
             _dataClient = null;
             if (SendCode == 4)
@@ -2327,7 +2327,7 @@ namespace DRATARO.Connect
             {
                 if (_dataClient != null)
                 {
-                    sockeSafeClose(_dataClient);
+                    socketSafeClose(_dataClient);
                 }
                 _dataClient = null;
                 try
@@ -2365,7 +2365,7 @@ namespace DRATARO.Connect
                 Command_SendAnsy(projectionData);
                 if (_dataClient != null)
                 {
-                    sockeSafeClose(_dataClient);
+                    socketSafeClose(_dataClient);
                 }
                 _dataClient = null;
             }).Start();
@@ -2396,13 +2396,13 @@ namespace DRATARO.Connect
         {
             try
             {
-                _packege = path;
+                _package = path;
                 if (File.Exists(path))
                 {
                     isDataConnected = false;
                     if (_dataClient != null)
                     {
-                        sockeSafeClose(_dataClient);
+                        socketSafeClose(_dataClient);
                     } 
                     _dataClient = null;
                     try
@@ -2418,7 +2418,7 @@ namespace DRATARO.Connect
                         Close();
                     }
                     Console.WriteLine("固件升级:" + Mac);
-                    FileInfo fileInfo = new FileInfo(_packege);
+                    FileInfo fileInfo = new FileInfo(_package);
                     new Thread(() =>
                     {
                         Thread.Sleep(200);
@@ -2443,9 +2443,9 @@ namespace DRATARO.Connect
         public void sendPackage()
         {
             Console.WriteLine("发送固件包:" + Mac);
-            FileInfo fileInfo = new FileInfo(_packege);
+            FileInfo fileInfo = new FileInfo(_package);
             byte[] data = new byte[fileInfo.Length - 8];
-            FileStream fileStream = new FileStream(_packege, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
+            FileStream fileStream = new FileStream(_package, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
             fileStream.Seek(8, SeekOrigin.Begin);
             fileStream.Read(data, 0, (int)fileInfo.Length - 8);
             fileStream.Close();
@@ -2456,7 +2456,7 @@ namespace DRATARO.Connect
         /// one step does not skip the next. Null sockets and sockets that report not connected
         /// return at once.
         /// </summary>
-        private void sockeSafeClose(Socket socket)
+        private void socketSafeClose(Socket socket)
         {
             if (socket == null)
             {

@@ -75,11 +75,11 @@ namespace DRATARO.DataBase
             {
                 string _source = "Data Source=" + cacheDir + "appDB.db";
                 // Constructing the connection does not open it; SQLite opens appDB.db, creating
-                // the file if absent, on the first execSQL inside creatTabel.
+                // the file if absent, on the first execSQL inside createTable.
                 conn = new System.Data.SQLite.SQLiteConnection(_source);
 
                 // Only an exception here makes openDB return false.
-                creatTabel();
+                createTable();
             }
             catch (Exception)
             {
@@ -91,7 +91,7 @@ namespace DRATARO.DataBase
         /// <summary>
         /// 创建设备表
         /// </summary>
-        private bool creatTabel()
+        private bool createTable()
         {
             //创建首选项表
             string sql_Preferences = "CREATE TABLE IF NOT EXISTS " +
@@ -116,10 +116,10 @@ namespace DRATARO.DataBase
             // every launch.
             string[] sqlList = {sql_Preferences,sql_Firmware};
 
-            return this.creatTableExecSQL(sqlList);
+            return this.createTableExecSQL(sqlList);
         }
 
-        private bool creatTableExecSQL(string[] SQL_ARR)
+        private bool createTableExecSQL(string[] SQL_ARR)
         {
             // Runs the statements in order and stops at the first one that execSQL reports as
             // failed.

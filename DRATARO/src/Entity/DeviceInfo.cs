@@ -33,7 +33,7 @@ namespace DRATARO.Entity
         /// Total and available SD card capacity as ints; this class fixes no unit for them.
         /// </summary>
         public int sd_capacity_total;
-        public int sd_capacity_availabel;
+        public int sd_capacity_available;
         public int device_switch;
         /// <summary>
         /// Factory date split into year, month and day ints.
@@ -51,9 +51,9 @@ namespace DRATARO.Entity
         public int projection_disable;
         public int sync_disable;
         public int remote_disable;
-        public int router_diable;
-        public int clock_diable;
-        public int voice_diable;
+        public int router_disable;
+        public int clock_disable;
+        public int voice_disable;
         public int gesture_control_disable;
         public int other_control;
         /// <summary>

@@ -148,19 +148,19 @@ namespace DRATARO.Utils
 
         /// <summary>
         /// Chooses the cut path by device count: one device goes to ImageClip, which ignores
-        /// isplicing and templates; several with isplicing false go to ImageClipNoSplicing, where
-        /// the first device's crop is saved for all; several with isplicing true go to
+        /// isSplicing and templates; several with isSplicing false go to ImageClipNoSplicing, where
+        /// the first device's crop is saved for all; several with isSplicing true go to
         /// ImageTemplateClip, which cuts each device separately and overlays its template. A null
         /// list throws here, outside any try block.
         /// </summary>
-        public static bool clipImage(List<DeviceCircle> dList, string filePath, string fileName, int width, int height, bool isplicing, Dictionary<string, Bitmap> templates, JpgBinTool binTool)
+        public static bool clipImage(List<DeviceCircle> dList, string filePath, string fileName, int width, int height, bool isSplicing, Dictionary<string, Bitmap> templates, JpgBinTool binTool)
         {
             
             if (dList.Count == 1)
             {
                 return ImageClip(dList[0], filePath, fileName, width, height, binTool);
             }
-            else if (dList.Count > 1 && !isplicing)
+            else if (dList.Count > 1 && !isSplicing)
             {
                 return ImageClipNoSplicing(dList, filePath, fileName, width, height, templates, binTool);
             }
@@ -975,7 +975,7 @@ namespace DRATARO.Utils
             List<Point> points = new List<Point>();
             int range = (int)R_Width;
             int widthRadius = imageWidth / 2 - 1;
-            int hightRadius = widthRadius ;
+            int heightRadius = widthRadius ;
             // Alpha limits per ring width: 30 and 40 use 200 down to 10, 20 uses 210 down to 10,
             // and any other width uses 220 down to 30.
             switch ((int)R_Width)
@@ -1007,11 +1007,11 @@ namespace DRATARO.Utils
                 // right ends. Example: imageWidth 672 gives radius 335, and loop 0 walks 98 to
                 // 571.
                 int width1 = widthRadius  - loop;
-                int height1 = hightRadius  - (int)(Math.Sqrt(2.0 * width1 * width1) / 2);
-                int height2 = hightRadius  + (int)(Math.Sqrt(2.0 * width1 * width1) / 2);
+                int height1 = heightRadius  - (int)(Math.Sqrt(2.0 * width1 * width1) / 2);
+                int height2 = heightRadius  + (int)(Math.Sqrt(2.0 * width1 * width1) / 2);
                 for (int i = height1 - 1; i < height2 + 1; i++)
                 {
-                    int icc = Math.Abs(hightRadius  - i);
+                    int icc = Math.Abs(heightRadius  - i);
 
                     int iarea = (int)(Math.Sqrt(width1 * width1 - icc * icc));
                     int left = widthRadius  - iarea;
@@ -1055,12 +1055,12 @@ namespace DRATARO.Utils
                 for (int i = height1 - 1; i < height2 + 1; i++)
                 {
 
-                    int icc = Math.Abs(hightRadius  - i);
+                    int icc = Math.Abs(heightRadius  - i);
 
                     int iarea = (int)(Math.Sqrt(width1 * width1 - icc * icc));
-                    int bottom = hightRadius  - iarea;
+                    int bottom = heightRadius  - iarea;
                     bottom = bottom <= 0 ? 1 : bottom;
-                    int top = hightRadius  + iarea;
+                    int top = heightRadius  + iarea;
                     top = top >= imageWidth  ? imageWidth  - 1 : top;
 
                     // Here the row is i, and bottom and top are column numbers at the circle's
@@ -1109,7 +1109,7 @@ namespace DRATARO.Utils
             List<Point> points = new List<Point>();
             int range = (int)R_Width;
             int widthRadius = imageWidth / 2 - 1;
-            int hightRadius = widthRadius;
+            int heightRadius = widthRadius;
             switch ((int)R_Width)
             {
                 case 30: maxAlpha = 200; minAlpha = 10; break;
@@ -1130,11 +1130,11 @@ namespace DRATARO.Utils
                 int rate = (int)(mmm * (loop)) + minAlpha;
 
                 int width1 = widthRadius - loop;
-                int height1 = hightRadius - (int)(Math.Sqrt(2.0 * width1 * width1) / 2);
-                int height2 = hightRadius + (int)(Math.Sqrt(2.0 * width1 * width1) / 2);
+                int height1 = heightRadius - (int)(Math.Sqrt(2.0 * width1 * width1) / 2);
+                int height2 = heightRadius + (int)(Math.Sqrt(2.0 * width1 * width1) / 2);
                 for (int i = height1 - 1; i < height2 + 1; i++)
                 {
-                    int icc = Math.Abs(hightRadius - i);
+                    int icc = Math.Abs(heightRadius - i);
 
                     int iarea = (int)(Math.Sqrt(width1 * width1 - icc * icc));
                     int left = widthRadius - iarea;
@@ -1171,11 +1171,11 @@ namespace DRATARO.Utils
 
                 for (int i = height1 - 1; i < height2 + 1; i++)
                 {
-                    int icc = Math.Abs(hightRadius - i);
+                    int icc = Math.Abs(heightRadius - i);
                     int iarea = (int)(Math.Sqrt(width1 * width1 - icc * icc));
-                    int bottom = hightRadius - iarea;
+                    int bottom = heightRadius - iarea;
                     bottom = bottom <= 0 ? 1 : bottom;
-                    int top = hightRadius + iarea;
+                    int top = heightRadius + iarea;
                     top = top >= imageWidth ? imageWidth - 1 : top;
 
                     int num1 = i * imageWidth + bottom;
@@ -1412,7 +1412,7 @@ namespace DRATARO.Utils
 
 
         //纯色图绘制
-        public static Bitmap CreatWhiteImage(int width, int height, System.Drawing.Color color)
+        public static Bitmap CreateWhiteImage(int width, int height, System.Drawing.Color color)
         {
             // Returns a new bitmap filled entirely with color; the caller owns and disposes it.
             Bitmap bit = new Bitmap(width, height);

@@ -198,10 +198,10 @@ namespace DRATARO.Utils {
         /// (512, 1000) and next offset 1536.
         /// </summary>
         public byte[] appendFrame(AVFlag flag, int duration, int length, int completion) {
-            AVBlockItemHeaderStruct avbloakItem = new AVBlockItemHeaderStruct();
-            avbloakItem.flag = (byte)flag;
-            avbloakItem.duration = duration;
-            avbloakItem.length = length;
+            AVBlockItemHeaderStruct avBlockItem = new AVBlockItemHeaderStruct();
+            avBlockItem.flag = (byte)flag;
+            avBlockItem.duration = duration;
+            avBlockItem.length = length;
             if (flag == AVFlag.Video) {
                 header.totaltime += duration;
             }
@@ -213,7 +213,7 @@ namespace DRATARO.Utils {
             idx.length = length;
             idxs.Add(idx);
             offset = offset + length + completion;
-            return StructTool.StructToBytes(avbloakItem);
+            return StructTool.StructToBytes(avBlockItem);
         }
 
         /// <summary>
@@ -230,8 +230,8 @@ namespace DRATARO.Utils {
 
         public int getFileLength() {
             int idxLength = (idxs.Count * 8) + 8;
-            int fileLegth = offset + idxLength;
-            return fileLegth;
+            int fileLength = offset + idxLength;
+            return fileLength;
         }
 
         public int headerLength() {

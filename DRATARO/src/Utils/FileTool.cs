@@ -11,7 +11,7 @@ namespace DRATARO.Utils {
         //根目录
         private static string root = Application.StartupPath;
         //创建文件夹
-        public static void CreatDictionary(string path) {
+        public static void CreateDirectory(string path) {
             // The path is appended to the startup folder as given, so it needs a leading
             // separator, for example "\\cache".
             string newPath = root + path;

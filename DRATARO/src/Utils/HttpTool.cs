@@ -12,7 +12,7 @@ using System.Text;
 
 namespace DRATARO.Utils {
     public class HttpTool {
-        private static List<HttpWebRequest> requsts = new List<HttpWebRequest>();
+        private static List<HttpWebRequest> requests = new List<HttpWebRequest>();
 
         /// <summary>
         /// The web service address for a URL that the code names: the scheme and host are
@@ -48,7 +48,7 @@ namespace DRATARO.Utils {
                 wReq.ContentLength = postData.Length;
                 // The request is listed before its stream opens, so DestroyReq can abort it while
                 // it is sending or waiting for the reply.
-                lock (requsts) requsts.Add(wReq);
+                lock (requests) requests.Add(wReq);
                 using (Stream reqStream = wReq.GetRequestStream()) {
                     reqStream.Write(postData, 0, postData.Length);
                     reqStream.Close();
@@ -56,7 +56,7 @@ namespace DRATARO.Utils {
                 using (StreamReader sr = new StreamReader(((HttpWebResponse)wReq.GetResponse()).GetResponseStream(), Encoding.UTF8)) {
                     result = sr.ReadToEnd();
                 }
-                lock (requsts) requsts.Remove(wReq);
+                lock (requests) requests.Remove(wReq);
 
                 // The callback receives the whole response body. On failure it is not called, and
                 // false is returned instead.
@@ -64,7 +64,7 @@ namespace DRATARO.Utils {
                 return true;
             } catch (Exception e) {
                 Console.WriteLine("http err:" + e.Message);
-                lock (requsts) requsts.Remove(wReq);
+                lock (requests) requests.Remove(wReq);
                 return false;
             }
         }
@@ -109,8 +109,8 @@ namespace DRATARO.Utils {
         public static void DestroyReq() {
             // Each abort has its own try, so one failure does not stop the rest; the list itself
             // is not cleared.
-            lock (requsts) {
-                foreach (var url in requsts) {
+            lock (requests) {
+                foreach (var url in requests) {
                     try {
                         url.Abort();
                     } catch { }

@@ -19,9 +19,9 @@ namespace DRATARO.Utils
             header.dataId = new char[4] { 'd', 'a', 't', 'a' };
         }
 
-        public void setFormat(short audioFormate,short channels,int sampleRate,short bitsPerSample)
+        public void setFormat(short audioFormat,short channels,int sampleRate,short bitsPerSample)
         {
-            header.audioFormat = audioFormate;
+            header.audioFormat = audioFormat;
             header.channels = channels;
             header.sampleRate = sampleRate;
             // Example: 44100 Hz, 2 channels and 16 bits give a byteRate of 176400 and a blockAlign

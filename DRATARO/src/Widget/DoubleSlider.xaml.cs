@@ -38,12 +38,12 @@ namespace DRATARO.Widget
             DependencyProperty.Register("SliderTickFrequency", typeof(int), typeof(DoubleSlider),
                                                                             new PropertyMetadata(_freq));
         //  控件高度属性
-        public static readonly DependencyProperty SilderHeightProperty =
-            DependencyProperty.Register("SilderHeight", typeof(int), typeof(DoubleSlider),
+        public static readonly DependencyProperty SliderHeightProperty =
+            DependencyProperty.Register("SliderHeight", typeof(int), typeof(DoubleSlider),
                                                                      new PropertyMetadata(_height));
         //  控件宽度属性
-        public static readonly DependencyProperty SilderWidthProperty =
-            DependencyProperty.Register("SilderWidth", typeof(int), typeof(DoubleSlider),
+        public static readonly DependencyProperty SliderWidthProperty =
+            DependencyProperty.Register("SliderWidth", typeof(int), typeof(DoubleSlider),
                                                                      new PropertyMetadata(_width));
         //  控件最小值属性
         public static readonly DependencyProperty MinimumProperty =
@@ -71,7 +71,7 @@ namespace DRATARO.Widget
             InitializeComponent();
         }
         /// <summary>
-        /// This rectangle is bound as the start slider's clip and is written only by ClipSilder.
+        /// This rectangle is bound as the start slider's clip and is written only by ClipSlider.
         /// </summary>
         private Rect StartRect
         {
@@ -94,18 +94,18 @@ namespace DRATARO.Widget
         /// <summary>
         /// 滑动条的高度
         /// </summary>
-        public int SilderHeight
+        public int SliderHeight
         {
-            get { return (int)GetValue(SilderHeightProperty); }
-            set { SetValue(SilderHeightProperty, value); }
+            get { return (int)GetValue(SliderHeightProperty); }
+            set { SetValue(SliderHeightProperty, value); }
         }
         /// <summary>
         /// 滑动条的宽度
         /// </summary>
-        public int SilderWidth
+        public int SliderWidth
         {
-            get { return (int)GetValue(SilderWidthProperty); }
-            set { SetValue(SilderWidthProperty, value); }
+            get { return (int)GetValue(SliderWidthProperty); }
+            set { SetValue(SliderWidthProperty, value); }
         }
         /// <summary>
         /// 滑动条的最小值
@@ -146,16 +146,16 @@ namespace DRATARO.Widget
         /// integer arithmetic, so the halves truncate. If Maximum equals Minimum, i is zero and the
         /// division throws.
         /// </summary>
-        private void ClipSilder()
+        private void ClipSlider()
         {
             var t = EndValue - StartValue;
             var i = Maximum - Minimum;
             // 两滑块中点位置
-            var c = (this.SilderWidth * (StartValue - Minimum + t/2)) / i;
+            var c = (this.SliderWidth * (StartValue - Minimum + t/2)) / i;
             // 滑块1矩形
-            StartRect = new Rect(0, 0, c + 10, this.SilderHeight);
+            StartRect = new Rect(0, 0, c + 10, this.SliderHeight);
             // 滑块2矩形
-            EndRect = new Rect(c + 10, 0, this.SilderWidth - 10, this.SilderHeight);
+            EndRect = new Rect(c + 10, 0, this.SliderWidth - 10, this.SliderHeight);
         }
         /// <summary>
         /// 当加载完这个控件时，则对这个控件的初始化值进行比较计算
@@ -166,7 +166,7 @@ namespace DRATARO.Widget
         {
            // Calculates the clips once the control is laid out, so both sliders show their correct
            // halves even before any value has changed.
-           ClipSilder();
+           ClipSlider();
         }
         /// <summary>
         /// 当滑块1的值改变时，进行判断并进行重新绘制
@@ -178,10 +178,10 @@ namespace DRATARO.Widget
             // If the start value reaches or passes EndValue, it is pulled back one tick. For
             // example, with end 60 and tick 10, dragging the start to 60 sets it to 50. That
             // assignment flows back through the two-way binding and re-enters this handler with
-            // 50. The nested call passes the check, so ClipSilder and ValueChanged run both there
+            // 50. The nested call passes the check, so ClipSlider and ValueChanged run both there
             // and here.
             if (e.NewValue >= EndValue) StartValue = EndValue - SliderTickFrequency;
-            ClipSilder();
+            ClipSlider();
             if (ValueChanged != null)
                 ValueChanged(ThumbType.Start, StartValue);
         }
@@ -195,7 +195,7 @@ namespace DRATARO.Widget
             // This mirrors the start handler. With start 20 and tick 10, dragging the end to 20
             // sets it to 30, which re-enters this handler through the binding.
             if (e.NewValue <= StartValue) EndValue = StartValue + SliderTickFrequency;
-            ClipSilder();
+            ClipSlider();
             if (ValueChanged != null)
                 ValueChanged(ThumbType.End, EndValue);
         }

@@ -81,7 +81,7 @@ namespace DRATARO.Widget
             border.Background = this.downBackground;
         }
 
-        private void Mouser_Up(object sender, MouseButtonEventArgs e)
+        private void Mouse_Up(object sender, MouseButtonEventArgs e)
         {
             border.Background = this.upBackground;
             // Fires on release of any mouse button over the control, whether or not the press
