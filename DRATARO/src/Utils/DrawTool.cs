@@ -641,8 +641,8 @@ namespace DRATARO.Utils
             // GenerateTemplate2; all three layers are disposed once every device's circle has been
             // cut out, while the per-device bitmaps belong to the caller.
             Bitmap template = GenerateTemplate(newDevices, (int)width, (int)height);
-            Bitmap templat1e = GenerateTemplate1(newDevices, (int)width, (int)height, template);
-            Bitmap templat2e = GenerateTemplate2(newDevices, (int)width, (int)height, template);
+            Bitmap template1 = GenerateTemplate1(newDevices, (int)width, (int)height, template);
+            Bitmap template2 = GenerateTemplate2(newDevices, (int)width, (int)height, template);
 
  
 
@@ -653,11 +653,11 @@ namespace DRATARO.Utils
                 // Positions are cast to int, so a circle at x 671.9 is cut from x 671.
                 if (item.Tier == 1)
                 {
-                    dest = ClipImage((int)position.x, (int)position.y, (int)position.dia, (int)position.dia, templat1e);
+                    dest = ClipImage((int)position.x, (int)position.y, (int)position.dia, (int)position.dia, template1);
                 }
                 else if (item.Tier == 2)
                 {
-                    dest = ClipImage((int)position.x, (int)position.y, (int)position.dia, (int)position.dia, templat2e);
+                    dest = ClipImage((int)position.x, (int)position.y, (int)position.dia, (int)position.dia, template2);
                 }
 
                 templates.Add(item.Mac, dest);
@@ -665,8 +665,8 @@ namespace DRATARO.Utils
 
             }
             template.Dispose();
-            templat1e.Dispose();
-            templat2e.Dispose();
+            template1.Dispose();
+            template2.Dispose();
             return templates;
         }
 
