@@ -1485,23 +1485,23 @@ namespace DRATARO.Connect
             do
             {
                 _offset = 0;
-                double vframerate = 1000f / Info.max_fps;
+                double deviceFrameTime = 1000f / Info.max_fps;
                 int frameTime = frame_time / 1000;
-                int vframerate2 = frameCount;
+                int framesToSend = frameCount;
                 double threshold = 1f;
                 // Resamples when the device's frame interval, 1000 / max_fps, is longer than
                 // frame_time / 1000. For example, frame_time 40000 gives 40, max_fps 10 gives 100,
-                // and 250 frames give blocks 25, count 10, vframerate2 100 and threshold 2.5.
+                // and 250 frames give blocks 25, count 10, framesToSend 100 and threshold 2.5.
                 // Source frames 0, 2, 5, 7 and so on are then sent.
-                if (vframerate > frameTime)
+                if (deviceFrameTime > frameTime)
                 {
                     int blocks = 1000 / frameTime;
                     int count = frameCount / blocks;
-                    vframerate2 = Info.max_fps * count;
-                    threshold = (double)frameCount / vframerate2;
+                    framesToSend = Info.max_fps * count;
+                    threshold = (double)frameCount / framesToSend;
                 }
                 int k = 0;
-                while (k < vframerate2 && !_isSendCancel && _isConnect && SendCode == 1)
+                while (k < framesToSend && !_isSendCancel && _isConnect && SendCode == 1)
                 {
                     try
                     {
@@ -1537,7 +1537,7 @@ namespace DRATARO.Connect
                     }
                     Thread.Sleep(1);
                 }
-                if (_isSendCancel || k < vframerate2)
+                if (_isSendCancel || k < framesToSend)
                 {
                     _heart = true;
                     _isFileSend = false;
@@ -1554,9 +1554,9 @@ namespace DRATARO.Connect
                     if (audio_len > 0)
                     {
                         // The audio size uses whole seconds of the frames sent at the device's rate,
-                        // because vframerate2 / sendFileFps is integer division: 260 frames at 25
+                        // because framesToSend / sendFileFps is integer division: 260 frames at 25
                         // fps give 10 × 44100 = 441000 bytes. The read also stops at audio_len.
-                        int afFrameLen = 44100 * (vframerate2 / sendFileFps);
+                        int afFrameLen = 44100 * (framesToSend / sendFileFps);
                         byte[] afByte = new byte[afFrameLen];
                         fileStream.Seek(idxItems[idxItems.Length - 1].offset, SeekOrigin.Begin);
                         fileStream.Read(afByte, 0, Math.Min(audio_len, afFrameLen));
@@ -1627,19 +1627,19 @@ namespace DRATARO.Connect
             do
             {
                 _offset = 0;
-                double vframerate = 1000f / Info.max_fps;
+                double deviceFrameTime = 1000f / Info.max_fps;
                 int frameTime = frame_time / 1000;
-                int vframerate2 = frameCount;
+                int framesToSend = frameCount;
                 double threshold = 1f;
-                if (vframerate > frameTime)
+                if (deviceFrameTime > frameTime)
                 {
                     int blocks = 1000 / frameTime;
                     int count = frameCount / blocks;
-                    vframerate2 = Info.max_fps * count;
-                    threshold = (double)frameCount / vframerate2;
+                    framesToSend = Info.max_fps * count;
+                    threshold = (double)frameCount / framesToSend;
                 }
                 int k = 0;
-                while (k < vframerate2 && !_isSendCancel && _isConnect && SendCode == 1)
+                while (k < framesToSend && !_isSendCancel && _isConnect && SendCode == 1)
                 {
                     try
                     {
@@ -1674,7 +1674,7 @@ namespace DRATARO.Connect
 
                     Thread.Sleep(1);
                 }
-                if (_isSendCancel || k < vframerate2)
+                if (_isSendCancel || k < framesToSend)
                 {
                     _heart = true;
                     _isFileSend = false;
@@ -1690,7 +1690,7 @@ namespace DRATARO.Connect
                 {
                     if (audio_len > 0)
                     {
-                        int afFrameLen = 44100 * (vframerate2 / sendFileFps);
+                        int afFrameLen = 44100 * (framesToSend / sendFileFps);
                         byte[] afByte = new byte[afFrameLen];
                         fileStream.Seek(idxItems[idxItems.Length - 1].offset, SeekOrigin.Begin);
                         fileStream.Read(afByte, 0, Math.Min(audio_len, afFrameLen));
@@ -1755,17 +1755,17 @@ namespace DRATARO.Connect
                     SendBinFile(name, time, frames, id, 5);
                     return;
                 }
-                double vframerate = 1000f / Info.max_fps;
+                double deviceFrameTime = 1000f / Info.max_fps;
                 int time2 = time;
                 int frames2 = frames;
                 // For example, time 40 with max_fps 10 gives 100 > 40, so blocks = 25. For 250
                 // frames, count = 10, so the device is told 100 frames at 100 each. This matches
                 // the resampling SendFTLVBinWork applies later.
-                if (vframerate > time)
+                if (deviceFrameTime > time)
                 {
                     int blocks = 1000 / time;
                     int count = frameCount / blocks;
-                    time2 = (int)vframerate;
+                    time2 = (int)deviceFrameTime;
                     frames2 = Info.max_fps * count;
                 }
                 SendBinFile(name, time2, frames2, id, 5);
